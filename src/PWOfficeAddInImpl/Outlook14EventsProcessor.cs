@@ -6,7 +6,6 @@ using System.Windows.Forms;
 
 using System.Xml.Serialization;
 
-using PWOffice16.Implementation;
 
 using Microsoft.Office.Core;
 using Microsoft.Office.Interop.Outlook;

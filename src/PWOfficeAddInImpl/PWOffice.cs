@@ -6,7 +6,7 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
-using pwintegrator_Interop;
+using pwintegrator.Interop;
 
 namespace PWOfficeAddInImpl
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Collections;
 using Microsoft.Win32;
-using pwintegrator_Interop;
+using pwintegrator.Interop;
 
 namespace PWOfficeAddInImpl
 {

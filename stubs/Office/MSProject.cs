@@ -1,0 +1,4 @@
+namespace Microsoft.Office.Interop.MSProject
+{
+    public class Placeholder { }
+}

@@ -1,0 +1,4 @@
+namespace Microsoft.Office.Interop.Outlook
+{
+    public class Placeholder { }
+}

@@ -1,0 +1,4 @@
+namespace Microsoft.Office.Interop.PowerPoint
+{
+    public class Placeholder { }
+}

@@ -1,0 +1,4 @@
+namespace Microsoft.Office.Interop.Visio
+{
+    public class Placeholder { }
+}

@@ -1,0 +1,4 @@
+namespace Microsoft.Office.Interop.Word
+{
+    public class Placeholder { }
+}
