@@ -1,4 +1,3 @@
 namespace Microsoft.Office.Interop.Excel
 {
-    public class Placeholder { }
 }

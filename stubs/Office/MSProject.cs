@@ -1,4 +1,3 @@
 namespace Microsoft.Office.Interop.MSProject
 {
-    public class Placeholder { }
 }

@@ -1,4 +1,3 @@
 namespace Microsoft.Office.Interop.Outlook
 {
-    public class Placeholder { }
 }

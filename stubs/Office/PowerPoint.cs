@@ -1,4 +1,3 @@
 namespace Microsoft.Office.Interop.PowerPoint
 {
-    public class Placeholder { }
 }

@@ -1,4 +1,3 @@
 namespace Microsoft.Office.Interop.Visio
 {
-    public class Placeholder { }
 }
