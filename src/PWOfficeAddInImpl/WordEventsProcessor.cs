@@ -886,7 +886,7 @@ namespace PWOfficeAddInImpl
                 void action()
                 {
                     // Call method that shows modal insert document dialog.
-                    m_integrator.InsertFileDlgEx(out path, out dlgCancelDefault, dialogTitle, (int)ODMA_OPENDLG_NOOPENFROMDISK);
+                    m_integrator.InsertFileDlgEx(ref path, ref dlgCancelDefault, dialogTitle, ODMA_OPENDLG_NOOPENFROMDISK);
 
                     // To show a regular dialogs.
                     m_integrator.EnableCurrThreadWindows(true);
