@@ -1,4 +1,354 @@
+// Stand-in for Outlook (Microsoft.Office.Interop.Outlook): a plain stand-in of the host program with only the members
+// the add-in calls, written from those calls, plus what a host needs to drive it. Not the real interop assembly.
+// Items are plain objects; SaveAs writes a real text file, Attachments.Add reads a real file and Attachment.SaveAsFile
+// writes it back. Windows (inspectors, explorers) raise their events when the host opens, activates, selects in or
+// closes them.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Text;
+
 namespace Microsoft.Office.Interop.Outlook
 {
-    public class Placeholder { }
+    /// <summary>The formats an item can be written in. The add-in only compares the values with each other.</summary>
+    public enum OlSaveAsType { olTXT, olRTF, olTemplate, olMSG, olMSGUnicode, olMHTML, olICal, olVCal, olVCard }
+
+    public delegate void NewInspectorEventHandler(Inspector Inspector);
+    public delegate void NewExplorerEventHandler(Explorer Explorer);
+
+    public class Application
+    {
+        public Application() { Inspectors = new Inspectors(this); Explorers = new Explorers(this); }
+
+        public string Version { get; set; } = "16.0";
+        public string Name { get { return "Outlook"; } }
+        public string Build { get { return Version + ".0"; } }
+        public string Path { get { return AppDomain.CurrentDomain.BaseDirectory; } }
+        public string OperatingSystem { get { return Environment.OSVersion.ToString(); } }
+        public Microsoft.Office.Core.COMAddIns COMAddIns { get; } = new Microsoft.Office.Core.COMAddIns();
+
+        public Inspectors Inspectors { get; }
+        public Explorers Explorers { get; }
+
+        /// <summary>The last activated window that is still open (an InspectorClass or ExplorerClass), or null.</summary>
+        public object ActiveWindow() { return m_active; }
+
+        internal object m_active;
+
+        internal void WindowClosed(object window)
+        {
+            if (m_active != window)
+                return;
+            m_active = Inspectors.Count > 0 ? (object)Inspectors[Inspectors.Count] : Explorers.Count > 0 ? Explorers[Explorers.Count] : null;
+        }
+
+        // Outlook's own commands, run by the host where a callback leaves cancelDefault false.
+
+        /// <summary>Open: reads an item file written by SaveAs (or any text file) and shows it in an inspector.</summary>
+        public InspectorClass OpenItem(string path)
+        {
+            return Inspectors.Add(OutlookItem.Read(path));
+        }
+
+        public void SaveItem() { ActiveItem()?.Save(); }
+
+        public void SaveItemAs(string path) { ActiveItem()?.SaveAs(path, OlSaveAsType.olMSG); }
+
+        public void CloseItem() { (m_active as InspectorClass)?.Close(); }
+
+        OutlookItem ActiveItem()
+        {
+            if (m_active is InspectorClass inspector)
+                return inspector.CurrentItem as OutlookItem;
+            if (m_active is ExplorerClass explorer && explorer.Selection.Count == 1)
+                return explorer.Selection[1] as OutlookItem;
+            return null;
+        }
+    }
+
+    public interface Inspector
+    {
+        object CurrentItem { get; }
+        object WordEditor { get; }
+    }
+
+    /// <summary>A window showing one item. The host opens it with Application.Inspectors.Add.</summary>
+    public class InspectorClass : Inspector
+    {
+        readonly Application m_application;
+
+        internal InspectorClass(Application application, object item) { m_application = application; CurrentItem = item; }
+
+        public object CurrentItem { get; }
+        /// <summary>The item body's editor; the host sets it (a Word document) when the item is edited in Word.</summary>
+        public object WordEditor { get; set; }
+
+        public event Action Activated;
+        public event Action Closed;
+
+        public void Activate()
+        {
+            m_application.m_active = this;
+            Activated?.Invoke();
+        }
+
+        /// <summary>Raises Closed, then removes the inspector.</summary>
+        public void Close()
+        {
+            Closed?.Invoke();
+            m_application.Inspectors.List.Remove(this);
+            m_application.WindowClosed(this);
+        }
+    }
+
+    /// <summary>The open inspectors, 1-based; one inspector per item.</summary>
+    public class Inspectors : IEnumerable
+    {
+        readonly Application m_application;
+        internal readonly List<InspectorClass> List = new List<InspectorClass>();
+
+        internal Inspectors(Application application) { m_application = application; }
+
+        public event NewInspectorEventHandler NewInspector;
+
+        public int Count { get { return List.Count; } }
+        public InspectorClass this[object Index] { get { return List[Convert.ToInt32(Index) - 1]; } }
+
+        /// <summary>Shows the item: raises NewInspector for a new window, then activates it.</summary>
+        public InspectorClass Add(object Item)
+        {
+            InspectorClass inspector = List.Find(i => i.CurrentItem == Item);
+            if (inspector == null)
+            {
+                inspector = new InspectorClass(m_application, Item);
+                List.Add(inspector);
+                NewInspector?.Invoke(inspector);
+            }
+            inspector.Activate();
+            return inspector;
+        }
+
+        public IEnumerator GetEnumerator() { return List.GetEnumerator(); }
+    }
+
+    public interface Explorer
+    {
+        Selection Selection { get; }
+    }
+
+    /// <summary>A folder window. The host opens it with Application.Explorers.Add and selects items in it.</summary>
+    public class ExplorerClass : Explorer
+    {
+        readonly Application m_application;
+
+        internal ExplorerClass(Application application) { m_application = application; }
+
+        public Selection Selection { get; } = new Selection();
+
+        public event Action SelectionChange;
+        public event Action Activated;
+        public event Action Closed;
+
+        /// <summary>Replaces the selection and raises SelectionChange.</summary>
+        public void Select(params object[] items)
+        {
+            Selection.List.Clear();
+            Selection.List.AddRange(items);
+            SelectionChange?.Invoke();
+        }
+
+        public void Activate()
+        {
+            m_application.m_active = this;
+            Activated?.Invoke();
+        }
+
+        /// <summary>Raises Closed, then removes the explorer.</summary>
+        public void Close()
+        {
+            Closed?.Invoke();
+            m_application.Explorers.List.Remove(this);
+            m_application.WindowClosed(this);
+        }
+    }
+
+    /// <summary>The open explorers, 1-based.</summary>
+    public class Explorers : IEnumerable
+    {
+        readonly Application m_application;
+        internal readonly List<ExplorerClass> List = new List<ExplorerClass>();
+
+        internal Explorers(Application application) { m_application = application; }
+
+        public event NewExplorerEventHandler NewExplorer;
+
+        public int Count { get { return List.Count; } }
+        public ExplorerClass this[object Index] { get { return List[Convert.ToInt32(Index) - 1]; } }
+
+        /// <summary>Opens a new explorer: raises NewExplorer, then activates it.</summary>
+        public ExplorerClass Add()
+        {
+            ExplorerClass explorer = new ExplorerClass(m_application);
+            List.Add(explorer);
+            NewExplorer?.Invoke(explorer);
+            explorer.Activate();
+            return explorer;
+        }
+
+        public IEnumerator GetEnumerator() { return List.GetEnumerator(); }
+    }
+
+    /// <summary>The items selected in an explorer, 1-based.</summary>
+    public class Selection : IEnumerable
+    {
+        internal readonly List<object> List = new List<object>();
+
+        public int Count { get { return List.Count; } }
+        public object this[object Index] { get { return List[Convert.ToInt32(Index) - 1]; } }
+
+        public IEnumerator GetEnumerator() { return List.GetEnumerator(); }
+    }
+
+    /// <summary>A file attached to an item; its content is read when it is added.</summary>
+    public class Attachment
+    {
+        readonly byte[] m_content;
+
+        internal Attachment(string path, string displayName)
+        {
+            m_content = File.ReadAllBytes(path);
+            FileName = System.IO.Path.GetFileName(path);
+            DisplayName = displayName ?? FileName;
+        }
+
+        public string DisplayName { get; set; }
+        public string FileName { get; }
+
+        public void SaveAsFile(string Path) { File.WriteAllBytes(Path, m_content); }
+    }
+
+    /// <summary>An item's attachments, 1-based.</summary>
+    public class Attachments : IEnumerable
+    {
+        internal readonly List<Attachment> List = new List<Attachment>();
+
+        public int Count { get { return List.Count; } }
+        public Attachment this[object Index] { get { return List[Convert.ToInt32(Index) - 1]; } }
+
+        /// <summary>Attaches the file at Source (a path); DisplayName defaults to the file name. Type and Position are ignored.</summary>
+        public Attachment Add(object Source, object Type, object Position, object DisplayName)
+        {
+            Attachment attachment = new Attachment((string)Source, DisplayName as string);
+            List.Add(attachment);
+            return attachment;
+        }
+
+        public IEnumerator GetEnumerator() { return List.GetEnumerator(); }
+    }
+
+    /// <summary>
+    /// What the item types share: a subject, a body and SaveAs, which writes the item as text with an
+    /// "Item:", "Format:" and "Subject:" header, one "Attachment:" line per attachment, a blank line and the body.
+    /// </summary>
+    public abstract class OutlookItem
+    {
+        public string Subject { get; set; } = "";
+        public string Body { get; set; } = "";
+        /// <summary>The file the item was opened from, which Save writes; null for a new item.</summary>
+        public string FullName { get; private set; }
+        public bool Saved { get; private set; }
+
+        internal virtual IEnumerable<Attachment> AttachmentList { get { return new Attachment[0]; } }
+
+        /// <summary>The formats this item type accepts besides the common ones.</summary>
+        protected virtual OlSaveAsType[] ExtraFormats { get { return new OlSaveAsType[0]; } }
+
+        /// <summary>Type is an OlSaveAsType, its int value, or Missing (olMSG). A format the item does not take throws.</summary>
+        public void SaveAs(string Path, object Type)
+        {
+            OlSaveAsType format = Type == null || Type is System.Reflection.Missing ? OlSaveAsType.olMSG : (OlSaveAsType)Convert.ToInt32(Type);
+            if (format > OlSaveAsType.olMHTML && Array.IndexOf(ExtraFormats, format) < 0)
+                throw new COMException("The item cannot be saved in the format " + format + ".");
+            StringBuilder text = new StringBuilder();
+            text.Append("Item: ").Append(GetType().Name).Append("\r\nFormat: ").Append(format).Append("\r\nSubject: ").Append(Subject).Append("\r\n");
+            foreach (Attachment attachment in AttachmentList)
+                text.Append("Attachment: ").Append(attachment.DisplayName).Append("\r\n");
+            text.Append("\r\n").Append(Body);
+            File.WriteAllText(Path, text.ToString());
+            if (Path == FullName)
+                Saved = true;
+        }
+
+        /// <summary>Writes the item back to the file it was opened from, if any, and sets Saved.</summary>
+        public void Save()
+        {
+            if (FullName != null)
+                SaveAs(FullName, OlSaveAsType.olMSG);
+            Saved = true;
+        }
+
+        /// <summary>Reads an item file; a file without an "Item:" header becomes a mail item whose body is the whole text.</summary>
+        internal static OutlookItem Read(string path)
+        {
+            string[] lines = File.ReadAllLines(path);
+            OutlookItem item = new MailItem();
+            int body = 0;
+            if (lines.Length > 0 && lines[0].StartsWith("Item: "))
+            {
+                System.Type type = typeof(OutlookItem).Assembly.GetType(typeof(OutlookItem).Namespace + "." + lines[0].Substring(6));
+                if (type != null && typeof(OutlookItem).IsAssignableFrom(type) && !type.IsAbstract)
+                    item = (OutlookItem)Activator.CreateInstance(type);
+                while (body < lines.Length && lines[body].Length > 0)
+                {
+                    if (lines[body].StartsWith("Subject: "))
+                        item.Subject = lines[body].Substring(9);
+                    body++;
+                }
+                body++;
+            }
+            item.Body = body < lines.Length ? string.Join("\r\n", lines, body, lines.Length - body) : "";
+            item.FullName = path;
+            item.Saved = true;
+            return item;
+        }
+    }
+
+    /// <summary>An item that can carry attachments (every type here but notes).</summary>
+    public abstract class AttachableItem : OutlookItem
+    {
+        public Attachments Attachments { get; } = new Attachments();
+        internal override IEnumerable<Attachment> AttachmentList { get { return Attachments.List; } }
+    }
+
+    public class MailItem : AttachableItem { }
+    public class AppointmentItem : AttachableItem
+    {
+        protected override OlSaveAsType[] ExtraFormats { get { return new[] { OlSaveAsType.olICal, OlSaveAsType.olVCal }; } }
+    }
+    public class ContactItem : AttachableItem
+    {
+        protected override OlSaveAsType[] ExtraFormats { get { return new[] { OlSaveAsType.olVCard }; } }
+    }
+    public class DistListItem : AttachableItem { }
+    public class DocumentItem : AttachableItem { }
+    public class JournalItem : AttachableItem { }
+    public class MeetingItem : AttachableItem { }
+    public class PostItem : AttachableItem { }
+    public class RemoteItem : AttachableItem { }
+    public class ReportItem : AttachableItem { }
+    public class SharingItem : AttachableItem { }
+    public class TaskItem : AttachableItem { }
+    public class TaskRequestItem : AttachableItem { }
+    public class TaskRequestAcceptItem : AttachableItem { }
+    public class TaskRequestDeclineItem : AttachableItem { }
+    public class TaskRequestUpdateItem : AttachableItem { }
+    public class NoteItem : OutlookItem { }
+
+    /// <summary>Hidden storage in a folder: attachments only, no subject, never saved as a file.</summary>
+    public class StorageItem
+    {
+        public Attachments Attachments { get; } = new Attachments();
+    }
 }
