@@ -269,7 +269,7 @@ namespace Microsoft.Office.Interop.PowerPoint
             m_fullName = fullName;
             ReadOnly = readOnly ? MsoTriState.msoTrue : MsoTriState.msoFalse;
             Content = content;
-            Windows = new DocumentWindows(this);
+            Windows = new DocumentWindows();
         }
 
         /// <summary>The full path, or the name while the presentation has none.</summary>
@@ -349,10 +349,7 @@ namespace Microsoft.Office.Interop.PowerPoint
     /// <summary>A presentation's windows, 1-based.</summary>
     public class DocumentWindows : IEnumerable
     {
-        readonly Presentation m_presentation;
         readonly List<DocumentWindow> m_list = new List<DocumentWindow>();
-
-        internal DocumentWindows(Presentation presentation) { m_presentation = presentation; }
 
         public int Count { get { return m_list.Count; } }
         public DocumentWindow this[int Index] { get { return m_list[Index - 1]; } }
