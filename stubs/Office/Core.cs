@@ -79,7 +79,7 @@ namespace Microsoft.Office.Core
         public string Name { get; }
         public readonly List<CommandBarControl> Controls = new List<CommandBarControl>();
 
-        public CommandBarControl FindControl(object Type, object Id, object Tag, object Visible, object Recursive)
+        public CommandBarControl FindControl(object Type, object Id, object Tag = null, object Visible = null, object Recursive = null)
         {
             return Controls.Find(c => Id is int id && c.Id == id);
         }
