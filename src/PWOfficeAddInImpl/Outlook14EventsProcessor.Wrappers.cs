@@ -1,0 +1,16 @@
+using Microsoft.Office.Interop.Outlook;
+
+namespace PWOfficeAddInImpl
+{
+    internal partial class Outlook14EventsProcessor
+    {
+        private partial class OutlookExplorerWrapper
+        {
+            public OutlookExplorerWrapper(ExplorerClass explorer, OfficeConnectorBase connector)
+            {
+                m_explorer = explorer;
+                m_connector = connector;
+            }
+        }
+    }
+}
