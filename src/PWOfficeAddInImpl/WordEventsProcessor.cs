@@ -141,6 +141,33 @@ namespace PWOfficeAddInImpl
             m_applicationID = "PW MS Word";
         }
 
+        // Attaches the processor to MS Word; any other host is refused so that the next processor is tried.
+        protected override void Initialize(object officeApplication, OfficeConnectorBase parent, object addInObject)
+        {
+            using (new ScopesLogger())
+            {
+                m_application = officeApplication as Word.Application;
+                if (null == m_application)
+                    throw new EventsProcessorInitializationException("The host is not MS Word");
+
+                base.Initialize(officeApplication, parent, addInObject);
+
+                m_appEvents = m_application;
+                m_appDocuments = m_application.Documents;
+                m_projectWiseMRUList = new ProjectWiseMRUList(ProjectWiseMRUList.MRUApplication.Word);
+
+                m_windowActivateEventHandler = new Word.ApplicationEvents4_WindowActivateEventHandler(OnWindowActivate);
+                m_quitEventHandler = new Word.ApplicationEvents4_QuitEventHandler(OnQuit);
+                m_openDocumentHandler = new OfficeKeyboardHook.OfficeShortcutEventHandler(OnDocumentOpen);
+                m_keyboardHook = new OfficeKeyboardHook(GetAppCommandBar);
+
+                m_documentsAutoCloseTimer = new System.Windows.Forms.Timer();
+                m_documentsAutoCloseTimer.Interval = DOCUMENTS_AUTOCLOSE_PERIOD;
+                m_documentsAutoCloseTimer.Tick += new EventHandler(DocumentsAutoCloseTimer_Tick);
+                m_documentsAutoCloseTimer.Start();
+            }
+        }
+
         // Attaches to the MS Word events after the add-in has started.
         public override void OnAddInStartupComplete()
         {

@@ -85,9 +85,10 @@ namespace Microsoft.Office.Core
         }
     }
 
-    public class CommandBars
+    public class CommandBars : IEnumerable
     {
         readonly List<CommandBar> m_bars = new List<CommandBar>();
+        public IEnumerator GetEnumerator() { return m_bars.GetEnumerator(); }
         public CommandBar Add(string name) { var bar = new CommandBar(name); m_bars.Add(bar); return bar; }
         public CommandBar this[object Index] { get { return m_bars.Find(b => b.Name == (string)Index); } }
     }

@@ -38,7 +38,7 @@ namespace Microsoft.Office.Interop.Word
 
     public class Application : ApplicationEvents4_Event
     {
-        public const int OPEN_ID = 23, SAVE_ID = 3, SAVEAS_ID = 748, CLOSE_ID = 106;
+        public const int NEW_ID = 18, OPEN_ID = 23, SAVE_ID = 3, SAVEAS_ID = 748, CLOSE_ID = 106;
 
         readonly Documents m_documents;
         Document m_active;
@@ -47,6 +47,7 @@ namespace Microsoft.Office.Interop.Word
         {
             m_documents = new Documents(this);
             CommandBar menuBar = CommandBars.Add("Menu Bar");
+            menuBar.Controls.Add(new CommandBarButton(NEW_ID, NewCommand));
             menuBar.Controls.Add(new CommandBarButton(OPEN_ID, OpenCommand));
             menuBar.Controls.Add(new CommandBarButton(SAVE_ID, SaveCommand));
             menuBar.Controls.Add(new CommandBarButton(SAVEAS_ID, SaveAsCommand));

@@ -1,0 +1,53 @@
+using System;
+using System.IO;
+using Host;
+using Microsoft.Win32;
+using pwintegrator.Interop;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace PWOfficeAddIn.Tests
+{
+    /// <summary>Each test gets its own DMS store and an empty recent list.</summary>
+    public abstract class AddInTest : IDisposable
+    {
+        protected readonly string Store = Path.Combine(Path.GetTempPath(), "dms-test-" + Guid.NewGuid().ToString("N"));
+
+        protected AddInTest()
+        {
+            Environment.SetEnvironmentVariable("DMS_STORE", Store);
+            Environment.SetEnvironmentVariable("DMS_GENERAL_OFF", null);
+            Environment.SetEnvironmentVariable("DMS_CULTURE", null);
+            Registry.CurrentUser.DeleteSubKeyTree(@"Software\Bentley\PWOfficeMRU", false);
+            Directory.CreateDirectory(Store);
+        }
+
+        /// <summary>Office loads the add-in into the stand-in application.</summary>
+        protected static OfficeHost Load(string application, string version = null)
+        {
+            var host = new OfficeHost(application, version);
+            host.Connect();
+            return host;
+        }
+
+        /// <summary>Puts a document into the store and returns its place there.</summary>
+        protected string AddDocument(string relative, string content)
+        {
+            string path = Path.Combine(Store, relative);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, content);
+            return relative;
+        }
+
+        protected string Stored(string relative) { return File.ReadAllText(Path.Combine(Store, relative)); }
+        protected string WorkingCopy(string relative) { return Path.Combine(Store, ".work", relative); }
+        protected bool CheckedOut(string relative) { return File.Exists(Path.Combine(Store, ".locks", relative)); }
+        protected string[] Usage() { return File.Exists(PWIntegratorClass.UsageFile) ? File.ReadAllLines(PWIntegratorClass.UsageFile) : new string[0]; }
+
+        public void Dispose()
+        {
+            try { Directory.Delete(Store, true); } catch (IOException) { }
+        }
+    }
+}
