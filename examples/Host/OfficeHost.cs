@@ -14,7 +14,7 @@ using pwintegrator.Interop;
 
 namespace Host
 {
-    public class OfficeHost
+    public partial class OfficeHost
     {
         /// <summary>Application name: stand-in type and the ribbon Office asks for first.</summary>
         public static readonly Dictionary<string, string[]> Applications = new Dictionary<string, string[]>

@@ -119,7 +119,15 @@ The DMS store is the folder DMS_STORE (default: dms-store in the temp folder).";
                     host.Pump(argument == null ? 1000 : int.Parse(argument));
                     break;
                 default:
-                    throw new ArgumentException("unknown action");
+                    // Actions of one application only are methods of OfficeHost (examples/Host/<application>.cs).
+                    MethodInfo method = typeof(OfficeHost).GetMethods().FirstOrDefault(m => string.Equals(m.Name, parts[0], StringComparison.OrdinalIgnoreCase)
+                        && m.GetParameters().Length == 1 && m.GetParameters()[0].ParameterType == typeof(string));
+                    if (method == null)
+                        throw new ArgumentException("unknown action");
+                    object answer = method.Invoke(host, new object[] { argument });
+                    if (answer != null)
+                        Console.WriteLine(action + " -> " + answer);
+                    break;
             }
             host.Pump(50);
         }
