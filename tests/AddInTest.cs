@@ -40,6 +40,14 @@ namespace PWOfficeAddIn.Tests
             return relative;
         }
 
+        /// <summary>Lets the add-in's timers run until the condition holds (at most a few seconds).</summary>
+        protected static bool Until(OfficeHost host, Func<bool> condition)
+        {
+            for (int i = 0; i < 100 && !condition(); i++)
+                host.Pump(50);
+            return condition();
+        }
+
         protected string Stored(string relative) { return File.ReadAllText(Path.Combine(Store, relative)); }
         protected string WorkingCopy(string relative) { return Path.Combine(Store, ".work", relative); }
         protected bool CheckedOut(string relative) { return File.Exists(Path.Combine(Store, ".locks", relative)); }

@@ -46,6 +46,8 @@ namespace Host
         /// <summary>The text of every message box shown.</summary>
         public readonly List<string> Messages = new List<string>();
         readonly Timer m_messageBoxes = new Timer { Interval = 50 };
+        /// <summary>Only the newest host answers message boxes.</summary>
+        static OfficeHost s_latest;
 
         public OfficeHost(string application, string version = null)
         {
@@ -56,6 +58,8 @@ namespace Host
                 Application.GetType().GetProperty("Version").SetValue(Application, version);
             AddIn = new COMAddIn(Connector.GetAddinProgId());
             ((COMAddIns)Application.GetType().GetProperty("COMAddIns").GetValue(Application)).List.Add(AddIn);
+            s_latest?.m_messageBoxes.Stop();
+            s_latest = this;
             m_messageBoxes.Tick += (sender, e) => CloseMessageBoxes();
             m_messageBoxes.Start();
         }

@@ -156,6 +156,8 @@ namespace PWOfficeAddInImpl
                 m_appDocuments = m_application.Documents;
                 m_projectWiseMRUList = new ProjectWiseMRUList(ProjectWiseMRUList.MRUApplication.Word);
 
+                m_documentBeforeSaveEventHandler = new Word.ApplicationEvents4_DocumentBeforeSaveEventHandler(OnDocumentBeforeSave);
+                m_documentBeforeCloseEventHandler = new Word.ApplicationEvents4_DocumentBeforeCloseEventHandler(OnDocumentBeforeClose);
                 m_windowActivateEventHandler = new Word.ApplicationEvents4_WindowActivateEventHandler(OnWindowActivate);
                 m_quitEventHandler = new Word.ApplicationEvents4_QuitEventHandler(OnQuit);
                 m_openDocumentHandler = new OfficeKeyboardHook.OfficeShortcutEventHandler(OnDocumentOpen);
@@ -450,6 +452,136 @@ namespace PWOfficeAddInImpl
         {
             using (new ScopesLogger())
             {
+            }
+        }
+
+        // Before MS Word saves a document: a plain save of a PW document is reported to PW once MS Word has written
+        // it; a save that asks for a name and was started by the add-in's commands goes to the PW save dialog
+        // instead of MS Word's, and the document is saved under the chosen name.
+        public void OnDocumentBeforeSave(Word.Document document, ref bool saveAsUI, ref bool cancel)
+        {
+            using (ScopesLogger logger = new ScopesLogger())
+            {
+                // MS Word raises the event again for the SaveAs2 call below.
+                if (m_bReenter)
+                    return;
+
+                string filePath = document.FullName;
+                logger.ContextInfo("Document saving: " + filePath);
+
+                // Read once, so that it concerns this save only.
+                bool localDialogOnCancel = LocalDialogOnCancel;
+                LocalDialogOnCancel = false;
+
+                if (!saveAsUI)
+                {
+                    if (m_integrator.IsProjectWiseDocument(filePath))
+                    {
+                        m_documentsToReportSaved.Add(new FileInformation(filePath, File.GetLastWriteTime(filePath)));
+                        m_timer.Start();
+                    }
+                    return;
+                }
+
+                // MS Word's own Save As, when the add-in's commands did not start it.
+                if (!CommandHandling_Enabled)
+                    return;
+                CommandHandling_SetDefault();
+
+                // The formats of MS Word's Save As dialog, without those PW does not take.
+                List<string> extensions = new List<string>();
+                List<string> descriptions = new List<string>();
+                List<int> formats = new List<int>();
+                int nFilterIndex = 0;
+                foreach (Microsoft.Office.Core.FileDialogFilter filter in m_application.get_FileDialog(Microsoft.Office.Core.MsoFileDialogType.msoFileDialogSaveAs).Filters)
+                {
+                    if (!m_lNotSupportedSaveFormatIndex.Contains(nFilterIndex))
+                    {
+                        string fileMask = filter.Extensions.Split(',')[0];
+                        extensions.Add(fileMask.Replace("*", ""));
+                        descriptions.Add(filter.Description + " (" + fileMask + ")");
+                        formats.Add(WORD_SAVE_FORMATS2013[nFilterIndex]);
+                    }
+                    nFilterIndex++;
+                }
+                string[] strExtensions = extensions.ToArray();
+                string[] strDescriptions = descriptions.ToArray();
+                uint nFormatIndex = FindCurrentSaveFormatIdx(filePath, document.Name, strExtensions);
+
+                // The dialog is shown again while the chosen path is too long; the document it made is deleted.
+                string newFilePath;
+                bool handled;
+                do
+                {
+                    newFilePath = filePath;
+                    handled = true;
+                    if (null != ExceptionsHandler.RunInTryCatch(() => { m_integrator.SaveDocumentAsDlg2(document.Name, ref nFormatIndex, ref strExtensions, ref strDescriptions, ref newFilePath, out handled); }))
+                    {
+                        cancel = true;
+                        MessageBox.Show(ParentWindow, res.LocalizedStrings.Could_not_save_messagebox_text, res.LocalizedStrings.PW_MessageBox_Title,
+                            MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        return;
+                    }
+
+                    if (!string.IsNullOrEmpty(newFilePath) && MAX_FILE_PATH < newFilePath.Length)
+                    {
+                        MessageBox.Show(ParentWindow, res.LocalizedStrings.Save_filepath_too_long, res.LocalizedStrings.PW_MessageBox_Title,
+                            MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                        ExceptionsHandler.RunInTryCatch(() => { m_integrator.DeleteDocument(newFilePath); });
+                    }
+                    else break;
+                }
+                while (true);
+
+                // Cancelled, or the user chose the file system: MS Word's own dialog runs for the file system, and
+                // for a cancelled Save As that MS Word started.
+                if (string.IsNullOrEmpty(newFilePath))
+                {
+                    cancel = handled && !localDialogOnCancel;
+                    return;
+                }
+
+                // MS Word's own dialog is replaced by the save below.
+                cancel = true;
+                object fileName = newFilePath;
+                object fileFormat = formats[(int)nFormatIndex];
+                try
+                {
+                    m_bReenter = true;
+                    document.SaveAs2(ref fileName, ref fileFormat);
+                }
+                catch (Exception ex)
+                {
+                    ScopesLogger.WriteErrorException(ex, "Exception on document.SaveAs2");
+                    ExceptionsHandler.RunInTryCatch(() => { m_integrator.DeleteDocument(newFilePath); });
+                    MessageBox.Show(ParentWindow, res.LocalizedStrings.Could_not_save_messagebox_text, res.LocalizedStrings.PW_MessageBox_Title,
+                        MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    return;
+                }
+                finally
+                {
+                    m_bReenter = false;
+                }
+
+                // A document that had a file reports a Save As, which also closes the original in PW; a new one
+                // reports its first save.
+                if (File.Exists(filePath))
+                    m_documentsToReportSavedAs.Add(new FileInformation(newFilePath, document.ActiveWindow.Caption, false, filePath));
+                else
+                    m_documentsToReportSaved.Add(new FileInformation(newFilePath, DateTime.MinValue));
+                m_timer.Start();
+
+                AddDocumentToPWMRU(newFilePath, document.Name, document.ReadOnly);
+                UpdateRibbonCtls();
+            }
+        }
+
+        // Before MS Word closes a document: a PW document is reported closed once MS Word has let go of it.
+        public void OnDocumentBeforeClose(Word.Document document, ref bool cancel)
+        {
+            using (new ScopesLogger())
+            {
+                ClosePWDocument(document.FullName, document.ActiveWindow.Caption);
             }
         }
 
@@ -1174,8 +1306,8 @@ namespace PWOfficeAddInImpl
                         }
                     }
 
-                    // Report last operation - close
-                    for (int i = 0; i < m_documentsToReportClosed.Count; i++)
+                    // Report last operation - close; backwards, so that removing an entry skips none
+                    for (int i = m_documentsToReportClosed.Count - 1; i >= 0; i--)
                     {
                         string documentPath = m_documentsToReportClosed[i].fileName;
                         bool bOpenedInMicrosoftOffice = false;

@@ -84,6 +84,20 @@ namespace Microsoft.Office.Interop.Word
 
         public Selection Selection { get { return new Selection(ActiveDocument); } }
 
+        /// <summary>The Save As dialog's file types, in the order of the format numbers it saves in.</summary>
+        public FileDialog get_FileDialog(MsoFileDialogType FileDialogType)
+        {
+            var dialog = new FileDialog();
+            foreach (string[] filter in new[] {
+                new[] { "Document", "*.docx" }, new[] { "Macro-Enabled Document", "*.docm" }, new[] { "97-2003 Document", "*.doc" },
+                new[] { "Template", "*.dotx" }, new[] { "Macro-Enabled Template", "*.dotm" }, new[] { "97-2003 Template", "*.dot" },
+                new[] { "PDF", "*.pdf" }, new[] { "XPS Document", "*.xps" }, new[] { "Single File Web Page", "*.mht,*.mhtml" },
+                new[] { "Rich Text Format", "*.rtf" }, new[] { "Plain Text", "*.txt" }, new[] { "XML Document", "*.xml" },
+                new[] { "2003 XML Document", "*.xml" }, new[] { "Strict Open XML Document", "*.docx" }, new[] { "OpenDocument Text", "*.odt" } })
+                dialog.Filters.List.Add(new FileDialogFilter(filter[0], filter[1]));
+            return dialog;
+        }
+
         public void Quit(ref object SaveChanges, ref object OriginalFormat, ref object RouteDocument) { Quit(); }
 
         public void Quit()
@@ -101,10 +115,11 @@ namespace Microsoft.Office.Interop.Word
                 WindowActivate?.Invoke(document, document.ActiveWindow);
         }
 
+        /// <summary>The last document with a visible window becomes active, else any document left.</summary>
         internal void Removed(Document document)
         {
             if (m_active == document)
-                Activate(m_documents.Count > 0 ? m_documents.List[m_documents.Count - 1] : null);
+                Activate(m_documents.List.FindLast(d => d.ActiveWindow.Visible) ?? m_documents.List.FindLast(d => true));
         }
 
         /// <summary>Raises DocumentBeforeSave; true when no handler cancelled the save.</summary>
@@ -147,8 +162,9 @@ namespace Microsoft.Office.Interop.Word
             if (!BeforeSave(document, true))
                 return;
             object fileName = DialogAnswer();
+            object format = Type.Missing;
             if (fileName != null)
-                document.SaveAs2(ref fileName);
+                document.SaveAs2(ref fileName, ref format);
         }
 
         public void CloseCommand()
@@ -179,7 +195,9 @@ namespace Microsoft.Office.Interop.Word
         {
             var document = new Document(m_application, "Document" + (++m_created), "", false, Visible as bool? ?? true);
             List.Add(document);
-            m_application.Activate(document);
+            // A document without a visible window does not take the place of the active one.
+            if (document.ActiveWindow.Visible || Count == 1)
+                m_application.Activate(document);
             return document;
         }
 
@@ -228,7 +246,7 @@ namespace Microsoft.Office.Interop.Word
             m_text = text;
             ReadOnly = readOnly;
             Saved = true;
-            ActiveWindow = new Window { Visible = visible };
+            ActiveWindow = new Window { Visible = visible, Document = (Document)this };
         }
 
         public Application Application { get; }
@@ -289,7 +307,7 @@ namespace Microsoft.Office.Interop.Word
         }
 
         /// <summary>Writes the document under a new name, which it keeps from then on.</summary>
-        public void SaveAs2(ref object FileName)
+        public void SaveAs2(ref object FileName, ref object FileFormat)
         {
             if (!Application.BeforeSave((Document)this, false))
                 return;
@@ -324,6 +342,8 @@ namespace Microsoft.Office.Interop.Word
     public class Window
     {
         public bool Visible { get; set; }
+        public Document Document { get; internal set; }
+        public string Caption { get { return Document.Name + " - Word"; } }
     }
 
     public class Range
