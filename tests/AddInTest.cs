@@ -14,6 +14,12 @@ namespace PWOfficeAddIn.Tests
     {
         protected readonly string Store = Path.Combine(Path.GetTempPath(), "dms-test-" + Guid.NewGuid().ToString("N"));
 
+        /// <summary>The tests keep their recent lists in a registry of their own (Mono's file registry).</summary>
+        static AddInTest()
+        {
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), "dms-test-registry-" + System.Diagnostics.Process.GetCurrentProcess().Id));
+        }
+
         protected AddInTest()
         {
             Environment.SetEnvironmentVariable("DMS_STORE", Store);
