@@ -1,14 +1,18 @@
 // Stand-in for Excel (Microsoft.Office.Interop.Excel): a plain stand-in of the host program with only the members
 // the add-in calls, written from those calls. Not the real interop assembly.
-// Workbooks are real files: Open reads the path, Save/SaveAs write it. Events are plain C# events, raised (while
-// EnableEvents is true) at the moments the program would: before a save, before a close, on activation.
-// Save, Save As, Open and Close (command ids 3, 748, 23, 106) are the Run...Command methods; the "Worksheet Menu Bar"
-// in CommandBars holds buttons with those ids that run them. DialogPath is the answer to the program's own dialog.
+// Workbooks are real files: Open reads the path, Save/SaveAs write it (a workbook's Text is its file's content).
+// Events are plain C# events, raised (while EnableEvents is true) at the moments the program would: before a save,
+// before a close, on activation. New, Open, Save, Save As and Close (command ids 18, 23, 3, 748, 106) are the
+// Run...Command methods; the "Worksheet Menu Bar" in CommandBars holds buttons with those ids that run them.
+// DialogAnswers holds the user's answers to the program's own Open / Save As dialog (Cancel when empty). File names
+// are read up to the first NUL. Each window is a hidden WinForms form, so that message boxes can have it as owner;
+// the activation dialog is a top-level window of class NUIDialog made through the Windows stand-in.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Text;
 using Microsoft.Office.Core;
 using IOPath = System.IO.Path;
 
@@ -53,11 +57,19 @@ namespace Microsoft.Office.Interop.Excel
 
         Workbook m_active;
         internal int m_newCount;
+        IntPtr m_activationDialog;
+
+        [DllImport("user32", CharSet = CharSet.Unicode)]
+        static extern IntPtr CreateWindowEx(uint exStyle, string className, string windowName, uint style, int x, int y,
+            int width, int height, IntPtr parent, IntPtr menu, IntPtr instance, IntPtr param);
+        [DllImport("user32")]
+        static extern bool DestroyWindow(IntPtr hWnd);
 
         public Application()
         {
             Workbooks = new Workbooks(this);
             CommandBar bar = CommandBars.Add("Worksheet Menu Bar");
+            bar.Controls.Add(new CommandBarButton(18, RunNewCommand));
             bar.Controls.Add(new CommandBarButton(23, RunOpenCommand));
             bar.Controls.Add(new CommandBarButton(3, RunSaveCommand));
             bar.Controls.Add(new CommandBarButton(748, RunSaveAsCommand));
@@ -79,8 +91,10 @@ namespace Microsoft.Office.Interop.Excel
         public bool Ready { get; set; } = true;
         public int Hwnd { get; set; }
         public XlFileFormat DefaultSaveFormat { get; set; } = XlFileFormat.xlOpenXMLWorkbook;
-        /// <summary>The file the user picks in the program's own Open / Save As dialog; null = Cancel. Used once.</summary>
-        public string DialogPath { get; set; }
+        /// <summary>The files the user picks in the program's own Open / Save As dialogs, in order; none = Cancel.</summary>
+        public readonly Queue<string> DialogAnswers = new Queue<string>();
+        /// <summary>Quit was called: the program has ended.</summary>
+        public bool HasQuit { get; private set; }
 
         public Workbook ActiveWorkbook { get { return m_active; } }
         public object ActiveSheet { get { return m_active?.Worksheets[1]; } }
@@ -111,9 +125,27 @@ namespace Microsoft.Office.Interop.Excel
                 if (Workbooks.Count == count)
                     break;
             }
+            HasQuit = true;
+        }
+
+        /// <summary>The program's activation dialog opens (true) or closes: a top-level window of class NUIDialog.</summary>
+        public void ShowActivationDialog(bool show)
+        {
+            if (show && m_activationDialog == IntPtr.Zero)
+                m_activationDialog = CreateWindowEx(0, "NUIDialog", Name, 0, 0, 0, 0, 0, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
+            else if (!show && m_activationDialog != IntPtr.Zero)
+            {
+                DestroyWindow(m_activationDialog);
+                m_activationDialog = IntPtr.Zero;
+            }
         }
 
         // The program's own commands, run when a ribbon callback leaves cancelDefault false.
+        public void RunNewCommand()
+        {
+            Workbooks.Add();
+        }
+
         public void RunOpenCommand()
         {
             string path = TakeDialogPath();
@@ -146,9 +178,25 @@ namespace Microsoft.Office.Interop.Excel
 
         internal string TakeDialogPath()
         {
-            string path = DialogPath;
-            DialogPath = null;
-            return path;
+            return DialogAnswers.Count > 0 ? DialogAnswers.Dequeue() : null;
+        }
+
+        /// <summary>A file name as the program reads it: up to the first NUL.</summary>
+        internal static string FileName(object name)
+        {
+            string file = (string)name;
+            int nul = file.IndexOf('\0');
+            return nul < 0 ? file : file.Substring(0, nul);
+        }
+
+        /// <summary>The kinds of file the program reads: those it saves, except the PDF and XPS exports.</summary>
+        internal static bool CanRead(string path)
+        {
+            string mask = "*" + IOPath.GetExtension(path).ToLowerInvariant();
+            foreach (var f in SaveFilters)
+                if (f.Format != 57 && f.Format != 58 && Array.IndexOf(f.Extensions.Split(','), mask) >= 0)
+                    return true;
+            return false;
         }
 
         internal static int FormatOf(string path, int fallback)
@@ -234,21 +282,22 @@ namespace Microsoft.Office.Interop.Excel
 
         /// <summary>
         /// Reads an existing file and makes its workbook active. The same path again gives the workbook already open;
-        /// another file with the name of an open workbook gives null. A missing file throws.
+        /// another file with the name of an open workbook gives null, and so does a kind of file the program cannot
+        /// read (the user has turned down its alert). A missing file throws.
         /// </summary>
         public Workbook Open(object Filename, object UpdateLinks = null, object ReadOnly = null, object Format = null,
             object Password = null, object WriteResPassword = null, object IgnoreReadOnlyRecommended = null,
             object Origin = null, object Delimiter = null, object Editable = null, object Notify = null,
             object Converter = null, object AddToMru = null, object Local = null, object CorruptLoad = null)
         {
-            string path = IOPath.GetFullPath((string)Filename);
+            string path = IOPath.GetFullPath(Application.FileName(Filename));
             Workbook wb = List.Find(w => string.Equals(w.FullName, path, StringComparison.OrdinalIgnoreCase));
             if (wb == null)
             {
                 if (!File.Exists(path))
                     throw new COMException("Cannot open '" + path + "': there is no such file.", unchecked((int)0x800AC472));
                 string name = IOPath.GetFileName(path);
-                if (List.Exists(w => string.Equals(w.Name, name, StringComparison.OrdinalIgnoreCase)))
+                if (List.Exists(w => string.Equals(w.Name, name, StringComparison.OrdinalIgnoreCase)) || !Application.CanRead(path))
                     return null;
                 wb = new Workbook(m_app, name, IOPath.GetDirectoryName(path),
                     (XlFileFormat)Application.FormatOf(path, (int)XlFileFormat.xlOpenXMLWorkbook), File.ReadAllBytes(path));
@@ -259,6 +308,18 @@ namespace Microsoft.Office.Interop.Excel
             }
             m_app.Activate(wb);
             return wb;
+        }
+
+        /// <summary>The workbook the program opens, without a visible window, to embed a file of a kind it reads.</summary>
+        internal void OpenForEmbedding(string path)
+        {
+            if (!Application.CanRead(path) || List.Exists(w => string.Equals(w.Name, IOPath.GetFileName(path), StringComparison.OrdinalIgnoreCase)))
+                return;
+            var wb = new Workbook(m_app, IOPath.GetFileName(path), IOPath.GetDirectoryName(path),
+                (XlFileFormat)Application.FormatOf(path, (int)XlFileFormat.xlOpenXMLWorkbook), File.ReadAllBytes(path));
+            wb.ReadOnly = true;
+            wb.Windows[1].Visible = false;
+            List.Add(wb);
         }
     }
 
@@ -279,10 +340,17 @@ namespace Microsoft.Office.Interop.Excel
             Worksheets.Add("Sheet1");
         }
 
+        internal Application App { get { return m_app; } }
         public string Name { get; private set; }
         public string Path { get; private set; }
         public string FullName { get { return Path == "" ? Name : IOPath.Combine(Path, Name); } }
         public bool Saved { get; set; } = true;
+        /// <summary>The content written to the workbook's file; a change leaves the workbook unsaved.</summary>
+        public string Text
+        {
+            get { return Encoding.UTF8.GetString(m_content); }
+            set { m_content = Encoding.UTF8.GetBytes(value); Saved = false; }
+        }
         public bool ReadOnly { get; set; }
         public bool Final { get; set; }
         public bool HasPassword { get; set; }
@@ -373,9 +441,11 @@ namespace Microsoft.Office.Interop.Excel
     public class Window
     {
         readonly Workbook m_workbook;
+        System.Windows.Forms.Form m_form;
         internal Window(Workbook wb) { m_workbook = wb; }
         public bool Visible { get; set; } = true;
-        public int Hwnd { get; set; }
+        /// <summary>The handle of a hidden form that stands for the window.</summary>
+        public int Hwnd { get { return (m_form ?? (m_form = new System.Windows.Forms.Form { ShowInTaskbar = false })).Handle.ToInt32(); } }
         public void Activate() { m_workbook.Activate(); }
     }
 
@@ -415,6 +485,14 @@ namespace Microsoft.Office.Interop.Excel
         public string Name { get; set; }
         public bool ProtectContents { get; set; }
         public Shapes Shapes { get; }
+
+        /// <summary>One cell by its address, e.g. "B2".</summary>
+        public Range get_Range(object Cell1)
+        {
+            string address = (string)Cell1;
+            int digits = address.IndexOfAny("0123456789".ToCharArray());
+            return (Range)new Range(this, 1, 1, 1, 1)[int.Parse(address.Substring(digits)), address.Substring(0, digits)];
+        }
 
         /// <summary>From the first to the last filled row and column (A1 alone when the sheet is empty).</summary>
         public Range UsedRange
@@ -502,6 +580,7 @@ namespace Microsoft.Office.Interop.Excel
         public Shape AddPicture(string Filename, MsoTriState LinkToFile, MsoTriState SaveWithDocument,
             float Left, float Top, float Width, float Height)
         {
+            Filename = Application.FileName(Filename);
             if (!File.Exists(Filename))
                 throw new COMException("Cannot insert '" + Filename + "': there is no such file.");
             return Add(new Shape("Picture " + (m_list.Count + 1), Filename, Left, Top, Width, Height));
@@ -510,9 +589,12 @@ namespace Microsoft.Office.Interop.Excel
         public Shape AddOLEObject(object ClassType, object Filename, object Link, object DisplayAsIcon,
             object IconFileName, object IconIndex, object IconLabel, object Left, object Top, object Width, object Height)
         {
-            string file = Filename as string;
+            string file = Filename == null || Filename == Type.Missing ? null : Application.FileName(Filename);
             if (file != null && !File.Exists(file))
                 throw new COMException("Cannot insert '" + file + "': there is no such file.");
+            // A file of a kind the program reads is opened, unseen, to be embedded, and stays open.
+            if (file != null)
+                m_sheet.Workbook.App.Workbooks.OpenForEmbedding(IOPath.GetFullPath(file));
             return Add(new Shape("Object " + (m_list.Count + 1), file, ToFloat(Left), ToFloat(Top), ToFloat(Width), ToFloat(Height)));
         }
 
