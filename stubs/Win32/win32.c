@@ -1,7 +1,7 @@
 /* Stand-in for the Windows calls of the add-in (user32, kernel32) and its native logger, for Mono on
  * Linux: a plain stand-in, not Windows. There are no windows and no keyboard: window searches find
- * none, the foreground window is 0, no window is disabled, hooks and message windows get handles but
- * never receive messages. WriteLogMessage appends "severity message" lines to the file named by the
+ * none but the top-level windows made by CreateWindowEx, by class, the foreground window is 0, no
+ * window is disabled, hooks and message windows get handles but never receive messages. WriteLogMessage appends "severity message" lines to the file named by the
  * ADDIN_LOG setting, and writes nothing when it is unset. Built into libuser32.so, libkernel32.so and
  * libpwofficelogger.so, which Mono loads for the DllImports of NativeMethods. */
 #include <stdint.h>
@@ -14,7 +14,27 @@ static intptr_t next_handle = 0x1000;
 
 static HANDLE new_handle(void) { return (HANDLE)(next_handle += 4); }
 
-HANDLE FindWindowEx(HANDLE parent, HANDLE after, const uint16_t *cls, const uint16_t *title) { return 0; }
+/* Top-level windows made by CreateWindowEx (message-only ones excepted), kept with their class. */
+#define MAX_WINDOWS 16
+static struct { HANDLE hwnd; uint16_t cls[64]; } windows[MAX_WINDOWS];
+
+static int same_class(const uint16_t *a, const uint16_t *b)
+{
+    while (*a && *a == *b) ++a, ++b;
+    return *a == *b;
+}
+
+/* Searches by class only, among the top-level windows after the one given. */
+HANDLE FindWindowEx(HANDLE parent, HANDLE after, const uint16_t *cls, const uint16_t *title)
+{
+    int i = 0;
+    while (after && i < MAX_WINDOWS && windows[i++].hwnd != after)
+        ;
+    for (; !parent && cls && !title && i < MAX_WINDOWS; ++i)
+        if (windows[i].hwnd && same_class(windows[i].cls, cls))
+            return windows[i].hwnd;
+    return 0;
+}
 uint32_t GetWindowThreadProcessId(HANDLE hwnd, uint32_t *pid) { if (pid) *pid = 0; return 0; }
 int IsWindowEnabled(HANDLE hwnd) { return 1; }
 int EnableWindow(HANDLE hwnd, int enable) { return 0; }
@@ -29,8 +49,27 @@ int UnhookWindowsHookEx(HANDLE hook) { return hook != 0; }
 HANDLE CallNextHookEx(HANDLE hook, int code, HANDLE wparam, HANDLE lparam) { return 0; }
 uint16_t RegisterClassEx(const void *wndclass) { return 1; }
 HANDLE CreateWindowEx(uint32_t exstyle, const uint16_t *cls, const uint16_t *name, uint32_t style, int x, int y,
-                      int w, int h, HANDLE parent, HANDLE menu, HANDLE instance, void *param) { return new_handle(); }
-int DestroyWindow(HANDLE hwnd) { return hwnd != 0; }
+                      int w, int h, HANDLE parent, HANDLE menu, HANDLE instance, void *param)
+{
+    HANDLE hwnd = new_handle();
+    for (int i = 0, n; !parent && cls && i < MAX_WINDOWS; ++i)
+        if (!windows[i].hwnd)
+        {
+            for (n = 0; n < 63 && cls[n]; ++n)
+                windows[i].cls[n] = cls[n];
+            windows[i].cls[n] = 0;
+            windows[i].hwnd = hwnd;
+            break;
+        }
+    return hwnd;
+}
+int DestroyWindow(HANDLE hwnd)
+{
+    for (int i = 0; hwnd && i < MAX_WINDOWS; ++i)
+        if (windows[i].hwnd == hwnd)
+            windows[i].hwnd = 0;
+    return hwnd != 0;
+}
 int PostMessage(HANDLE hwnd, uint32_t msg, HANDLE wparam, HANDLE lparam) { return hwnd != 0; }
 HANDLE DefWindowProc(HANDLE hwnd, uint32_t msg, HANDLE wparam, HANDLE lparam) { return 0; }
 uint32_t GetCurrentProcessId(void) { return (uint32_t)getpid(); }
