@@ -1048,6 +1048,10 @@ namespace PWOfficeAddInImpl
 							}
 						}
                         MessageBox.Show(PWOfficeAddinImpl.res.LocalizedStrings.Could_not_open_messagebox_text, PWOfficeAddinImpl.res.LocalizedStrings.PW_MessageBox_Title, MessageBoxButtons.OK, MessageBoxIcon.Error);
+						ExceptionsHandler.RunInTryCatch(delegate
+						{
+							m_integrator.CloseDocument(filePath, 1);
+						});
 						return;
 					}
 
