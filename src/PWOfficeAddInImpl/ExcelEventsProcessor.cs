@@ -2124,6 +2124,8 @@ namespace PWOfficeAddInImpl
                             Range cellWithAttrName = sheetUsedRange.Cells[linkRow, linkColumn] as Range;
                             attrName = (cellWithAttrName.Value2).ToString();
                         }
+                        else
+                            attrName = attrName.Trim('"');
 
                         if (attributes.TryGetValue(attrName, out attrGuid))
                         {
