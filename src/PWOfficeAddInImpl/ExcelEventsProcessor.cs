@@ -431,8 +431,9 @@ namespace PWOfficeAddInImpl
 				cancelDefault = false;
 				string fileName = this.WorkbookFullName(document);				
 				bool bFoundRelatedDocument = false;
-				// Excel collections are 1-based, so the loop runs from 1 to Count inclusive.
-				for (int i = 1; i <= m_application.Workbooks.Count; i++)
+				// Excel collections are 1-based. The loop runs from Count down to 1, so closing a
+				// workbook does not move the next one to visit into the index just left.
+				for (int i = m_application.Workbooks.Count; i >= 1; i--)
 				{
 					if (!this.m_integrator.IsProjectWiseDocument(fileName) &&
 						(document != m_application.Workbooks[i]) &&
