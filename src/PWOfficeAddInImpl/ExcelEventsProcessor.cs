@@ -1933,7 +1933,10 @@ namespace PWOfficeAddInImpl
 				if (0 != m_documentsToReportClosed.Count || 0 != m_documentsToReportSaved.Count ||
 					0 != m_documentsToReportSavedAs.Count ||
 					0	!= this.m_oleTmpDocCollectorDocumens.Count)
+				{
+					m_documentsAutoCloseTimer.Start();
 					return;
+				}
 
 				// Auto-close keeps polling while unsaved or non-temporary workbooks remain. Excel
 				// is shut only once every open workbook is a temporary repository copy.
