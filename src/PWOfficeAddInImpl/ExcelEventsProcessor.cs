@@ -1831,6 +1831,10 @@ namespace PWOfficeAddInImpl
 			if (m_oleTmpDocCollectorInProcess)
 				return;
 
+			// Only the names that qualified on the previous pass are kept for this one.
+			List<string> previousPassDocuments = m_oleTmpDocCollectorDocumens;
+			m_oleTmpDocCollectorDocumens = new List<string>();
+
 			if (null == m_application || null == m_application.Workbooks || 0 == m_application.Workbooks.Count)
 				return;
 
@@ -1863,7 +1867,7 @@ namespace PWOfficeAddInImpl
 					if (m_insertedDocuments.Contains(curDocName) ||
 						!(bVisible || bBoundToVBA || bUnsaved || bUntitled))
 					{
-						if (m_oleTmpDocCollectorDocumens.Contains(curDocName))
+						if (previousPassDocuments.Contains(curDocName))
 						{
 							this.CloseWorkbook(m_application.Workbooks[i], false);
 							m_oleTmpDocCollectorDocumens.Remove(curDocName);
