@@ -1325,10 +1325,10 @@ namespace PWOfficeAddInImpl
 					if (!string.IsNullOrEmpty(path) && dlgCancelDefault)
 					{
 						scopesLogger.ContextInfo("Document inserting: " + path);
-						this.RecordFeature("insert", path);
 						// The path comes back padded with trailing NUL characters, which must be
 						// removed before Excel accepts it as a file name.
 						path = path.TrimEnd((char)0);
+						this.RecordFeature("insert", path);
 
 						switch (control.Id)
 						{
