@@ -54,6 +54,13 @@ namespace PWOfficeAddIn.Tests
         }
 
         [Fact]
+        public void AnotherHostDoesNotGetTheExcelProcessor()
+        {
+            var host = Load("powerpoint");
+            Assert.DoesNotContain("UpgradeAttributes", host.Ribbons["Microsoft.PowerPoint.Presentation"].ToString());
+        }
+
+        [Fact]
         public void OpenFromTheDmsOpensTheWorkingCopyAndListsItInTheRecentList()
         {
             var host = Open("Reports/q1.xlsx");
