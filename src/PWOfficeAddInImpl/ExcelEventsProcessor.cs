@@ -134,6 +134,57 @@ namespace PWOfficeAddInImpl
             m_applicationID = "PW MS Excel";
         }
 
+        // Attaches the processor to MS Excel; any other host is refused so that the next processor is tried.
+        protected override void Initialize(object officeApplication, OfficeConnectorBase parent, object addInObject)
+        {
+            using (new ScopesLogger())
+            {
+                m_application = officeApplication as Microsoft.Office.Interop.Excel.Application;
+                if (null == m_application)
+                    throw new EventsProcessorInitializationException("The host is not MS Excel");
+
+                base.Initialize(officeApplication, parent, addInObject);
+
+                m_projectWiseMRUList = new ProjectWiseMRUList(ProjectWiseMRUList.MRUApplication.Excel);
+
+                m_keyboardHook = new OfficeKeyboardHook(GetAppCommandBar);
+                m_openDocumentHandler = new OfficeKeyboardHook.OfficeShortcutEventHandler(OnDocumentOpen);
+                m_saveDocumentHandler = new OfficeKeyboardHook.OfficeShortcutEventHandler(OnDocumentSave);
+                m_saveasDocumentHandler = new OfficeKeyboardHook.OfficeShortcutEventHandler(OnDocumentSaveAs);
+                m_closeDocumentHandler = new OfficeKeyboardHook.OfficeShortcutEventHandler(OnDocumentClose);
+
+                m_workbookBeforeSaveEventHandler = new AppEvents_WorkbookBeforeSaveEventHandler(OnDocumentBeforeSave);
+                m_workbookBeforeCloseEventHandler = new AppEvents_WorkbookBeforeCloseEventHandler(OnDocumentBeforeClose);
+                m_windowActivateEventHandler = new AppEvents_WindowActivateEventHandler(OnWindowActivate);
+                m_workbookActivateEventHandler = new AppEvents_WorkbookActivateEventHandler(WorkbookActivate);
+                m_workbookDeactivateEventHandler = new AppEvents_WorkbookDeactivateEventHandler(WorkbookDeactivate);
+                // Unlike the other events, this one stays subscribed until Dispose.
+                m_application.WorkbookDeactivate += m_workbookDeactivateEventHandler;
+
+                InitFileOPenMenuButton();
+
+                m_oleTmpDocCollectorTimer = new System.Windows.Forms.Timer();
+                m_oleTmpDocCollectorTimer.Interval = OLE_TMPDOC_COLLECTOR_PERIOD;
+                m_oleTmpDocCollectorTimer.Tick += new EventHandler(OLETmpDocCollectorTimerCallback);
+                m_oleTmpDocCollectorTimer.Start();
+
+                m_uiUpdateTimer = new System.Windows.Forms.Timer();
+                m_uiUpdateTimer.Interval = UI_UPDATE_PERIOD;
+                m_uiUpdateTimer.Tick += new EventHandler(UiUpdateTimer_Tick);
+                m_uiUpdateTimer.Start();
+
+                // Started only when an open has to wait for the activation dialog.
+                m_DDEdocumentOpenTimer = new System.Windows.Forms.Timer();
+                m_DDEdocumentOpenTimer.Interval = DDE_OPEN_DELAY_PERIOD;
+                m_DDEdocumentOpenTimer.Tick += new EventHandler(DocumentDDEOpenTimer_Tick);
+
+                m_documentsAutoCloseTimer = new System.Windows.Forms.Timer();
+                m_documentsAutoCloseTimer.Interval = DOCUMENTS_AUTOCLOSE_PERIOD;
+                m_documentsAutoCloseTimer.Tick += new EventHandler(DocumentsAutoCloseTimer_Tick);
+                m_documentsAutoCloseTimer.Start();
+            }
+        }
+
         #endregion
 
 		private void InitFileOPenMenuButton()
@@ -165,6 +216,7 @@ namespace PWOfficeAddInImpl
 		{
 			using (new ScopesLogger())
 			{
+				EnableEvents(true);
 			}
 		}
 
@@ -379,8 +431,9 @@ namespace PWOfficeAddInImpl
 				cancelDefault = false;
 				string fileName = this.WorkbookFullName(document);				
 				bool bFoundRelatedDocument = false;
-				// Excel collections are 1-based, so the loop runs from 1 to Count inclusive.
-				for (int i = 1; i <= m_application.Workbooks.Count; i++)
+				// Excel collections are 1-based. The loop runs from Count down to 1, so closing a
+				// workbook does not move the next one to visit into the index just left.
+				for (int i = m_application.Workbooks.Count; i >= 1; i--)
 				{
 					if (!this.m_integrator.IsProjectWiseDocument(fileName) &&
 						(document != m_application.Workbooks[i]) &&
@@ -996,6 +1049,10 @@ namespace PWOfficeAddInImpl
 							}
 						}
                         MessageBox.Show(PWOfficeAddinImpl.res.LocalizedStrings.Could_not_open_messagebox_text, PWOfficeAddinImpl.res.LocalizedStrings.PW_MessageBox_Title, MessageBoxButtons.OK, MessageBoxIcon.Error);
+						ExceptionsHandler.RunInTryCatch(delegate
+						{
+							m_integrator.CloseDocument(filePath, 1);
+						});
 						return;
 					}
 
@@ -1268,10 +1325,10 @@ namespace PWOfficeAddInImpl
 					if (!string.IsNullOrEmpty(path) && dlgCancelDefault)
 					{
 						scopesLogger.ContextInfo("Document inserting: " + path);
-						this.RecordFeature("insert", path);
 						// The path comes back padded with trailing NUL characters, which must be
 						// removed before Excel accepts it as a file name.
 						path = path.TrimEnd((char)0);
+						this.RecordFeature("insert", path);
 
 						switch (control.Id)
 						{
@@ -1774,6 +1831,10 @@ namespace PWOfficeAddInImpl
 			if (m_oleTmpDocCollectorInProcess)
 				return;
 
+			// Only the names that qualified on the previous pass are kept for this one.
+			List<string> previousPassDocuments = m_oleTmpDocCollectorDocumens;
+			m_oleTmpDocCollectorDocumens = new List<string>();
+
 			if (null == m_application || null == m_application.Workbooks || 0 == m_application.Workbooks.Count)
 				return;
 
@@ -1806,7 +1867,7 @@ namespace PWOfficeAddInImpl
 					if (m_insertedDocuments.Contains(curDocName) ||
 						!(bVisible || bBoundToVBA || bUnsaved || bUntitled))
 					{
-						if (m_oleTmpDocCollectorDocumens.Contains(curDocName))
+						if (previousPassDocuments.Contains(curDocName))
 						{
 							this.CloseWorkbook(m_application.Workbooks[i], false);
 							m_oleTmpDocCollectorDocumens.Remove(curDocName);
@@ -1876,7 +1937,10 @@ namespace PWOfficeAddInImpl
 				if (0 != m_documentsToReportClosed.Count || 0 != m_documentsToReportSaved.Count ||
 					0 != m_documentsToReportSavedAs.Count ||
 					0	!= this.m_oleTmpDocCollectorDocumens.Count)
+				{
+					m_documentsAutoCloseTimer.Start();
 					return;
+				}
 
 				// Auto-close keeps polling while unsaved or non-temporary workbooks remain. Excel
 				// is shut only once every open workbook is a temporary repository copy.
@@ -2068,6 +2132,8 @@ namespace PWOfficeAddInImpl
                             Range cellWithAttrName = sheetUsedRange.Cells[linkRow, linkColumn] as Range;
                             attrName = (cellWithAttrName.Value2).ToString();
                         }
+                        else
+                            attrName = attrName.Trim('"');
 
                         if (attributes.TryGetValue(attrName, out attrGuid))
                         {
