@@ -1,13 +1,15 @@
 // Stand-in for PowerPoint (Microsoft.Office.Interop.PowerPoint): a plain stand-in of the host program with only the
 // members the add-in calls, written from those calls. Not the real interop assembly.
-// Presentations are real files: Open reads the path, saves write it. The built-in commands (Save 3, Save As 748,
+// Presentations are real files: Open reads the path, saves write it. The built-in commands (New 18, Save 3, Save As 748,
 // Open 23, Close 106) are the Application's own methods and sit as buttons on the "Menu Bar" command bar.
+// Each window's handle is that of a hidden WinForms form, so message boxes can have it as their owner.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
+using Forms = System.Windows.Forms;
 using Microsoft.Office.Core;
 
 namespace Microsoft.Office.Interop.PowerPoint
@@ -33,7 +35,7 @@ namespace Microsoft.Office.Interop.PowerPoint
 
     public class Application
     {
-        public const int SaveId = 3, SaveAsId = 748, OpenId = 23, CloseId = 106;
+        public const int NewId = 18, SaveId = 3, SaveAsId = 748, OpenId = 23, CloseId = 106;
 
         DocumentWindow m_activeWindow;
 
@@ -41,6 +43,7 @@ namespace Microsoft.Office.Interop.PowerPoint
         {
             Presentations = new Presentations(this);
             CommandBar menuBar = CommandBars.Add("Menu Bar");
+            menuBar.Controls.Add(new CommandBarButton(NewId, () => Presentations.Add()));
             menuBar.Controls.Add(new CommandBarButton(SaveId, FileSave));
             menuBar.Controls.Add(new CommandBarButton(SaveAsId, FileSaveAs));
             menuBar.Controls.Add(new CommandBarButton(OpenId, FileOpen));
@@ -59,9 +62,7 @@ namespace Microsoft.Office.Interop.PowerPoint
         public PpAlertLevel DisplayAlerts { get; set; } = PpAlertLevel.ppAlertsAll;
 
         /// <summary>The user's choices in PowerPoint's own Open and Save As dialogs; empty means Cancel.</summary>
-        public readonly Queue<string> FileDialogAnswers = new Queue<string>();
-        /// <summary>The user's answer to "save changes?" when the Close command meets an unsaved presentation.</summary>
-        public bool SaveChangesOnClose { get; set; }
+        public readonly Queue<string> DialogAnswers = new Queue<string>();
 
         public DocumentWindow ActiveWindow { get { return m_activeWindow; } }
         public Presentation ActivePresentation { get { return m_activeWindow?.Presentation; } }
@@ -99,8 +100,8 @@ namespace Microsoft.Office.Interop.PowerPoint
 
         public void FileOpen()
         {
-            if (FileDialogAnswers.Count > 0)
-                Presentations.Open(FileDialogAnswers.Dequeue(), MsoTriState.msoFalse, MsoTriState.msoFalse, MsoTriState.msoTrue);
+            if (DialogAnswers.Count > 0)
+                Presentations.Open(DialogAnswers.Dequeue(), MsoTriState.msoFalse, MsoTriState.msoFalse, MsoTriState.msoTrue);
         }
 
         /// <summary>Before-save first; a presentation without a path or read-only goes through the Save As dialog.</summary>
@@ -122,14 +123,20 @@ namespace Microsoft.Office.Interop.PowerPoint
                 SaveToDialogAnswer(pres);
         }
 
-        /// <summary>Close first, then "save changes?"; a save that is cancelled keeps the presentation open.</summary>
+        /// <summary>Close first, then the message box "save changes?" for an unsaved presentation: Cancel, or a
+        /// save that is cancelled, keeps the presentation open.</summary>
         public void FileClose()
         {
             Presentation pres = ActivePresentation;
             if (pres == null)
                 return;
             RaisePresentationClose(pres);
-            if (pres.Saved == MsoTriState.msoFalse && SaveChangesOnClose)
+            Forms.DialogResult answer = pres.Saved == MsoTriState.msoFalse
+                ? Forms.MessageBox.Show("Do you want to save the changes to " + pres.Name + "?", Name, Forms.MessageBoxButtons.YesNoCancel)
+                : Forms.DialogResult.No;
+            if (answer == Forms.DialogResult.Cancel)
+                return;
+            if (answer == Forms.DialogResult.Yes)
             {
                 if (RaiseBeforeSave(pres))
                     return;
@@ -146,9 +153,9 @@ namespace Microsoft.Office.Interop.PowerPoint
 
         bool SaveToDialogAnswer(Presentation pres)
         {
-            if (FileDialogAnswers.Count == 0)
+            if (DialogAnswers.Count == 0)
                 return false;
-            pres.Write(FileDialogAnswers.Dequeue(), true);
+            pres.Write(DialogAnswers.Dequeue(), true);
             return true;
         }
 
@@ -284,6 +291,12 @@ namespace Microsoft.Office.Interop.PowerPoint
         public PageSetup PageSetup { get; } = new PageSetup();
         /// <summary>The bytes read from the file and written back on save.</summary>
         public byte[] Content { get; set; }
+        /// <summary>The content as text; typing into it leaves the presentation unsaved.</summary>
+        public string Text
+        {
+            get { return Encoding.UTF8.GetString(Content ?? new byte[0]); }
+            set { Content = Encoding.UTF8.GetBytes(value); Saved = MsoTriState.msoFalse; }
+        }
 
         internal Application Owner { get { return m_application; } }
         internal Slide CurrentSlide { get { return m_slide; } }
@@ -360,6 +373,8 @@ namespace Microsoft.Office.Interop.PowerPoint
 
     public class DocumentWindow
     {
+        Forms.Form m_form;
+
         internal DocumentWindow(Presentation presentation)
         {
             Presentation = presentation;
@@ -368,8 +383,15 @@ namespace Microsoft.Office.Interop.PowerPoint
 
         public Presentation Presentation { get; }
         public View View { get; }
-        /// <summary>There are no windows here: the handle is 0.</summary>
-        public int HWND { get { return 0; } }
+        /// <summary>The handle of a hidden form made at the first call.</summary>
+        public int HWND
+        {
+            get
+            {
+                lock (this)
+                    return (int)(m_form ?? (m_form = new Forms.Form())).Handle;
+            }
+        }
 
         /// <summary>Makes this the active window and raises WindowActivate when it was not.</summary>
         public void Activate() { Presentation.Owner.Activate(this); }
@@ -406,8 +428,10 @@ namespace Microsoft.Office.Interop.PowerPoint
             return Add(FileName, Left, Top, Width, Height);
         }
 
+        /// <summary>The file name is read up to its first NUL, as PowerPoint does.</summary>
         Shape Add(string fileName, float left, float top, float width, float height)
         {
+            fileName = fileName.Split('\0')[0];
             if (!File.Exists(fileName))
                 throw Application.Failure("The file " + fileName + " could not be inserted.");
             var shape = new Shape(fileName, left, top, width, height);
