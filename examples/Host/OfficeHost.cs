@@ -46,6 +46,8 @@ namespace Host
         /// <summary>The text of every message box shown.</summary>
         public readonly List<string> Messages = new List<string>();
         readonly Timer m_messageBoxes = new Timer { Interval = 50 };
+        /// <summary>Only the newest host answers message boxes (earlier ones may stay loaded in the same process).</summary>
+        static OfficeHost s_newest;
 
         public OfficeHost(string application, string version = null)
         {
@@ -58,6 +60,7 @@ namespace Host
             ((COMAddIns)Application.GetType().GetProperty("COMAddIns").GetValue(Application)).List.Add(AddIn);
             m_messageBoxes.Tick += (sender, e) => CloseMessageBoxes();
             m_messageBoxes.Start();
+            s_newest = this;
         }
 
         /// <summary>The integrator the add-in hands to Office as its automation object.</summary>
@@ -184,6 +187,8 @@ namespace Host
         /// <summary>Answers the message boxes of Mono's WinForms, which are modal forms.</summary>
         void CloseMessageBoxes()
         {
+            if (s_newest != this)
+                return;
             foreach (Form form in new ArrayList(System.Windows.Forms.Application.OpenForms))
             {
                 FieldInfo text = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
