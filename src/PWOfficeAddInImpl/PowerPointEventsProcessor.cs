@@ -845,12 +845,11 @@ namespace PWOfficeAddInImpl
             {
             Presentation newDoc = null;
             m_application.Visible = Office.MsoTriState.msoTrue;
+            PpAlertLevel oldValue = PpAlertLevel.ppAlertsAll;
+            oldValue = m_application.DisplayAlerts;
 
             try
             {
-                PpAlertLevel oldValue = PpAlertLevel.ppAlertsAll;
-                oldValue = m_application.DisplayAlerts;
-    	    
                 m_application.DisplayAlerts = PpAlertLevel.ppAlertsAll;
                 newDoc = m_application.Presentations.Open(filePath, readOnly? Office.MsoTriState.msoTrue : Office.MsoTriState.msoFalse, Office.MsoTriState.msoFalse,
                                                                     Office.MsoTriState.msoTrue ); 
@@ -875,6 +874,7 @@ namespace PWOfficeAddInImpl
             }
             catch (COMException e)
             {
+                m_application.DisplayAlerts = oldValue;
                 if (WRONG_PASSW_ERROR_PRESENTATION == e.ErrorCode)
                 {
                     MessageBox.Show(res.LocalizedStrings.Wrong_Password_Message, res.LocalizedStrings.PW_MessageBox_Title, MessageBoxButtons.OK, MessageBoxIcon.Error);
