@@ -1151,7 +1151,7 @@ namespace PWOfficeAddInImpl
 
 
                     //open synchronized documents. PWWEXM-5975, PWWEXM-5923 fix that leads to opening PPoint with DMS screen opened
-                    foreach (string docPath in m_documentsToOpen.Keys)
+                    foreach (string docPath in m_documentsToOpen.Keys.ToList())
                     {
                         bool readOnly = m_documentsToOpen[docPath];
                         m_documentsToOpen.Remove(docPath);
