@@ -1696,6 +1696,7 @@ namespace PWOfficeAddInImpl
                     catch (COMException e)
                     {
                         ScopesLogger.WriteErrorException(e,"ComException (" + e.ErrorCode + ")");
+                        m_RestorFinalState = false;
                         
                         MessageBox.Show(res.LocalizedStrings.Could_not_save_messagebox_text, res.LocalizedStrings.PW_MessageBox_Title, MessageBoxButtons.OK, MessageBoxIcon.Error);
 
