@@ -570,7 +570,7 @@ namespace PWOfficeAddInImpl
                 CommandHandling_SetDefault();
                 m_saveAsUI = false;
 
-                if(string.IsNullOrEmpty(documentPath))
+                if(!string.IsNullOrEmpty(documentPath))
                     m_presentationToBeClosed = null;
 
                 l.ContextInfo("Document closed: " + documentPath);
