@@ -1071,6 +1071,9 @@ namespace PWOfficeAddInImpl
                             catch (Exception)
                             {
                                 bCoordinatesReliable = false;
+                                // A failure on another presentation is not this document's close.
+                                if (sItemFN != "" && sItemFN != strDocPath)
+                                    continue;
                                 // If the path is also queued in m_documentsToReportSavedToFS, it
                                 // was saved to the file system outside the store. The first
                                 // failure only consumes that marker, and the close waits for a
