@@ -1083,11 +1083,12 @@ namespace PWOfficeAddInImpl
 
                                 
                                 // Without the SavedToFS marker, an unreadable presentation is
-                                // treated as closed and reported right away. Because the entry was
-                                // removed at index i, the loop then reads the next entry at the
-                                // same index.
-                                m_documentsToReportClosed.RemoveAt(i); //postpone exception
+                                // treated as closed and reported right away, once. The next entry
+                                // now sits at index i.
+                                m_documentsToReportClosed.RemoveAt(i--); //postpone exception
                                 OnDocumentClosed(strDocPath);
+                                bFound = true;
+                                break;
                             }
 
                             if(!bCoordinatesReliable)
