@@ -291,13 +291,33 @@ namespace PWOfficeAddIn.Tests
 
         // The rules and error paths the jobs rest on.
 
-        [Fact]
-        public void AWindowlessPresentationDoesNotMixUpTheCloseReports()
+        /// <summary>Another program's presentation without a window, which the add-in's close check cannot read.</summary>
+        void OpenWindowless(OfficeHost host)
         {
-            var host = Load();
             string hidden = Path.Combine(Store, "hidden.pptx");
             File.WriteAllText(hidden, "Hidden");
             App(host).Presentations.Open(hidden, MsoTriState.msoFalse, MsoTriState.msoFalse, MsoTriState.msoFalse);
+        }
+
+        [Fact]
+        public void AReadFailureOnAnotherPresentationDoesNotCheckInAnOpenOne()
+        {
+            var host = Load();
+            OpenWindowless(host);
+            Click(host, "FileOpen", "Decks/q1.pptx");
+            Edit(host, " more");
+            host.Replies.Enqueue(DialogResult.Cancel);
+            host.Click("FileClose");
+            host.Pump(500);
+            Assert.Contains(WorkingCopy("Decks/q1.pptx"), host.Documents());
+            Assert.True(CheckedOut("Decks/q1.pptx"));
+        }
+
+        [Fact]
+        public void TwoClosesAreBothReportedWhileAWindowlessPresentationIsOpen()
+        {
+            var host = Load();
+            OpenWindowless(host);
             Click(host, "FileOpen", "Decks/q1.pptx");
             Click(host, "FileOpen", "Decks/q2.pptx");
             host.Click("FileClose");
