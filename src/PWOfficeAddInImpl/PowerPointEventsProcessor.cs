@@ -435,17 +435,16 @@ namespace PWOfficeAddInImpl
                 // not reset m_saveAsUI.
                 m_savingDocumentFullName = presentation.FullName;
                 m_SaveAsProcessor.InitSaveAs(presentation, strDocumentPath, newFormat, originalFileName);
-                ThreadStart starter = new ThreadStart(m_SaveAsProcessor.SaveAsThread);
-                Thread newThread = new Thread(starter);
-                newThread.Start();
-
                 // On save-before-close, the worker thread closes the presentation once the SaveAs
-                // to this path has finished.
+                // to this path has finished, so the close is scheduled before the thread starts.
                 if (bIsSaveCmd)
                 {
                     m_documentPathToCloseAfterSave = strDocumentPath;
                     ScopesLogger.WriteTrace("Schedule close for " + m_documentPathToCloseAfterSave);
                 }
+                ThreadStart starter = new ThreadStart(m_SaveAsProcessor.SaveAsThread);
+                Thread newThread = new Thread(starter);
+                newThread.Start();
             }
         }
 
