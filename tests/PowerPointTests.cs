@@ -144,8 +144,9 @@ namespace PWOfficeAddIn.Tests
             host.Click("FileNew");
             Edit(host, " new");
             Click(host, "FileSaveAs", "Decks/new.pptx");
-            WaitFor(host, () => host.Documents().Contains(WorkingCopy("Decks/new.pptx")));
+            WaitFor(host, () => Stored("Decks/new.pptx") != "");
             Assert.Equal("Presentation1\n new", Stored("Decks/new.pptx"));
+            host.Pump(200); // the SaveAs thread turns the events back on
 
             Click(host, "FileSaveAs", "Decks/new.pdf");
             WaitFor(host, () => !CheckedOut("Decks/new.pdf"));
@@ -369,6 +370,7 @@ namespace PWOfficeAddIn.Tests
             Click(host, "FileSaveAs", "Decks/final.pptx");
             WaitFor(host, () => host.Messages.Any());
             Assert.Contains("could not be saved", host.Messages.Single());
+            host.Pump(200); // the SaveAs thread turns the events back on
 
             Click(host, "FileOpen", "Decks/q1.pptx");
             Edit(host, " more");
