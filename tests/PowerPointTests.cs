@@ -247,7 +247,8 @@ namespace PWOfficeAddIn.Tests
             Assert.ThrowsAny<Exception>(() => Click(host, "InsertPictureFromPW", "Decks/logo.png"));
             Assert.ThrowsAny<Exception>(() => Click(host, "InsertObjectFromPW", "Decks/q2.pptx"));
             Assert.Equal(new[] { WorkingCopy("Decks/logo.png"), WorkingCopy("Decks/q2.pptx") }, slide.Shapes.Cast<PowerPoint.Shape>().Select(s => s.FileName));
-            Assert.All(slide.Shapes.Cast<PowerPoint.Shape>(), s => Assert.Equal((430f, 220f), (s.Left, s.Top)));
+            PowerPoint.PageSetup page = App(host).ActivePresentation.PageSetup;
+            Assert.All(slide.Shapes.Cast<PowerPoint.Shape>(), s => Assert.Equal(((page.SlideWidth - s.Width) / 2, (page.SlideHeight - s.Height) / 2), (s.Left, s.Top)));
             Assert.Contains(Usage(), l => l.Contains("\tinsert\t" + WorkingCopy("Decks/logo.png")));
         }
 
