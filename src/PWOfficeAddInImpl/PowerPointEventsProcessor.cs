@@ -84,6 +84,34 @@ namespace PWOfficeAddInImpl
 
         #region Public methods
 
+        protected override void Initialize(object officeApplication, OfficeConnectorBase parent, object addInObject)
+        {
+            using (new ScopesLogger())
+            {
+                m_application = officeApplication as PowerPoint.Application;
+                if (null == m_application)
+                    throw new EventsProcessorInitializationException("The host is not MS PowerPoint");
+
+                base.Initialize(officeApplication, parent, addInObject);
+
+                m_projectWiseMRUList = new ProjectWiseMRUList(ProjectWiseMRUList.MRUApplication.PowerPoint);
+
+                m_presentationBeforeSaveEventHandler = new EApplication_PresentationBeforeSaveEventHandler(OnPresentationBeforeSave);
+                m_presentationCloseEventHandler = new EApplication_PresentationCloseEventHandler(OnPresentationClose);
+                m_windowActivateEventHandler = new EApplication_WindowActivateEventHandler(OnWindowActivate);
+                m_presentationSaveEventHandler = new EApplication_PresentationSaveEventHandler(OnPresentationSave);
+                m_openDocumentHandler = new OfficeKeyboardHook.OfficeShortcutEventHandler(OnDocumentOpen);
+                m_keyboardHook = new OfficeKeyboardHook(GetAppCommandBar);
+                m_oLocalSaveAs = GetAppCommandBar().FindControl(Office.MsoControlType.msoControlButton, SAVEAS_ID, System.Type.Missing, System.Type.Missing, true);
+
+                // DefaultFormat holds a save format; its filtered index is its place in POWERPOINT_SAVE_FORMATS2013.
+                for (int i = 0; i < POWERPOINT_SAVE_FORMATS2013.Length; i++)
+                    m_DefaultSaveFormatMap[POWERPOINT_SAVE_FORMATS2013[i]] = (uint)i;
+
+                EnableEvents(true);
+            }
+        }
+
         /// <summary>
         /// The timer is stopped and a running callback is waited for, by polling every 10 ms up to
         /// 1000 times, which is about 10 seconds. DoEvents keeps messages flowing so the callback
@@ -407,17 +435,16 @@ namespace PWOfficeAddInImpl
                 // not reset m_saveAsUI.
                 m_savingDocumentFullName = presentation.FullName;
                 m_SaveAsProcessor.InitSaveAs(presentation, strDocumentPath, newFormat, originalFileName);
-                ThreadStart starter = new ThreadStart(m_SaveAsProcessor.SaveAsThread);
-                Thread newThread = new Thread(starter);
-                newThread.Start();
-
                 // On save-before-close, the worker thread closes the presentation once the SaveAs
-                // to this path has finished.
+                // to this path has finished, so the close is scheduled before the thread starts.
                 if (bIsSaveCmd)
                 {
                     m_documentPathToCloseAfterSave = strDocumentPath;
                     ScopesLogger.WriteTrace("Schedule close for " + m_documentPathToCloseAfterSave);
                 }
+                ThreadStart starter = new ThreadStart(m_SaveAsProcessor.SaveAsThread);
+                Thread newThread = new Thread(starter);
+                newThread.Start();
             }
         }
 
@@ -542,7 +569,7 @@ namespace PWOfficeAddInImpl
                 CommandHandling_SetDefault();
                 m_saveAsUI = false;
 
-                if(string.IsNullOrEmpty(documentPath))
+                if(!string.IsNullOrEmpty(documentPath))
                     m_presentationToBeClosed = null;
 
                 l.ContextInfo("Document closed: " + documentPath);
@@ -817,12 +844,11 @@ namespace PWOfficeAddInImpl
             {
             Presentation newDoc = null;
             m_application.Visible = Office.MsoTriState.msoTrue;
+            PpAlertLevel oldValue = PpAlertLevel.ppAlertsAll;
+            oldValue = m_application.DisplayAlerts;
 
             try
             {
-                PpAlertLevel oldValue = PpAlertLevel.ppAlertsAll;
-                oldValue = m_application.DisplayAlerts;
-    	    
                 m_application.DisplayAlerts = PpAlertLevel.ppAlertsAll;
                 newDoc = m_application.Presentations.Open(filePath, readOnly? Office.MsoTriState.msoTrue : Office.MsoTriState.msoFalse, Office.MsoTriState.msoFalse,
                                                                     Office.MsoTriState.msoTrue ); 
@@ -847,6 +873,7 @@ namespace PWOfficeAddInImpl
             }
             catch (COMException e)
             {
+                m_application.DisplayAlerts = oldValue;
                 if (WRONG_PASSW_ERROR_PRESENTATION == e.ErrorCode)
                 {
                     MessageBox.Show(res.LocalizedStrings.Wrong_Password_Message, res.LocalizedStrings.PW_MessageBox_Title, MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -1043,6 +1070,9 @@ namespace PWOfficeAddInImpl
                             catch (Exception)
                             {
                                 bCoordinatesReliable = false;
+                                // A failure on another presentation is not this document's close.
+                                if (sItemFN != "" && sItemFN != strDocPath)
+                                    continue;
                                 // If the path is also queued in m_documentsToReportSavedToFS, it
                                 // was saved to the file system outside the store. The first
                                 // failure only consumes that marker, and the close waits for a
@@ -1052,11 +1082,12 @@ namespace PWOfficeAddInImpl
 
                                 
                                 // Without the SavedToFS marker, an unreadable presentation is
-                                // treated as closed and reported right away. Because the entry was
-                                // removed at index i, the loop then reads the next entry at the
-                                // same index.
-                                m_documentsToReportClosed.RemoveAt(i); //postpone exception
+                                // treated as closed and reported right away, once. The next entry
+                                // now sits at index i.
+                                m_documentsToReportClosed.RemoveAt(i--); //postpone exception
                                 OnDocumentClosed(strDocPath);
+                                bFound = true;
+                                break;
                             }
 
                             if(!bCoordinatesReliable)
@@ -1123,7 +1154,7 @@ namespace PWOfficeAddInImpl
 
 
                     //open synchronized documents. PWWEXM-5975, PWWEXM-5923 fix that leads to opening PPoint with DMS screen opened
-                    foreach (string docPath in m_documentsToOpen.Keys)
+                    foreach (string docPath in m_documentsToOpen.Keys.ToList())
                     {
                         bool readOnly = m_documentsToOpen[docPath];
                         m_documentsToOpen.Remove(docPath);
@@ -1668,6 +1699,7 @@ namespace PWOfficeAddInImpl
                     catch (COMException e)
                     {
                         ScopesLogger.WriteErrorException(e,"ComException (" + e.ErrorCode + ")");
+                        m_RestorFinalState = false;
                         
                         MessageBox.Show(res.LocalizedStrings.Could_not_save_messagebox_text, res.LocalizedStrings.PW_MessageBox_Title, MessageBoxButtons.OK, MessageBoxIcon.Error);
 
