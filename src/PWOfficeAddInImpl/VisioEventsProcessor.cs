@@ -192,6 +192,42 @@ namespace PWOfficeAddInImpl
                 m_applicationID = "PW MS Visio";
             }
         }
+
+        //==============================================================================
+        protected override void Initialize(object officeApplication, OfficeConnectorBase parent, object addInObject)
+        {
+            using (new ScopesLogger())
+            {
+                // Any other host is refused, so that the next processor is tried.
+                m_application = officeApplication as Microsoft.Office.Interop.Visio.Application;
+                if (null == m_application)
+                    throw new EventsProcessorInitializationException("The host is not MS Visio");
+
+                base.Initialize(officeApplication, parent, addInObject);
+
+                m_projectWiseMRUList = new ProjectWiseMRUList(ProjectWiseMRUList.MRUApplication.Visio);
+
+                m_documentBeforeSaveEventHandler = new EApplication_BeforeDocumentSaveEventHandler(OnDocumentBeforeSave);
+                m_documentBeforeCloseEventHandler = new EApplication_BeforeDocumentCloseEventHandler(OnDocumentBeforeClose);
+                m_windowActivateEventHandler = new EApplication_WindowActivatedEventHandler(OnWindowActivate);
+                m_documentBeforeSaveAsEventHandler = new EApplication_BeforeDocumentSaveAsEventHandler(OnDocumentBeforeSaveAs);
+
+                m_openDocumentHandler = new OfficeKeyboardHook.OfficeShortcutEventHandler(OnDocumentOpen);
+                m_saveDocumentHandler = new OfficeKeyboardHook.OfficeShortcutEventHandler(OnDocumentSave);
+                m_saveAsDocumentHandler = new OfficeKeyboardHook.OfficeShortcutEventHandler(OnDocumentSaveAs);
+                m_keyboardHook = new OfficeKeyboardHook(GetAppCommandBar);
+            }
+        }
+
+        //==============================================================================
+        public override void OnAddInStartupComplete()
+        {
+            using (new ScopesLogger())
+            {
+                // Attaches to the Visio events once the add-in has started.
+                EnableEvents(true);
+            }
+        }
         
         //==============================================================================
         protected override void EnableEvents(bool state)
