@@ -1,11 +1,15 @@
 // Stand-in for Visio (Microsoft.Office.Interop.Visio): a plain stand-in of the host program with only the
 // members the add-in calls, written from those calls. Not the real interop assembly.
-// Documents are real files: OpenEx reads the path, Save/SaveAs write it. No Path, File, Control, Keys,
-// MessageBox or Exception type here: the add-in's files use those names from System.IO / WinForms.
+// Documents are real files: OpenEx reads the path, Save/SaveAs write the drawing's Text there. Its own Open
+// and Save As dialogs take the user's file name from DialogAnswers (Cancel when empty); closing a changed
+// drawing asks "save changes?" in a message box. File names are read up to the first NUL. Each document
+// window hands out the handle of a hidden form, so message boxes can be owned by it. No Path, File,
+// Control, Keys, MessageBox or Exception type here: the add-in's files use those names from System.IO / WinForms.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
+using System.Windows.Forms;
 using Microsoft.Office.Core;
 using IOPath = System.IO.Path;
 using IOFile = System.IO.File;
@@ -23,23 +27,22 @@ namespace Microsoft.Office.Interop.Visio
     public class Style { }
 
     /// <summary>
-    /// The host program. Raises BeforeDocumentSave (Document.Save and the Save As command),
+    /// The host program. Raises BeforeDocumentSave (Document.Save, the Save As command and a save on close),
     /// BeforeDocumentSaveAs (Document.SaveAs), BeforeDocumentClose (Document.Close) and
     /// WindowActivated (a document window becomes the active one).
     /// </summary>
     public class Application
     {
-        public const int CmdOpen = 23, CmdSave = 3, CmdSaveAs = 748, CmdClose = 106;
-
-        int m_nextHandle = 0x1000;
+        public const int CmdNew = 18, CmdOpen = 23, CmdSave = 3, CmdSaveAs = 748, CmdClose = 106;
 
         public Application()
         {
             Documents = new Documents(this);
             Windows = new Windows();
-            Window = new Window(this, null, NextHandle());
+            Window = new Window(this, null);
             var commandBars = new CommandBars();
             CommandBar menuBar = commandBars.Add("Menu Bar");
+            menuBar.Controls.Add(new CommandBarButton(CmdNew, () => Documents.Add("")));
             menuBar.Controls.Add(new CommandBarButton(CmdOpen, () => OpenCommand()));
             menuBar.Controls.Add(new CommandBarButton(CmdSave, SaveCommand));
             menuBar.Controls.Add(new CommandBarButton(CmdSaveAs, SaveAsCommand));
@@ -81,40 +84,41 @@ namespace Microsoft.Office.Interop.Visio
         public readonly List<short> CommandsRun = new List<short>();
         public void DoCmd(short CommandID) { CommandsRun.Add(CommandID); }
 
-        /// <summary>What the next Open / Save As dialog of the program itself answers; null is Cancel. Used once.</summary>
-        public string FileDialogAnswer { get; set; }
+        /// <summary>The user's answers to the program's own Open and Save As dialogs: local file paths.</summary>
+        public readonly Queue<string> DialogAnswers = new Queue<string>();
 
-        // The built-in commands (ids 23, 3, 748, 106), run by the "Menu Bar" buttons or by the host.
+        // The built-in commands (ids 18, 23, 3, 748, 106), run by the "Menu Bar" buttons or by the host.
         public Document OpenCommand()
         {
-            string fileName = TakeFileDialogAnswer();
+            string fileName = TakeDialogAnswer();
             return fileName == null ? null : Documents.OpenEx(fileName, 0);
         }
 
-        public void SaveCommand()
+        public void SaveCommand() { Save(ActiveDocument); }
+
+        internal void Save(Document doc)
         {
-            Document doc = ActiveDocument;
             if (doc == null) return;
-            if (string.IsNullOrEmpty(doc.Path) || doc.ReadOnly == -1) SaveAsCommand();
+            if (string.IsNullOrEmpty(doc.Path) || doc.ReadOnly == -1) SaveAs(doc);
             else doc.Save();
         }
 
         /// <summary>Raises BeforeDocumentSave (the add-in's integrated save-as runs there), then saves
         /// to the answer of the program's own dialog, if any.</summary>
-        public void SaveAsCommand()
+        public void SaveAsCommand() { SaveAs(ActiveDocument); }
+
+        void SaveAs(Document doc)
         {
-            Document doc = ActiveDocument;
             if (doc == null) return;
             BeforeDocumentSave?.Invoke(doc);
-            string fileName = TakeFileDialogAnswer();
+            string fileName = TakeDialogAnswer();
             if (fileName != null && doc.IsOpen) doc.SaveAs(fileName);
         }
 
         public void CloseCommand() { ActiveDocument?.Close(); }
 
-        string TakeFileDialogAnswer() { string answer = FileDialogAnswer; FileDialogAnswer = null; return answer; }
+        string TakeDialogAnswer() { return DialogAnswers.Count > 0 ? DialogAnswers.Dequeue() : null; }
 
-        internal int NextHandle() { return m_nextHandle++; }
         internal void RaiseBeforeDocumentSave(Document doc) { BeforeDocumentSave?.Invoke(doc); }
         internal void RaiseBeforeDocumentSaveAs(Document doc) { BeforeDocumentSaveAs?.Invoke(doc); }
         internal void RaiseBeforeDocumentClose(Document doc) { BeforeDocumentClose?.Invoke(doc); }
@@ -130,6 +134,7 @@ namespace Microsoft.Office.Interop.Visio
         internal void RemoveWindows(Document doc)
         {
             bool wasActive = ActiveWindow != null && ActiveWindow.Document == doc;
+            Windows.List.FindAll(w => w.Document == doc).ForEach(w => w.Dispose());
             Windows.List.RemoveAll(w => w.Document == doc);
             if (wasActive) Activate(Windows.List.Count > 0 ? Windows.List[Windows.List.Count - 1] : null);
         }
@@ -138,13 +143,13 @@ namespace Microsoft.Office.Interop.Visio
     public class Document
     {
         readonly Application m_app;
-        byte[] m_content;
+        string m_text;
 
-        internal Document(Application app, string fullName, byte[] content, bool readOnly)
+        internal Document(Application app, string fullName, string text, bool readOnly)
         {
             m_app = app;
             FullName = fullName;
-            m_content = content ?? new byte[0];
+            m_text = text ?? "";
             ReadOnly = (short)(readOnly ? -1 : 0);
             Saved = true;
             Pages = new Pages(this);
@@ -162,34 +167,41 @@ namespace Microsoft.Office.Interop.Visio
         public bool IsOpen { get; internal set; } = true;
         internal Application App { get { return m_app; } }
 
-        /// <summary>The drawing's bytes as last read or written; setting them marks the document unsaved.</summary>
-        public byte[] Content { get { return m_content; } set { m_content = value ?? new byte[0]; Saved = false; } }
+        /// <summary>The drawing's content as last read or written; setting it marks the document unsaved.</summary>
+        public string Text { get { return m_text; } set { m_text = value ?? ""; Saved = false; } }
 
         public void Save()
         {
             if (string.IsNullOrEmpty(Path)) throw new COMException("The drawing has not been saved yet: " + FullName);
             if (ReadOnly == -1) throw new COMException("The drawing is read-only: " + FullName);
             m_app.RaiseBeforeDocumentSave(this);
-            IOFile.WriteAllBytes(FullName, m_content);
+            IOFile.WriteAllText(FullName, m_text);
             Saved = true;
         }
 
         public short SaveAs(string FileName)
         {
-            string fullName = IOPath.GetFullPath(FileName);
+            string fullName = IOPath.GetFullPath(Documents.FileName(FileName));
             m_app.RaiseBeforeDocumentSaveAs(this);
-            IOFile.WriteAllBytes(fullName, m_content);
+            IOFile.WriteAllText(fullName, m_text);
             FullName = fullName;
             ReadOnly = 0;
             Saved = true;
             return 0;
         }
 
-        /// <summary>Raises BeforeDocumentClose, then removes the document and its windows (no save prompt).</summary>
+        /// <summary>Raises BeforeDocumentClose; a changed drawing then asks whether to save it (Cancel, or a
+        /// save that did not happen, keeps it open); then removes the document and its windows.</summary>
         public void Close()
         {
             if (!IsOpen) return;
             m_app.RaiseBeforeDocumentClose(this);
+            if (!Saved)
+            {
+                DialogResult answer = MessageBox.Show("Save changes to " + Name + " before closing?", m_app.Name, MessageBoxButtons.YesNoCancel, MessageBoxIcon.Warning);
+                if (answer == DialogResult.Yes) m_app.Save(this);
+                if (answer == DialogResult.Cancel || !Saved && answer == DialogResult.Yes) return;
+            }
             IsOpen = false;
             m_app.Documents.List.Remove(this);
             m_app.RemoveWindows(this);
@@ -235,20 +247,23 @@ namespace Microsoft.Office.Interop.Visio
         /// <summary>A new drawing ("Drawing1", ...) never saved, from the template file if one is named.</summary>
         public Document Add(string FileName)
         {
-            byte[] content = string.IsNullOrEmpty(FileName) ? null : IOFile.ReadAllBytes(FileName);
-            return AddDocument(new Document(m_app, "Drawing" + (++m_drawingCount), content, false), true);
+            string text = string.IsNullOrEmpty(FileName) ? null : IOFile.ReadAllText(FileName);
+            return AddDocument(new Document(m_app, "Drawing" + (++m_drawingCount), text, false), true);
         }
+
+        /// <summary>A file name as the program reads it: up to the first NUL.</summary>
+        internal static string FileName(string name) { return name.Split('\0')[0]; }
 
         /// <summary>OpenEx, or without a window (and without activating one) as Page.InsertFromFile does.</summary>
         internal Document Open(string fileName, bool readOnly, bool withWindow)
         {
-            string fullName = IOPath.GetFullPath(fileName);
+            string fullName = IOPath.GetFullPath(FileName(fileName));
             Document doc = List.Find(d => string.Equals(d.FullName, fullName, StringComparison.OrdinalIgnoreCase));
             if (doc == null)
             {
                 if (!IOFile.Exists(fullName)) throw new COMException("File not found: " + fullName);
                 readOnly |= (IOFile.GetAttributes(fullName) & System.IO.FileAttributes.ReadOnly) != 0;
-                return AddDocument(new Document(m_app, fullName, IOFile.ReadAllBytes(fullName), readOnly), withWindow);
+                return AddDocument(new Document(m_app, fullName, IOFile.ReadAllText(fullName), readOnly), withWindow);
             }
             Window window = m_app.Windows.List.Find(w => w.Document == doc);
             if (window != null && withWindow) window.Activate();
@@ -260,7 +275,7 @@ namespace Microsoft.Office.Interop.Visio
             List.Add(doc);
             if (withWindow)
             {
-                var window = new Window(m_app, doc, m_app.NextHandle());
+                var window = new Window(m_app, doc);
                 m_app.Windows.List.Add(window);
                 window.Activate();
             }
@@ -272,16 +287,19 @@ namespace Microsoft.Office.Interop.Visio
     public class Window
     {
         readonly Application m_app;
+        Form m_form;
 
-        internal Window(Application app, Document document, int handle)
+        internal Window(Application app, Document document)
         {
             m_app = app;
             Document = document;
-            WindowHandle32 = handle;
         }
 
         public Document Document { get; }
-        public int WindowHandle32 { get; }
+        /// <summary>The handle of a hidden form made for this window when first asked for.</summary>
+        public int WindowHandle32 { get { return (m_form ?? (m_form = new Form { ShowInTaskbar = false })).Handle.ToInt32(); } }
+
+        internal void Dispose() { m_form?.Dispose(); }
 
         public string Caption
         {
@@ -330,15 +348,14 @@ namespace Microsoft.Office.Interop.Visio
 
         public Document Document { get; }
         public string Name { get; }
-        /// <summary>What Import and InsertFromFile put on the page.</summary>
-        public readonly List<Shape> Shapes = new List<Shape>();
 
-        /// <summary>Writes the page to a file (a text stand-in for the picture formats).</summary>
+        /// <summary>Writes the page to a file (a text stand-in for the picture formats): its name and the drawing's content.</summary>
         public void Export(string FileName)
         {
-            IOFile.WriteAllText(FileName, "Page " + Name + " of " + Document.Name + "\n");
+            IOFile.WriteAllText(Documents.FileName(FileName), Name + " of " + Document.Name + ": " + Document.Text);
         }
 
+        /// <summary>Puts the file's content onto the page.</summary>
         public Shape Import(string FileName) { return AddShape(FileName); }
 
         /// <summary>Inserts the file as an object; like the program, this opens the file as a document (without a window).</summary>
@@ -351,11 +368,10 @@ namespace Microsoft.Office.Interop.Visio
 
         Shape AddShape(string fileName)
         {
-            if (!IOFile.Exists(fileName)) throw new COMException("File not found: " + fileName);
-            var shape = new Shape(IOPath.GetFullPath(fileName));
-            Shapes.Add(shape);
-            Document.Saved = false;
-            return shape;
+            string path = Documents.FileName(fileName);
+            if (!IOFile.Exists(path)) throw new COMException("File not found: " + path);
+            Document.Text += IOFile.ReadAllText(path);
+            return new Shape(IOPath.GetFullPath(path));
         }
     }
 
