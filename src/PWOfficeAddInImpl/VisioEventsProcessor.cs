@@ -825,6 +825,9 @@ namespace PWOfficeAddInImpl
                 // before importing.
                 if (!String.IsNullOrEmpty(path) & dlgCancelDefault)
                 {
+                    // The path comes back padded with NUL characters; the document Visio opens
+                    // for it has the name without them.
+                    path = path.TrimEnd((char)0);
                     logger.ContextInfo("Document inserting: " + path);
                     RecordFeature("insert", path);
                     try
@@ -841,6 +844,7 @@ namespace PWOfficeAddInImpl
                             default:
                                 m_application.ActivePage.InsertFromFile(path, 0);
                                 m_insertedDocuments.Add(path.ToLower());//Add a file path for delete on timer tick
+                                m_timer.Start();
                                 break;
                         }
                         logger.ContextInfo("Document inserted: " + path);
