@@ -489,11 +489,13 @@ namespace pwintegrator.Interop
         public void SaveDocumentAsDlg2(string docName, ref uint formatIndex, ref string[] extensions, ref string[] descriptions, ref string path, out bool cancelDefault)
         {
             string answer = NextAnswer();
-            cancelDefault = answer != LOCAL;
             string incoming = path;
             path = null;
             if (answer == null || answer == LOCAL)
+            {
+                cancelDefault = answer != LOCAL;
                 return;
+            }
             string relative = Normalize(answer.EndsWith("/") ? answer + Path.GetFileNameWithoutExtension(docName) : answer);
             string extension = Path.GetExtension(relative);
             int chosen = Array.FindIndex(extensions, e => string.Equals(e, extension, StringComparison.OrdinalIgnoreCase));
@@ -505,6 +507,8 @@ namespace pwintegrator.Interop
             if (incoming != null && m_info.TryGetValue(incoming, out var info))
                 m_info[IdOf(relative)] = new Dictionary<string, string>(info);
             m_info[ID_PREFIX] = new Dictionary<string, string> { { "ODM_PW_LAST_SAVED_DOCID", IdOf(relative) } };
+            // Set last: like a COM call, a dialog that fails hands back no cancelDefault.
+            cancelDefault = true;
         }
 
         public void RecordFeatureCommandUsage(string feature)
