@@ -589,6 +589,7 @@ namespace PWOfficeAddInImpl
                     {
                         System.Windows.Forms.MessageBox.Show(ParentWindow, LocalizedStrings.Could_not_save_messagebox_text,
                         LocalizedStrings.PW_MessageBox_Title, MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                        m_cancelDefault = true;
                         return;
                     }
 
