@@ -46,6 +46,8 @@ namespace Host
         /// <summary>The text of every message box shown.</summary>
         public readonly List<string> Messages = new List<string>();
         readonly Timer m_messageBoxes = new Timer { Interval = 50 };
+        /// <summary>The newest host: it alone answers the message boxes (with its own Replies).</summary>
+        static OfficeHost s_newest;
 
         public OfficeHost(string application, string version = null)
         {
@@ -56,6 +58,8 @@ namespace Host
                 Application.GetType().GetProperty("Version").SetValue(Application, version);
             AddIn = new COMAddIn(Connector.GetAddinProgId());
             ((COMAddIns)Application.GetType().GetProperty("COMAddIns").GetValue(Application)).List.Add(AddIn);
+            s_newest?.m_messageBoxes.Stop();
+            s_newest = this;
             m_messageBoxes.Tick += (sender, e) => CloseMessageBoxes();
             m_messageBoxes.Start();
         }
