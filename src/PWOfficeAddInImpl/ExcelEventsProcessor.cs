@@ -134,6 +134,57 @@ namespace PWOfficeAddInImpl
             m_applicationID = "PW MS Excel";
         }
 
+        // Attaches the processor to MS Excel; any other host is refused so that the next processor is tried.
+        protected override void Initialize(object officeApplication, OfficeConnectorBase parent, object addInObject)
+        {
+            using (new ScopesLogger())
+            {
+                m_application = officeApplication as Microsoft.Office.Interop.Excel.Application;
+                if (null == m_application)
+                    throw new EventsProcessorInitializationException("The host is not MS Excel");
+
+                base.Initialize(officeApplication, parent, addInObject);
+
+                m_projectWiseMRUList = new ProjectWiseMRUList(ProjectWiseMRUList.MRUApplication.Excel);
+
+                m_keyboardHook = new OfficeKeyboardHook(GetAppCommandBar);
+                m_openDocumentHandler = new OfficeKeyboardHook.OfficeShortcutEventHandler(OnDocumentOpen);
+                m_saveDocumentHandler = new OfficeKeyboardHook.OfficeShortcutEventHandler(OnDocumentSave);
+                m_saveasDocumentHandler = new OfficeKeyboardHook.OfficeShortcutEventHandler(OnDocumentSaveAs);
+                m_closeDocumentHandler = new OfficeKeyboardHook.OfficeShortcutEventHandler(OnDocumentClose);
+
+                m_workbookBeforeSaveEventHandler = new AppEvents_WorkbookBeforeSaveEventHandler(OnDocumentBeforeSave);
+                m_workbookBeforeCloseEventHandler = new AppEvents_WorkbookBeforeCloseEventHandler(OnDocumentBeforeClose);
+                m_windowActivateEventHandler = new AppEvents_WindowActivateEventHandler(OnWindowActivate);
+                m_workbookActivateEventHandler = new AppEvents_WorkbookActivateEventHandler(WorkbookActivate);
+                m_workbookDeactivateEventHandler = new AppEvents_WorkbookDeactivateEventHandler(WorkbookDeactivate);
+                // Unlike the other events, this one stays subscribed until Dispose.
+                m_application.WorkbookDeactivate += m_workbookDeactivateEventHandler;
+
+                InitFileOPenMenuButton();
+
+                m_oleTmpDocCollectorTimer = new System.Windows.Forms.Timer();
+                m_oleTmpDocCollectorTimer.Interval = OLE_TMPDOC_COLLECTOR_PERIOD;
+                m_oleTmpDocCollectorTimer.Tick += new EventHandler(OLETmpDocCollectorTimerCallback);
+                m_oleTmpDocCollectorTimer.Start();
+
+                m_uiUpdateTimer = new System.Windows.Forms.Timer();
+                m_uiUpdateTimer.Interval = UI_UPDATE_PERIOD;
+                m_uiUpdateTimer.Tick += new EventHandler(UiUpdateTimer_Tick);
+                m_uiUpdateTimer.Start();
+
+                // Started only when an open has to wait for the activation dialog.
+                m_DDEdocumentOpenTimer = new System.Windows.Forms.Timer();
+                m_DDEdocumentOpenTimer.Interval = DDE_OPEN_DELAY_PERIOD;
+                m_DDEdocumentOpenTimer.Tick += new EventHandler(DocumentDDEOpenTimer_Tick);
+
+                m_documentsAutoCloseTimer = new System.Windows.Forms.Timer();
+                m_documentsAutoCloseTimer.Interval = DOCUMENTS_AUTOCLOSE_PERIOD;
+                m_documentsAutoCloseTimer.Tick += new EventHandler(DocumentsAutoCloseTimer_Tick);
+                m_documentsAutoCloseTimer.Start();
+            }
+        }
+
         #endregion
 
 		private void InitFileOPenMenuButton()
@@ -165,6 +216,7 @@ namespace PWOfficeAddInImpl
 		{
 			using (new ScopesLogger())
 			{
+				EnableEvents(true);
 			}
 		}
 
