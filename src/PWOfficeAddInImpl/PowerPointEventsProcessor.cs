@@ -84,6 +84,34 @@ namespace PWOfficeAddInImpl
 
         #region Public methods
 
+        protected override void Initialize(object officeApplication, OfficeConnectorBase parent, object addInObject)
+        {
+            using (new ScopesLogger())
+            {
+                m_application = officeApplication as PowerPoint.Application;
+                if (null == m_application)
+                    throw new EventsProcessorInitializationException("The host is not MS PowerPoint");
+
+                base.Initialize(officeApplication, parent, addInObject);
+
+                m_projectWiseMRUList = new ProjectWiseMRUList(ProjectWiseMRUList.MRUApplication.PowerPoint);
+
+                m_presentationBeforeSaveEventHandler = new EApplication_PresentationBeforeSaveEventHandler(OnPresentationBeforeSave);
+                m_presentationCloseEventHandler = new EApplication_PresentationCloseEventHandler(OnPresentationClose);
+                m_windowActivateEventHandler = new EApplication_WindowActivateEventHandler(OnWindowActivate);
+                m_presentationSaveEventHandler = new EApplication_PresentationSaveEventHandler(OnPresentationSave);
+                m_openDocumentHandler = new OfficeKeyboardHook.OfficeShortcutEventHandler(OnDocumentOpen);
+                m_keyboardHook = new OfficeKeyboardHook(GetAppCommandBar);
+                m_oLocalSaveAs = GetAppCommandBar().FindControl(Office.MsoControlType.msoControlButton, SAVEAS_ID, System.Type.Missing, System.Type.Missing, true);
+
+                // DefaultFormat holds a save format; its filtered index is its place in POWERPOINT_SAVE_FORMATS2013.
+                for (int i = 0; i < POWERPOINT_SAVE_FORMATS2013.Length; i++)
+                    m_DefaultSaveFormatMap[POWERPOINT_SAVE_FORMATS2013[i]] = (uint)i;
+
+                EnableEvents(true);
+            }
+        }
+
         /// <summary>
         /// The timer is stopped and a running callback is waited for, by polling every 10 ms up to
         /// 1000 times, which is about 10 seconds. DoEvents keeps messages flowing so the callback
