@@ -219,6 +219,38 @@ internal class MSProjectEventsProcessor : EventsProcessor
 	}
 	#endregion Constructor
 
+	/// <summary>
+	/// Attaches the processor to MS Project; any other host is refused so that the next processor is tried.
+	/// </summary>
+	protected override void Initialize(object officeApplication, OfficeConnectorBase parent, object addInObject)
+	{
+		using (ScopesLogger logger = new ScopesLogger())
+		{
+			m_application = officeApplication as Microsoft.Office.Interop.MSProject.Application;
+			if (null == m_application)
+				throw new EventsProcessorInitializationException("The host is not MS Project");
+
+			base.Initialize(officeApplication, parent, addInObject);
+
+			m_version = Version;
+			saveFormats        = "12" == m_version ? SAVE_FORMATS_2007 : SAVE_FORMATS_2010;
+			saveFormatsStrings = "12" == m_version ? SAVE_FORMATS_STRINGS_2007 : SAVE_FORMATS_STRINGS_2010;
+			m_projectWiseMRUList = new ProjectWiseMRUList(ProjectWiseMRUList.MRUApplication.MSProject);
+
+			m_documentBeforeSaveEventHandler = new _EProjectApp2_ProjectBeforeSaveEventHandler(OnDocumentBeforeSave);
+			m_documentBeforeCloseEventHandler = new _EProjectApp2_ProjectBeforeCloseEventHandler(OnDocumentBeforeClose);
+			m_windowActivateEventHandler = new _EProjectApp2_WindowActivateEventHandler(OnWindowActivate);
+			m_applicationBeforeCloseEventHandler = new _EProjectApp2_ApplicationBeforeCloseEventHandler(OnApplicationBeforeClose);
+
+			m_openDocumentHandler = new OfficeKeyboardHook.OfficeShortcutEventHandler(OnDocumentOpen);
+			m_saveDocumentHandler = new OfficeKeyboardHook.OfficeShortcutEventHandler(OnDocumentSave);
+			m_saveAsDocumentHandler = new OfficeKeyboardHook.OfficeShortcutEventHandler(OnDocumentSaveAs);
+			m_keyboardHook = new OfficeKeyboardHook(GetAppCommandBar);
+
+			EnableEvents(true);
+		}
+	}
+
 	protected override void EnableEvents(bool state)
 	{
 		using (ScopesLogger logger = new ScopesLogger())

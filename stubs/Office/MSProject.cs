@@ -35,7 +35,7 @@ namespace Microsoft.Office.Interop.MSProject
 
     public class Application
     {
-        public const int OpenId = 23, SaveId = 3, SaveAsId = 748, CloseId = 106;
+        public const int NewId = 18, OpenId = 23, SaveId = 3, SaveAsId = 748, CloseId = 106;
 
         Project m_active;
         int m_newCount;
@@ -44,6 +44,7 @@ namespace Microsoft.Office.Interop.MSProject
         {
             Projects = new Projects(this);
             CommandBar bar = CommandBars.Add("Menu Bar");
+            bar.Controls.Add(new CommandBarButton(NewId, () => NewProject()));
             bar.Controls.Add(new CommandBarButton(OpenId, () => FileOpen()));
             bar.Controls.Add(new CommandBarButton(SaveId, () => FileSave()));
             bar.Controls.Add(new CommandBarButton(SaveAsId, () => FileSaveAs()));
@@ -133,7 +134,7 @@ namespace Microsoft.Office.Interop.MSProject
         {
             if (m_active == null)
                 return false;
-            File.WriteAllText((string)Filename, FileType + "\n" + m_active.Content);
+            File.WriteAllText((string)Filename, FileType + "\n" + m_active.Text);
             return true;
         }
 
@@ -259,11 +260,11 @@ namespace Microsoft.Office.Interop.MSProject
             Windows = new Windows(new Window(this));
         }
 
-        internal Project(Application app, string fullName, bool readOnly, string content) : this(app, System.IO.Path.GetFileName(fullName))
+        internal Project(Application app, string fullName, bool readOnly, string text) : this(app, System.IO.Path.GetFileName(fullName))
         {
             SetFile(fullName);
             ReadOnly = readOnly;
-            m_content = content;
+            m_content = text;
         }
 
         public Application Application { get { return m_app; } }
@@ -275,7 +276,7 @@ namespace Microsoft.Office.Interop.MSProject
         public Windows Windows { get; }
 
         /// <summary>The project's data as written to its file; changing it marks the project unsaved.</summary>
-        public string Content
+        public string Text
         {
             get { return m_content; }
             set { m_content = value ?? ""; Saved = false; }
