@@ -1037,8 +1037,11 @@ internal class MSProjectEventsProcessor : EventsProcessor
 				//Stop timer
 				m_timer.Stop();
 
+				List<string> openProjects = new List<string>();
 				foreach (Microsoft.Office.Interop.MSProject.Project doc in m_application.Projects)
 				{
+					openProjects.Add(doc.FullName.ToLower());
+
 					//Process documents to be reported as saved
 					for (int i = 0; i < m_documentsToReportSaved.Count; ++i)
 					{
@@ -1086,6 +1089,11 @@ internal class MSProjectEventsProcessor : EventsProcessor
 						}
 					}
 				}
+
+				// Saved and Save As entries of a file that is not an open project (closed, or an export) can
+				// never be reported; they are dropped so that the timer can stop.
+				m_documentsToReportSaved.RemoveAll(fi => !openProjects.Contains(fi.fileName.ToLower()));
+				m_documentsToReportSavedAs.RemoveAll(fi => !openProjects.Contains(fi.fileName.ToLower()));
 
 				//Process documents to be reported as closed
 				for (int i = 0; i < m_documentsToReportClosed.Count; ++i)
