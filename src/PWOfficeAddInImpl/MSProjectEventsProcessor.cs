@@ -1073,8 +1073,15 @@ internal class MSProjectEventsProcessor : EventsProcessor
 							{
 								if (NativeMethods.IsWindowEnabled(m_documentsToReportSavedAs[i].hWnd))
 								{
-									//Try to get read permissions
-									FileStream fs = File.Open(origPath, FileMode.Open, FileAccess.ReadWrite, FileShare.Read);
+									//Try to get read permissions; while the original is held, try again on the next tick
+									FileStream fs = null;
+									try
+									{
+										fs = File.Open(origPath, FileMode.Open, FileAccess.Read, FileShare.Read);
+									}
+									catch (IOException)
+									{
+									}
 									if (null != fs)
 									{
 										//if succeeded, file was saved
