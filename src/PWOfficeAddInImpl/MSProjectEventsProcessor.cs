@@ -855,23 +855,31 @@ internal class MSProjectEventsProcessor : EventsProcessor
 				return;
 			}
 
-			// The path is compared without regard to case against the saved path, but compared
-			// exactly against the active project, so the scheduled close only runs while that
-			// document is still in front.
-			if( m_documentPathToCloseAfterSave != null
-				&& m_documentPathToCloseAfterSave.ToLower() == documentPath.ToLower() 
-				&& m_documentPathToCloseAfterSave == m_application.ActiveProject.FullName )
-			{
-				ScopesLogger.WriteTrace("Document should be closed");
-				m_documentPathToCloseAfterSave = null;
-
-				if( m_application.ActiveProject.Saved )
-					m_application.ActiveWindow.Close();
-				else ScopesLogger.WriteTrace("Document cannot be closed because not saved");
-			}
+			CloseAfterSave(documentPath);
 
 			UpdateRibbonCtls();
 			logger.ContextInfo("Document saved: " + documentPath);
+		}
+	}
+
+	/// <summary>
+	/// Runs the close scheduled for this document, once its save or Save As is reported
+	/// </summary>
+	private void CloseAfterSave(string documentPath)
+	{
+		// The path is compared without regard to case against the saved path, but compared
+		// exactly against the active project, so the scheduled close only runs while that
+		// document is still in front.
+		if( m_documentPathToCloseAfterSave != null
+			&& m_documentPathToCloseAfterSave.ToLower() == documentPath.ToLower() 
+			&& m_documentPathToCloseAfterSave == m_application.ActiveProject.FullName )
+		{
+			ScopesLogger.WriteTrace("Document should be closed");
+			m_documentPathToCloseAfterSave = null;
+
+			if( m_application.ActiveProject.Saved )
+				m_application.ActiveWindow.Close();
+			else ScopesLogger.WriteTrace("Document cannot be closed because not saved");
 		}
 	}
 
@@ -897,6 +905,8 @@ internal class MSProjectEventsProcessor : EventsProcessor
 					return;
 				}
 			}
+
+			CloseAfterSave(documentPath);
 
 			UpdateRibbonCtls();
 			logger.ContextInfo("Document saved as: " + documentPath);
