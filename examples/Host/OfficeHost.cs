@@ -46,6 +46,8 @@ namespace Host
         /// <summary>The text of every message box shown.</summary>
         public readonly List<string> Messages = new List<string>();
         readonly Timer m_messageBoxes = new Timer { Interval = 50 };
+        /// <summary>Only the latest host answers message boxes (a test process keeps earlier hosts alive).</summary>
+        static OfficeHost s_latest;
 
         public OfficeHost(string application, string version = null)
         {
@@ -56,6 +58,7 @@ namespace Host
                 Application.GetType().GetProperty("Version").SetValue(Application, version);
             AddIn = new COMAddIn(Connector.GetAddinProgId());
             ((COMAddIns)Application.GetType().GetProperty("COMAddIns").GetValue(Application)).List.Add(AddIn);
+            s_latest = this;
             m_messageBoxes.Tick += (sender, e) => CloseMessageBoxes();
             m_messageBoxes.Start();
         }
@@ -184,6 +187,8 @@ namespace Host
         /// <summary>Answers the message boxes of Mono's WinForms, which are modal forms.</summary>
         void CloseMessageBoxes()
         {
+            if (this != s_latest)
+                return;
             foreach (Form form in new ArrayList(System.Windows.Forms.Application.OpenForms))
             {
                 FieldInfo text = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
