@@ -19,7 +19,13 @@ namespace PWOfficeAddIn.Tests
             Environment.SetEnvironmentVariable("DMS_STORE", Store);
             Environment.SetEnvironmentVariable("DMS_GENERAL_OFF", null);
             Environment.SetEnvironmentVariable("DMS_CULTURE", null);
-            Registry.CurrentUser.DeleteSubKeyTree(@"Software\Bentley\PWOfficeMRU", false);
+            // Every recent list is emptied; its key stays, as Mono writes a changed key back to disk a few
+            // seconds later, which races a removal of the keys.
+            using (RegistryKey lists = Registry.CurrentUser.CreateSubKey(@"Software\Bentley\PWOfficeMRU"))
+                foreach (string name in lists.GetSubKeyNames())
+                    using (RegistryKey list = lists.OpenSubKey(name, true))
+                        foreach (string value in list.GetValueNames())
+                            list.DeleteValue(value);
             Directory.CreateDirectory(Store);
         }
 
