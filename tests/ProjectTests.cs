@@ -16,8 +16,6 @@ namespace PWOfficeAddIn.Tests
     /// <summary>Project's jobs through Office16Connector, as the example host runs them.</summary>
     public class ProjectTests : AddInTest, IDisposable
     {
-        // The messages the keyboard hook posts for Ctrl+O, Ctrl+S, F12 and Ctrl+F4.
-        const uint UserOpen = 0x400 + 101, UserSave = 0x400 + 102, UserSaveAs = 0x400 + 103, UserClose = 0x400 + 104;
         readonly OfficeHost m_host;
         Application App { get { return m_host.App<Application>(); } }
         object Processor { get { return Field(m_host.Connector, "m_eventProcessor"); } }
@@ -257,25 +255,22 @@ namespace PWOfficeAddIn.Tests
             Assert.Equal(false, off.Get("PWIntegrationSwitch", "getEnabled"));
         }
 
-        /// <summary>A fresh load with a stored project open gets the message the hook posts for a shortcut. Under
-        /// Mono a hook handles only its first message: the next one releases the buttons it found, which Mono refuses.</summary>
-        Application Shortcut(uint message, string open, string dmsAnswer = null, string dialogAnswer = null)
+        /// <summary>A fresh load with a stored project open gets a shortcut. Under Mono a keyboard hook handles only its
+        /// first message: for the next one it releases the menu buttons it found, which Mono refuses.</summary>
+        Application Shortcut(string keys, string open, string dmsAnswer = null, string dialogAnswer = null)
         {
             OfficeHost host = Load("project");
             AddDocument(open, "Tasks");
             host.Integrator.Answers.Enqueue(open);
-            if (message != UserOpen)
+            if (keys != "Ctrl+O")
                 host.Click("FileOpen");
             if (dmsAnswer != null)
                 host.Integrator.Answers.Enqueue(dmsAnswer);
             if (dialogAnswer != null)
                 host.DialogAnswer(dialogAnswer);
-            object hook = Field(Field(host.Connector, "m_eventProcessor"), "m_keyboardHook");
-            MethodInfo windowProc = hook.GetType().GetMethod("windowProc");
-            object[] arguments = { IntPtr.Zero, message, IntPtr.Zero, new IntPtr(0x2000) };
-            windowProc.Invoke(hook, arguments);
+            host.Shortcut(keys);
             host.Pump(400);
-            Exception next = Assert.Throws<TargetInvocationException>(() => windowProc.Invoke(hook, arguments));
+            Exception next = Assert.Throws<TargetInvocationException>(() => host.Shortcut(keys));
             Assert.IsType<ArgumentException>(next.InnerException);
             return host.App<Application>();
         }
@@ -283,16 +278,16 @@ namespace PWOfficeAddIn.Tests
         [Fact]
         public void ShortcutsRunTheCommandsThroughTheMenuButtons()
         {
-            Assert.Equal(WorkingCopy("Plans/o.mpp"), Shortcut(UserOpen, "Plans/o.mpp").ActiveProject.FullName);
+            Assert.Equal(WorkingCopy("Plans/o.mpp"), Shortcut("Ctrl+O", "Plans/o.mpp").ActiveProject.FullName);
             Assert.True(CheckedOut("Plans/o.mpp"));
 
             // Ctrl+S saves through the DMS Save As; F12 leaves the Save As to Project, which tells the DMS of the close.
-            Assert.Equal(WorkingCopy("Plans/s2.mpp"), Shortcut(UserSave, "Plans/s.mpp", "Plans/s2.mpp").ActiveProject.FullName);
+            Assert.Equal(WorkingCopy("Plans/s2.mpp"), Shortcut("Ctrl+S", "Plans/s.mpp", "Plans/s2.mpp").ActiveProject.FullName);
             Assert.False(CheckedOut("Plans/s.mpp"));
-            Assert.Equal(Local("a.mpp"), Shortcut(UserSaveAs, "Plans/a.mpp", null, Local("a.mpp")).ActiveProject.FullName);
+            Assert.Equal(Local("a.mpp"), Shortcut("F12", "Plans/a.mpp", null, Local("a.mpp")).ActiveProject.FullName);
             Assert.False(CheckedOut("Plans/a.mpp"));
 
-            Assert.Equal(0, Shortcut(UserClose, "Plans/c.mpp").Projects.Count);
+            Assert.Equal(0, Shortcut("Ctrl+F4", "Plans/c.mpp").Projects.Count);
             Assert.False(CheckedOut("Plans/c.mpp"));
         }
 
