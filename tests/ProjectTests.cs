@@ -270,8 +270,7 @@ namespace PWOfficeAddIn.Tests
                 host.DialogAnswer(dialogAnswer);
             host.Shortcut(keys);
             host.Pump(400);
-            Exception next = Assert.Throws<TargetInvocationException>(() => host.Shortcut(keys));
-            Assert.IsType<ArgumentException>(next.InnerException);
+            Assert.Throws<ArgumentException>(() => host.Shortcut(keys));
             return host.App<Application>();
         }
 

@@ -1,6 +1,7 @@
 // Host actions of Project only.
 using System;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using Microsoft.Office.Interop.MSProject;
 
 namespace Host
@@ -27,7 +28,14 @@ namespace Host
             const BindingFlags hidden = BindingFlags.NonPublic | BindingFlags.Instance;
             object processor = Connector.GetType().BaseType.GetField("m_eventProcessor", hidden).GetValue(Connector);
             object hook = processor.GetType().GetField("m_keyboardHook", hidden).GetValue(processor);
-            hook.GetType().GetMethod("windowProc").Invoke(hook, new object[] { IntPtr.Zero, message, IntPtr.Zero, new IntPtr(1) });
+            try
+            {
+                hook.GetType().GetMethod("windowProc").Invoke(hook, new object[] { IntPtr.Zero, message, IntPtr.Zero, new IntPtr(1) });
+            }
+            catch (TargetInvocationException e)
+            {
+                ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+            }
         }
     }
 }
