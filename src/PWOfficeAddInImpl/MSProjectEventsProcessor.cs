@@ -219,6 +219,38 @@ internal class MSProjectEventsProcessor : EventsProcessor
 	}
 	#endregion Constructor
 
+	/// <summary>
+	/// Attaches the processor to MS Project; any other host is refused so that the next processor is tried.
+	/// </summary>
+	protected override void Initialize(object officeApplication, OfficeConnectorBase parent, object addInObject)
+	{
+		using (ScopesLogger logger = new ScopesLogger())
+		{
+			m_application = officeApplication as Microsoft.Office.Interop.MSProject.Application;
+			if (null == m_application)
+				throw new EventsProcessorInitializationException("The host is not MS Project");
+
+			base.Initialize(officeApplication, parent, addInObject);
+
+			m_version = Version;
+			saveFormats        = "12" == m_version ? SAVE_FORMATS_2007 : SAVE_FORMATS_2010;
+			saveFormatsStrings = "12" == m_version ? SAVE_FORMATS_STRINGS_2007 : SAVE_FORMATS_STRINGS_2010;
+			m_projectWiseMRUList = new ProjectWiseMRUList(ProjectWiseMRUList.MRUApplication.MSProject);
+
+			m_documentBeforeSaveEventHandler = new _EProjectApp2_ProjectBeforeSaveEventHandler(OnDocumentBeforeSave);
+			m_documentBeforeCloseEventHandler = new _EProjectApp2_ProjectBeforeCloseEventHandler(OnDocumentBeforeClose);
+			m_windowActivateEventHandler = new _EProjectApp2_WindowActivateEventHandler(OnWindowActivate);
+			m_applicationBeforeCloseEventHandler = new _EProjectApp2_ApplicationBeforeCloseEventHandler(OnApplicationBeforeClose);
+
+			m_openDocumentHandler = new OfficeKeyboardHook.OfficeShortcutEventHandler(OnDocumentOpen);
+			m_saveDocumentHandler = new OfficeKeyboardHook.OfficeShortcutEventHandler(OnDocumentSave);
+			m_saveAsDocumentHandler = new OfficeKeyboardHook.OfficeShortcutEventHandler(OnDocumentSaveAs);
+			m_keyboardHook = new OfficeKeyboardHook(GetAppCommandBar);
+
+			EnableEvents(true);
+		}
+	}
+
 	protected override void EnableEvents(bool state)
 	{
 		using (ScopesLogger logger = new ScopesLogger())
@@ -823,23 +855,31 @@ internal class MSProjectEventsProcessor : EventsProcessor
 				return;
 			}
 
-			// The path is compared without regard to case against the saved path, but compared
-			// exactly against the active project, so the scheduled close only runs while that
-			// document is still in front.
-			if( m_documentPathToCloseAfterSave != null
-				&& m_documentPathToCloseAfterSave.ToLower() == documentPath.ToLower() 
-				&& m_documentPathToCloseAfterSave == m_application.ActiveProject.FullName )
-			{
-				ScopesLogger.WriteTrace("Document should be closed");
-				m_documentPathToCloseAfterSave = null;
-
-				if( m_application.ActiveProject.Saved )
-					m_application.ActiveWindow.Close();
-				else ScopesLogger.WriteTrace("Document cannot be closed because not saved");
-			}
+			CloseAfterSave(documentPath);
 
 			UpdateRibbonCtls();
 			logger.ContextInfo("Document saved: " + documentPath);
+		}
+	}
+
+	/// <summary>
+	/// Runs the close scheduled for this document, once its save or Save As is reported
+	/// </summary>
+	private void CloseAfterSave(string documentPath)
+	{
+		// The path is compared without regard to case against the saved path, but compared
+		// exactly against the active project, so the scheduled close only runs while that
+		// document is still in front.
+		if( m_documentPathToCloseAfterSave != null
+			&& m_documentPathToCloseAfterSave.ToLower() == documentPath.ToLower() 
+			&& m_documentPathToCloseAfterSave == m_application.ActiveProject.FullName )
+		{
+			ScopesLogger.WriteTrace("Document should be closed");
+			m_documentPathToCloseAfterSave = null;
+
+			if( m_application.ActiveProject.Saved )
+				m_application.ActiveWindow.Close();
+			else ScopesLogger.WriteTrace("Document cannot be closed because not saved");
 		}
 	}
 
@@ -865,6 +905,8 @@ internal class MSProjectEventsProcessor : EventsProcessor
 					return;
 				}
 			}
+
+			CloseAfterSave(documentPath);
 
 			UpdateRibbonCtls();
 			logger.ContextInfo("Document saved as: " + documentPath);
@@ -1005,8 +1047,11 @@ internal class MSProjectEventsProcessor : EventsProcessor
 				//Stop timer
 				m_timer.Stop();
 
+				List<string> openProjects = new List<string>();
 				foreach (Microsoft.Office.Interop.MSProject.Project doc in m_application.Projects)
 				{
+					openProjects.Add(doc.FullName.ToLower());
+
 					//Process documents to be reported as saved
 					for (int i = 0; i < m_documentsToReportSaved.Count; ++i)
 					{
@@ -1038,8 +1083,15 @@ internal class MSProjectEventsProcessor : EventsProcessor
 							{
 								if (NativeMethods.IsWindowEnabled(m_documentsToReportSavedAs[i].hWnd))
 								{
-									//Try to get read permissions
-									FileStream fs = File.Open(origPath, FileMode.Open, FileAccess.ReadWrite, FileShare.Read);
+									//Try to get read permissions; while the original is held, try again on the next tick
+									FileStream fs = null;
+									try
+									{
+										fs = File.Open(origPath, FileMode.Open, FileAccess.Read, FileShare.Read);
+									}
+									catch (IOException)
+									{
+									}
 									if (null != fs)
 									{
 										//if succeeded, file was saved
@@ -1054,6 +1106,11 @@ internal class MSProjectEventsProcessor : EventsProcessor
 						}
 					}
 				}
+
+				// Saved and Save As entries of a file that is not an open project (closed, or an export) can
+				// never be reported; they are dropped so that the timer can stop.
+				m_documentsToReportSaved.RemoveAll(fi => !openProjects.Contains(fi.fileName.ToLower()));
+				m_documentsToReportSavedAs.RemoveAll(fi => !openProjects.Contains(fi.fileName.ToLower()));
 
 				//Process documents to be reported as closed
 				for (int i = 0; i < m_documentsToReportClosed.Count; ++i)
