@@ -1,14 +1,16 @@
 // Stand-in for Outlook (Microsoft.Office.Interop.Outlook): a plain stand-in of the host program with only the members
 // the add-in calls, written from those calls, plus what a host needs to drive it. Not the real interop assembly.
 // Items are plain objects; SaveAs writes a real text file, Attachments.Add reads a real file and Attachment.SaveAsFile
-// writes it back. Windows (inspectors, explorers) raise their events when the host opens, activates, selects in or
-// closes them.
+// writes it back; an inspector edits its item's body in a Word document. Windows (inspectors, explorers) raise their
+// events when the host opens, activates, selects in or closes them, and each has a hidden form whose handle owns the
+// message boxes shown over it.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Windows.Forms;
 
 namespace Microsoft.Office.Interop.Outlook
 {
@@ -43,28 +45,37 @@ namespace Microsoft.Office.Interop.Outlook
                 return;
             m_active = Inspectors.Count > 0 ? (object)Inspectors[Inspectors.Count] : Explorers.Count > 0 ? Explorers[Explorers.Count] : null;
         }
+    }
 
-        // Outlook's own commands, run by the host where a callback leaves cancelDefault false.
+    /// <summary>What inspectors and explorers share: activation, closing and a window handle.</summary>
+    public abstract class OutlookWindow : IWin32Window
+    {
+        readonly Application m_application;
+        Form m_form;
 
-        /// <summary>Open: reads an item file written by SaveAs (or any text file) and shows it in an inspector.</summary>
-        public InspectorClass OpenItem(string path)
+        internal OutlookWindow(Application application) { m_application = application; }
+
+        public event Action Activated;
+        public event Action Closed;
+
+        /// <summary>The handle of the window's hidden form, made when first asked for.</summary>
+        public IntPtr Handle { get { return (m_form = m_form ?? new Form()).Handle; } }
+
+        public void Activate()
         {
-            return Inspectors.Add(OutlookItem.Read(path));
+            m_application.m_active = this;
+            Activated?.Invoke();
         }
 
-        public void SaveItem() { ActiveItem()?.Save(); }
-
-        public void SaveItemAs(string path) { ActiveItem()?.SaveAs(path, OlSaveAsType.olMSG); }
-
-        public void CloseItem() { (m_active as InspectorClass)?.Close(); }
-
-        OutlookItem ActiveItem()
+        /// <summary>Raises Closed, then removes the window.</summary>
+        public void Close()
         {
-            if (m_active is InspectorClass inspector)
-                return inspector.CurrentItem as OutlookItem;
-            if (m_active is ExplorerClass explorer && explorer.Selection.Count == 1)
-                return explorer.Selection[1] as OutlookItem;
-            return null;
+            Closed?.Invoke();
+            if (this is InspectorClass inspector)
+                m_application.Inspectors.List.Remove(inspector);
+            else
+                m_application.Explorers.List.Remove((ExplorerClass)this);
+            m_application.WindowClosed(this);
         }
     }
 
@@ -75,32 +86,13 @@ namespace Microsoft.Office.Interop.Outlook
     }
 
     /// <summary>A window showing one item. The host opens it with Application.Inspectors.Add.</summary>
-    public class InspectorClass : Inspector
+    public class InspectorClass : OutlookWindow, Inspector
     {
-        readonly Application m_application;
-
-        internal InspectorClass(Application application, object item) { m_application = application; CurrentItem = item; }
+        internal InspectorClass(Application application, object item) : base(application) { CurrentItem = item; }
 
         public object CurrentItem { get; }
-        /// <summary>The item body's editor; the host sets it (a Word document) when the item is edited in Word.</summary>
-        public object WordEditor { get; set; }
-
-        public event Action Activated;
-        public event Action Closed;
-
-        public void Activate()
-        {
-            m_application.m_active = this;
-            Activated?.Invoke();
-        }
-
-        /// <summary>Raises Closed, then removes the inspector.</summary>
-        public void Close()
-        {
-            Closed?.Invoke();
-            m_application.Inspectors.List.Remove(this);
-            m_application.WindowClosed(this);
-        }
+        /// <summary>The Word document in which the item's body is edited.</summary>
+        public object WordEditor { get { return (CurrentItem as OutlookItem)?.Editor(); } }
     }
 
     /// <summary>The open inspectors, 1-based; one inspector per item.</summary>
@@ -139,17 +131,13 @@ namespace Microsoft.Office.Interop.Outlook
     }
 
     /// <summary>A folder window. The host opens it with Application.Explorers.Add and selects items in it.</summary>
-    public class ExplorerClass : Explorer
+    public class ExplorerClass : OutlookWindow, Explorer
     {
-        readonly Application m_application;
-
-        internal ExplorerClass(Application application) { m_application = application; }
+        internal ExplorerClass(Application application) : base(application) { }
 
         public Selection Selection { get; } = new Selection();
 
         public event Action SelectionChange;
-        public event Action Activated;
-        public event Action Closed;
 
         /// <summary>Replaces the selection and raises SelectionChange.</summary>
         public void Select(params object[] items)
@@ -157,20 +145,6 @@ namespace Microsoft.Office.Interop.Outlook
             Selection.List.Clear();
             Selection.List.AddRange(items);
             SelectionChange?.Invoke();
-        }
-
-        public void Activate()
-        {
-            m_application.m_active = this;
-            Activated?.Invoke();
-        }
-
-        /// <summary>Raises Closed, then removes the explorer.</summary>
-        public void Close()
-        {
-            Closed?.Invoke();
-            m_application.Explorers.List.Remove(this);
-            m_application.WindowClosed(this);
         }
     }
 
@@ -235,12 +209,12 @@ namespace Microsoft.Office.Interop.Outlook
         internal readonly List<Attachment> List = new List<Attachment>();
 
         public int Count { get { return List.Count; } }
-        public Attachment this[object Index] { get { return List[Convert.ToInt32(Index) - 1]; } }
 
-        /// <summary>Attaches the file at Source (a path); DisplayName defaults to the file name. Type and Position are ignored.</summary>
+        /// <summary>Attaches the file at Source (a path, read up to the first NUL); DisplayName defaults to the
+        /// file name. Type and Position are ignored.</summary>
         public Attachment Add(object Source, object Type, object Position, object DisplayName)
         {
-            Attachment attachment = new Attachment((string)Source, DisplayName as string);
+            Attachment attachment = new Attachment(((string)Source).Split('\0')[0], DisplayName as string);
             List.Add(attachment);
             return attachment;
         }
@@ -250,68 +224,48 @@ namespace Microsoft.Office.Interop.Outlook
 
     /// <summary>
     /// What the item types share: a subject, a body and SaveAs, which writes the item as text with an
-    /// "Item:", "Format:" and "Subject:" header, one "Attachment:" line per attachment, a blank line and the body.
+    /// "Item:", "Format:" and "Subject:" header, one "Attachment:" line per attachment the format holds, a blank
+    /// line and the body.
     /// </summary>
     public abstract class OutlookItem
     {
+        string m_body = "";
+        Microsoft.Office.Interop.Word.Document m_editor;
+
         public string Subject { get; set; } = "";
-        public string Body { get; set; } = "";
-        /// <summary>The file the item was opened from, which Save writes; null for a new item.</summary>
-        public string FullName { get; private set; }
-        public bool Saved { get; private set; }
+        /// <summary>The text of the item's Word editor once it has one.</summary>
+        public string Body { get { return m_editor != null ? m_editor.Text : m_body; } set { if (m_editor != null) m_editor.Text = value; else m_body = value; } }
 
         internal virtual IEnumerable<Attachment> AttachmentList { get { return new Attachment[0]; } }
 
-        /// <summary>The formats this item type accepts besides the common ones.</summary>
-        protected virtual OlSaveAsType[] ExtraFormats { get { return new OlSaveAsType[0]; } }
+        /// <summary>The formats this item type can be written in.</summary>
+        protected virtual bool Takes(OlSaveAsType format) { return format <= OlSaveAsType.olMHTML; }
 
-        /// <summary>Type is an OlSaveAsType, its int value, or Missing (olMSG). A format the item does not take throws.</summary>
+        /// <summary>Type is an OlSaveAsType, its int value, or Missing (olMSG). A format the item does not take throws;
+        /// the calendar formats leave the attachments out.</summary>
         public void SaveAs(string Path, object Type)
         {
             OlSaveAsType format = Type == null || Type is System.Reflection.Missing ? OlSaveAsType.olMSG : (OlSaveAsType)Convert.ToInt32(Type);
-            if (format > OlSaveAsType.olMHTML && Array.IndexOf(ExtraFormats, format) < 0)
+            if (!Takes(format))
                 throw new COMException("The item cannot be saved in the format " + format + ".");
             StringBuilder text = new StringBuilder();
             text.Append("Item: ").Append(GetType().Name).Append("\r\nFormat: ").Append(format).Append("\r\nSubject: ").Append(Subject).Append("\r\n");
-            foreach (Attachment attachment in AttachmentList)
-                text.Append("Attachment: ").Append(attachment.DisplayName).Append("\r\n");
+            if (format != OlSaveAsType.olICal && format != OlSaveAsType.olVCal)
+                foreach (Attachment attachment in AttachmentList)
+                    text.Append("Attachment: ").Append(attachment.DisplayName).Append("\r\n");
             text.Append("\r\n").Append(Body);
             File.WriteAllText(Path, text.ToString());
-            if (Path == FullName)
-                Saved = true;
         }
 
-        /// <summary>Writes the item back to the file it was opened from, if any, and sets Saved.</summary>
-        public void Save()
+        /// <summary>The body's Word editor, made and activated when first asked for.</summary>
+        internal Microsoft.Office.Interop.Word.Document Editor()
         {
-            if (FullName != null)
-                SaveAs(FullName, OlSaveAsType.olMSG);
-            Saved = true;
-        }
-
-        /// <summary>Reads an item file; a file without an "Item:" header becomes a mail item whose body is the whole text.</summary>
-        internal static OutlookItem Read(string path)
-        {
-            string[] lines = File.ReadAllLines(path);
-            OutlookItem item = new MailItem();
-            int body = 0;
-            if (lines.Length > 0 && lines[0].StartsWith("Item: "))
+            if (m_editor == null)
             {
-                System.Type type = typeof(OutlookItem).Assembly.GetType(typeof(OutlookItem).Namespace + "." + lines[0].Substring(6));
-                if (type != null && typeof(OutlookItem).IsAssignableFrom(type) && !type.IsAbstract)
-                    item = (OutlookItem)Activator.CreateInstance(type);
-                while (body < lines.Length && lines[body].Length > 0)
-                {
-                    if (lines[body].StartsWith("Subject: "))
-                        item.Subject = lines[body].Substring(9);
-                    body++;
-                }
-                body++;
+                m_editor = new Microsoft.Office.Interop.Word.Document(new Microsoft.Office.Interop.Word.Application(), "", m_body, false, false);
+                m_editor.Activate();
             }
-            item.Body = body < lines.Length ? string.Join("\r\n", lines, body, lines.Length - body) : "";
-            item.FullName = path;
-            item.Saved = true;
-            return item;
+            return m_editor;
         }
     }
 
@@ -325,11 +279,11 @@ namespace Microsoft.Office.Interop.Outlook
     public class MailItem : AttachableItem { }
     public class AppointmentItem : AttachableItem
     {
-        protected override OlSaveAsType[] ExtraFormats { get { return new[] { OlSaveAsType.olICal, OlSaveAsType.olVCal }; } }
+        protected override bool Takes(OlSaveAsType format) { return base.Takes(format) || format == OlSaveAsType.olICal || format == OlSaveAsType.olVCal; }
     }
     public class ContactItem : AttachableItem
     {
-        protected override OlSaveAsType[] ExtraFormats { get { return new[] { OlSaveAsType.olVCard }; } }
+        protected override bool Takes(OlSaveAsType format) { return base.Takes(format) || format == OlSaveAsType.olVCard; }
     }
     public class DistListItem : AttachableItem { }
     public class DocumentItem : AttachableItem { }
@@ -344,7 +298,11 @@ namespace Microsoft.Office.Interop.Outlook
     public class TaskRequestAcceptItem : AttachableItem { }
     public class TaskRequestDeclineItem : AttachableItem { }
     public class TaskRequestUpdateItem : AttachableItem { }
-    public class NoteItem : OutlookItem { }
+    /// <summary>A note has no form, so it cannot be written as a template.</summary>
+    public class NoteItem : OutlookItem
+    {
+        protected override bool Takes(OlSaveAsType format) { return base.Takes(format) && format != OlSaveAsType.olTemplate; }
+    }
 
     /// <summary>Hidden storage in a folder: attachments only, no subject, never saved as a file.</summary>
     public class StorageItem
