@@ -52,6 +52,25 @@ namespace PWOfficeAddInImpl
             }
         }
 
+        /// <summary>
+        /// A host that InitializeApplication refuses stops here, so the next processor is tried.
+        /// New inspector and explorer windows then get their wrappers.
+        /// </summary>
+        protected override void Initialize(object officeApplication, OfficeConnectorBase parent, object addInObject)
+        {
+            using (new ScopesLogger())
+            {
+                InitializeApplication(officeApplication);
+
+                base.Initialize(officeApplication, parent, addInObject);
+
+                m_inspectors = m_application.Inspectors;
+                m_inspectors.NewInspector += new NewInspectorEventHandler(OnNewInspector);
+                m_explorers = m_application.Explorers;
+                m_explorers.NewExplorer += new NewExplorerEventHandler(OnNewExplorer);
+            }
+        }
+
         public override bool IsAnyPWDocumentOpened()
         {
             return true;

@@ -10,6 +10,19 @@ namespace PWOfficeAddInImpl
             {
                 m_explorer = explorer;
                 m_connector = connector;
+                m_explorer.SelectionChange += OnSelectionChange;
+                m_explorer.Closed += OnCloseExplorer;
+                s_explorerWrappers.Add(this);
+            }
+
+            void OnCloseExplorer()
+            {
+                using (new ScopesLogger())
+                {
+                    m_explorer.SelectionChange -= OnSelectionChange;
+                    m_explorer.Closed -= OnCloseExplorer;
+                    s_explorerWrappers.Remove(this);
+                }
             }
         }
     }
