@@ -335,11 +335,7 @@ namespace PWOfficeAddInImpl
                     }
                 }
 
-                try
-                {
-                    itemWrapper.SaveAs(filePath, outlookFormat);
-                }
-                catch (System.Exception)
+                if (!itemWrapper.SaveAs(filePath, outlookFormat))
                 {
                     // in case target doesn't support the format selected 
                     outlookFormat = OlSaveAsType.olTXT;
@@ -1428,7 +1424,7 @@ namespace PWOfficeAddInImpl
                 if (m_application.ActiveWindow() == null)
                     return new EventsProcessor.AppWindow(0);
 
-                return new EventsProcessor.AppWindow((int)m_application.ActiveWindow());
+                return new EventsProcessor.AppWindow((int)((IWin32Window)m_application.ActiveWindow()).Handle);
             }
         }
 
