@@ -52,6 +52,25 @@ namespace PWOfficeAddInImpl
             }
         }
 
+        /// <summary>
+        /// A host that InitializeApplication refuses stops here, so the next processor is tried.
+        /// New inspector and explorer windows then get their wrappers.
+        /// </summary>
+        protected override void Initialize(object officeApplication, OfficeConnectorBase parent, object addInObject)
+        {
+            using (new ScopesLogger())
+            {
+                InitializeApplication(officeApplication);
+
+                base.Initialize(officeApplication, parent, addInObject);
+
+                m_inspectors = m_application.Inspectors;
+                m_inspectors.NewInspector += new NewInspectorEventHandler(OnNewInspector);
+                m_explorers = m_application.Explorers;
+                m_explorers.NewExplorer += new NewExplorerEventHandler(OnNewExplorer);
+            }
+        }
+
         public override bool IsAnyPWDocumentOpened()
         {
             return true;
@@ -316,11 +335,7 @@ namespace PWOfficeAddInImpl
                     }
                 }
 
-                try
-                {
-                    itemWrapper.SaveAs(filePath, outlookFormat);
-                }
-                catch (System.Exception)
+                if (!itemWrapper.SaveAs(filePath, outlookFormat))
                 {
                     // in case target doesn't support the format selected 
                     outlookFormat = OlSaveAsType.olTXT;
@@ -1409,7 +1424,7 @@ namespace PWOfficeAddInImpl
                 if (m_application.ActiveWindow() == null)
                     return new EventsProcessor.AppWindow(0);
 
-                return new EventsProcessor.AppWindow((int)m_application.ActiveWindow());
+                return new EventsProcessor.AppWindow((int)((IWin32Window)m_application.ActiveWindow()).Handle);
             }
         }
 
