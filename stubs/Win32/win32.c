@@ -1,8 +1,8 @@
 /* Stand-in for the Windows calls of the add-in (user32, kernel32) and its native logger, for Mono on
- * Linux: a plain stand-in, not Windows. There are no windows and no keyboard: window searches find
- * none but the top-level windows made by CreateWindowEx, by class, the foreground window is 0, no
- * window is disabled, hooks and message windows get handles but never receive messages. WriteLogMessage appends "severity message" lines to the file named by the
- * ADDIN_LOG setting, and writes nothing when it is unset. Built into libuser32.so, libkernel32.so and
+ * Linux: a plain stand-in, not Windows. There is no keyboard and no real window: window searches find
+ * only the top-level windows made by CreateWindowEx, by class; the foreground window is 0, no window is
+ * disabled, hooks and message windows get handles but never receive messages. WriteLogMessage appends
+ * "severity message" lines to the file named by the ADDIN_LOG setting, and writes nothing when unset. Built into libuser32.so, libkernel32.so and
  * libpwofficelogger.so, which Mono loads for the DllImports of NativeMethods. */
 #include <stdint.h>
 #include <stdio.h>
