@@ -27,7 +27,7 @@ namespace PWOfficeAddIn.Tests
             Environment.SetEnvironmentVariable("DMS_CULTURE", null);
             // Every recent list is emptied; its key stays, as Mono writes a changed key back to disk a few
             // seconds later, which races a removal of the keys.
-            using (RegistryKey lists = Registry.CurrentUser.CreateSubKey(@"Software\Bentley\PWOfficeMRU"))
+            using (RegistryKey lists = Registry.CurrentUser.CreateSubKey(PWOfficeAddInImpl.ProjectWiseMRUList.REG_NAME_ROOT))
                 foreach (string name in lists.GetSubKeyNames())
                     using (RegistryKey list = lists.OpenSubKey(name, true))
                         foreach (string value in list.GetValueNames())
