@@ -52,12 +52,48 @@ namespace PWOfficeAddIn.Tests
             return relative;
         }
 
-        /// <summary>Lets the add-in's timers run until the condition holds (at most a few seconds).</summary>
-        protected static bool Until(OfficeHost host, Func<bool> condition)
+        /// <summary>Lets the add-in's timers run until the condition holds or the time is up.</summary>
+        protected static bool Until(OfficeHost host, Func<bool> condition, int milliseconds = 5000)
         {
-            for (int i = 0; i < 100 && !condition(); i++)
-                host.Pump(50);
-            return condition();
+            for (DateTime end = DateTime.Now.AddMilliseconds(milliseconds); !condition(); host.Pump(50))
+                if (DateTime.Now > end)
+                    return false;
+            return true;
+        }
+
+        /// <summary>Runs the action with the user's setting that skips Office's Save As place (so that Save of a new
+        /// or read-only document is the add-in's Save As); the setting is put back afterwards.</summary>
+        protected static void WithoutBackstage(Action action)
+        {
+            using (RegistryKey general = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Office\16.0\Common\General"))
+            {
+                object before = general.GetValue("SkipOpenAndSaveAsPlace");
+                general.SetValue("SkipOpenAndSaveAsPlace", 1);
+                try { action(); }
+                finally
+                {
+                    if (before == null)
+                        general.DeleteValue("SkipOpenAndSaveAsPlace", false);
+                    else
+                        general.SetValue("SkipOpenAndSaveAsPlace", before);
+                }
+            }
+        }
+
+        /// <summary>Runs Host.exe as users run it, in a process of its own (an unload in this process would break the
+        /// later loads); the store is this test's. Returns what it printed.</summary>
+        protected static string RunHost(string arguments, params string[] settings)
+        {
+            var start = new System.Diagnostics.ProcessStartInfo("mono", "\"" + typeof(OfficeHost).Assembly.Location + "\" " + arguments)
+                { UseShellExecute = false, RedirectStandardOutput = true };
+            foreach (string setting in settings)
+                start.EnvironmentVariables[setting.Split('=')[0]] = setting.Substring(setting.IndexOf('=') + 1);
+            using (var host = System.Diagnostics.Process.Start(start))
+            {
+                string output = host.StandardOutput.ReadToEnd();
+                host.WaitForExit();
+                return output;
+            }
         }
 
         protected string Stored(string relative) { return File.ReadAllText(Path.Combine(Store, relative)); }

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Host;
@@ -22,35 +21,6 @@ namespace PWOfficeAddIn.Tests
             host.Integrator.Answers.Enqueue(relative);
             host.Click("FileOpen");
             return host;
-        }
-
-        /// <summary>Lets the timers run until the condition holds or the time is up.</summary>
-        static bool PumpUntil(OfficeHost host, Func<bool> done, int milliseconds = 3000)
-        {
-            for (DateTime end = DateTime.Now.AddMilliseconds(milliseconds); !done(); host.Pump(50))
-                if (DateTime.Now > end)
-                    return false;
-            return true;
-        }
-
-        /// <summary>Runs the action with the user's setting that skips the backstage on Save (so that Save of an
-        /// untitled or read-only workbook is the add-in's Save As); the setting is put back afterwards.</summary>
-        static void WithoutBackstage(Action action)
-        {
-            const string key = @"Software\Microsoft\Office\16.0\Common\General";
-            using (RegistryKey general = Registry.CurrentUser.CreateSubKey(key))
-            {
-                object before = general.GetValue("SkipOpenAndSaveAsPlace");
-                general.SetValue("SkipOpenAndSaveAsPlace", 1);
-                try { action(); }
-                finally
-                {
-                    if (before == null)
-                        general.DeleteValue("SkipOpenAndSaveAsPlace", false);
-                    else
-                        general.SetValue("SkipOpenAndSaveAsPlace", before);
-                }
-            }
         }
 
         [Fact]
@@ -125,7 +95,7 @@ namespace PWOfficeAddIn.Tests
             var host = Open("Reports/q1.xlsx");
             App(host).ActiveWorkbook.Text += " and more";
             host.Click("FileSave");
-            Assert.True(PumpUntil(host, () => Stored("Reports/q1.xlsx") == "Figures and more"));
+            Assert.True(Until(host, () => Stored("Reports/q1.xlsx") == "Figures and more"));
             Assert.True(CheckedOut("Reports/q1.xlsx"));
         }
 
@@ -169,7 +139,7 @@ namespace PWOfficeAddIn.Tests
             Assert.Equal("Figures", Stored("Reports/q2.xls"));
             Assert.Equal(Excel.XlFileFormat.xlExcel8, App(host).ActiveWorkbook.FileFormat);
             Assert.True(CheckedOut("Reports/q2.xls"));
-            Assert.True(PumpUntil(host, () => !CheckedOut("Reports/q1.xlsx")));
+            Assert.True(Until(host, () => !CheckedOut("Reports/q1.xlsx")));
         }
 
         [Fact]
@@ -193,7 +163,7 @@ namespace PWOfficeAddIn.Tests
             host.DialogAnswer(local);
             host.Click("FileSaveAs");
             Assert.Equal(new[] { local }, host.Documents());
-            Assert.True(PumpUntil(host, () => !CheckedOut("Reports/q1.xlsx")));
+            Assert.True(Until(host, () => !CheckedOut("Reports/q1.xlsx")));
         }
 
         [Fact]
@@ -202,7 +172,7 @@ namespace PWOfficeAddIn.Tests
             var host = Open("Reports/q1.xlsx");
             host.Click("FileClose");
             Assert.Empty(host.Documents());
-            Assert.True(PumpUntil(host, () => !CheckedOut("Reports/q1.xlsx")));
+            Assert.True(Until(host, () => !CheckedOut("Reports/q1.xlsx")));
         }
 
         [Fact]
@@ -250,7 +220,7 @@ namespace PWOfficeAddIn.Tests
             host.Click("InsertObjectFromPW");
             Assert.Equal(WorkingCopy("Reports/data.xlsx"), ((Excel.Worksheet)App(host).ActiveSheet).Shapes[1].SourceFile);
             Assert.Equal(2, host.Documents().Count());
-            Assert.True(PumpUntil(host, () => host.Documents().SequenceEqual(new[] { WorkingCopy("Reports/q1.xlsx") })));
+            Assert.True(Until(host, () => host.Documents().SequenceEqual(new[] { WorkingCopy("Reports/q1.xlsx") })));
         }
 
         [Fact]
@@ -315,7 +285,7 @@ namespace PWOfficeAddIn.Tests
         {
             var host = Load("excel");
             Assert.DoesNotContain("InsertPictureFromPW", host.Ribbon.Invalidated);
-            Assert.True(PumpUntil(host, () => host.Ribbon.Invalidated.Contains("InsertPictureFromPW")));
+            Assert.True(Until(host, () => host.Ribbon.Invalidated.Contains("InsertPictureFromPW")));
         }
 
         [Fact]
@@ -328,7 +298,7 @@ namespace PWOfficeAddIn.Tests
             host.Pump(500);
             Assert.Empty(host.Documents());
             App(host).ShowActivationDialog(false);
-            Assert.True(PumpUntil(host, () => host.Documents().SequenceEqual(new[] { WorkingCopy("Reports/q1.xlsx") })));
+            Assert.True(Until(host, () => host.Documents().SequenceEqual(new[] { WorkingCopy("Reports/q1.xlsx") })));
             Assert.True(CheckedOut("Reports/q1.xlsx"));
         }
 
@@ -340,7 +310,7 @@ namespace PWOfficeAddIn.Tests
             File.WriteAllText(copy, "Copy");
             var host = Load("excel");
             host.Automation(copy);
-            Assert.True(PumpUntil(host, () => App(host).HasQuit, 15000));
+            Assert.True(Until(host, () => App(host).HasQuit, 15000));
             Assert.Empty(host.Documents());
         }
 
@@ -348,15 +318,7 @@ namespace PWOfficeAddIn.Tests
         public void UnloadClosesTheWorkbooksWithoutSaving()
         {
             AddDocument("Reports/q1.xlsx", "Figures");
-            var start = new ProcessStartInfo("mono", "\"" + typeof(OfficeHost).Assembly.Location + "\" excel answer:Reports/q1.xlsx click:FileOpen \"edit: more\"")
-                { UseShellExecute = false, RedirectStandardOutput = true };
-            start.EnvironmentVariables["DMS_STORE"] = Store;
-            string output;
-            using (Process process = Process.Start(start))
-            {
-                output = process.StandardOutput.ReadToEnd();
-                process.WaitForExit();
-            }
+            string output = RunHost("excel answer:Reports/q1.xlsx click:FileOpen \"edit: more\"");
             Assert.Contains("Documents open in excel: " + WorkingCopy("Reports/q1.xlsx"), output);
             Assert.Equal("Figures", File.ReadAllText(WorkingCopy("Reports/q1.xlsx")));
             // Under Mono the unload stops at the first release of an Office object.

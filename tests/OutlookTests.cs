@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Host;
@@ -174,21 +173,10 @@ namespace PWOfficeAddIn.Tests
         [Fact]
         public void TheAdministratorsSwitchDisablesTheButtonsAndTheAddInUnloads()
         {
-            string directory = Path.GetDirectoryName(typeof(OfficeHost).Assembly.Location);
-            var start = new ProcessStartInfo("mono", "Host.exe outlook \"folder:MailItem|Plans\" state:MailItemSaveToPW show:PWAdminOff")
-            {
-                WorkingDirectory = directory, UseShellExecute = false, RedirectStandardOutput = true
-            };
-            start.EnvironmentVariables["DMS_STORE"] = Store;
-            start.EnvironmentVariables["DMS_GENERAL_OFF"] = "1";
-            using (Process host = Process.Start(start))
-            {
-                string output = host.StandardOutput.ReadToEnd();
-                host.WaitForExit();
-                Assert.Contains("state:MailItemSaveToPW -> False", output);
-                Assert.Contains("PWAdminOff Visible: True", output);
-                Assert.Contains("The add-in was unloaded.", output);
-            }
+            string output = RunHost("outlook \"folder:MailItem|Plans\" state:MailItemSaveToPW show:PWAdminOff", "DMS_GENERAL_OFF=1");
+            Assert.Contains("state:MailItemSaveToPW -> False", output);
+            Assert.Contains("PWAdminOff Visible: True", output);
+            Assert.Contains("The add-in was unloaded.", output);
         }
 
         [Fact]

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -23,13 +22,6 @@ namespace PWOfficeAddIn.Tests
         }
 
         static PowerPoint.Application App(OfficeHost host) { return host.App<PowerPoint.Application>(); }
-
-        /// <summary>Lets the add-in's timer and worker threads run until the condition holds (at most 5 s).</summary>
-        static void WaitFor(OfficeHost host, Func<bool> done)
-        {
-            for (DateTime end = DateTime.Now.AddSeconds(5); !done() && DateTime.Now < end; )
-                host.Pump(50);
-        }
 
         static object Click(OfficeHost host, string id, params string[] answers)
         {
@@ -60,7 +52,7 @@ namespace PWOfficeAddIn.Tests
             var host = Load();
             host.Integrator.RequestOpen(PWIntegratorClass.IdOf("Decks/q2.pptx"), true);
             Assert.Empty(host.Documents());
-            WaitFor(host, () => host.Documents().Any());
+            Until(host, () => host.Documents().Any());
             Assert.Equal(MsoTriState.msoTrue, App(host).ActivePresentation.ReadOnly);
             Assert.False(CheckedOut("Decks/q2.pptx"));
         }
@@ -71,17 +63,17 @@ namespace PWOfficeAddIn.Tests
             var host = Load();
             Click(host, "FileOpen", "Decks/q1.pptx");
             host.Click("FileClose");
-            WaitFor(host, () => !CheckedOut("Decks/q1.pptx"));
+            Until(host, () => !CheckedOut("Decks/q1.pptx"));
             host.Click("PWMRUdynMenu");
             host.Click("MRUItem_0");
-            WaitFor(host, () => host.Documents().Any());
+            Until(host, () => host.Documents().Any());
             Assert.True(CheckedOut("Decks/q1.pptx"));
 
             host.Click("FileClose");
-            WaitFor(host, () => !CheckedOut("Decks/q1.pptx"));
+            Until(host, () => !CheckedOut("Decks/q1.pptx"));
             Assert.Equal("q1.pptx", host.Get("itm_1", "getLabel"));
             host.Click("itm_1");
-            WaitFor(host, () => host.Documents().Any());
+            Until(host, () => host.Documents().Any());
             Assert.True(CheckedOut("Decks/q1.pptx"));
         }
 
@@ -132,7 +124,7 @@ namespace PWOfficeAddIn.Tests
             Click(host, "FileOpen", "Decks/q1.pptx");
             Edit(host, " and more");
             Assert.Equal(false, host.Click("FileSave"));
-            WaitFor(host, () => Stored("Decks/q1.pptx") == "Slides and more");
+            Until(host, () => Stored("Decks/q1.pptx") == "Slides and more");
             Assert.Equal("Slides and more", Stored("Decks/q1.pptx"));
             Assert.True(CheckedOut("Decks/q1.pptx"));
         }
@@ -144,12 +136,12 @@ namespace PWOfficeAddIn.Tests
             host.Click("FileNew");
             Edit(host, " new");
             Click(host, "FileSaveAs", "Decks/new.pptx");
-            WaitFor(host, () => Stored("Decks/new.pptx") != "");
+            Until(host, () => Stored("Decks/new.pptx") != "");
             Assert.Equal("Presentation1\n new", Stored("Decks/new.pptx"));
             host.Pump(200); // the SaveAs thread turns the events back on
 
             Click(host, "FileSaveAs", "Decks/new.pdf");
-            WaitFor(host, () => !CheckedOut("Decks/new.pdf"));
+            Until(host, () => !CheckedOut("Decks/new.pdf"));
             Assert.Equal("Presentation1\n new", Stored("Decks/new.pdf"));
             Assert.Equal(WorkingCopy("Decks/new.pptx"), App(host).ActivePresentation.FullName);
         }
@@ -161,7 +153,7 @@ namespace PWOfficeAddIn.Tests
             host.Click("FileNew");
             string tooLong = "Decks/" + new string('a', 240) + ".pptx";
             Click(host, "FileSaveAs", tooLong, "Decks/short.pptx");
-            WaitFor(host, () => host.Documents().Contains(WorkingCopy("Decks/short.pptx")));
+            Until(host, () => host.Documents().Contains(WorkingCopy("Decks/short.pptx")));
             Assert.Contains("too long", host.Messages.Single());
             Assert.False(File.Exists(Path.Combine(Store, tooLong)));
             Assert.True(File.Exists(Path.Combine(Store, "Decks/short.pptx")));
@@ -175,7 +167,7 @@ namespace PWOfficeAddIn.Tests
             string local = Path.Combine(Store, "local.pptx");
             App(host).DialogAnswers.Enqueue(local);
             Click(host, "FileSaveAs", "local");
-            WaitFor(host, () => !CheckedOut("Decks/q1.pptx"));
+            Until(host, () => !CheckedOut("Decks/q1.pptx"));
             Assert.Equal("Slides", File.ReadAllText(local));
             Assert.Equal(new[] { local }, host.Documents());
             Assert.False(CheckedOut("Decks/q1.pptx"));
@@ -189,7 +181,7 @@ namespace PWOfficeAddIn.Tests
             Edit(host, " new");
             host.Replies.Enqueue(DialogResult.Yes);
             Click(host, "FileClose", "Decks/new.pptx");
-            WaitFor(host, () => !host.Documents().Any() && !CheckedOut("Decks/new.pptx"));
+            Until(host, () => !host.Documents().Any() && !CheckedOut("Decks/new.pptx"));
             Assert.Empty(host.Documents());
             Assert.Equal("Presentation1\n new", Stored("Decks/new.pptx"));
             Assert.False(CheckedOut("Decks/new.pptx"));
@@ -217,7 +209,7 @@ namespace PWOfficeAddIn.Tests
             Click(host, "FileOpen", "Decks/q1.pptx");
             Assert.Equal(false, host.Click("FileClose"));
             Assert.Empty(host.Documents());
-            WaitFor(host, () => !CheckedOut("Decks/q1.pptx"));
+            Until(host, () => !CheckedOut("Decks/q1.pptx"));
             Assert.False(CheckedOut("Decks/q1.pptx"));
         }
 
@@ -261,7 +253,7 @@ namespace PWOfficeAddIn.Tests
             Click(host, "FileOpen", "Decks/q1.pptx");
             Assert.Equal(false, host.Get("PWIntegrationSwitch", "getEnabled"));
             host.Click("FileClose");
-            WaitFor(host, () => !CheckedOut("Decks/q1.pptx"));
+            Until(host, () => !CheckedOut("Decks/q1.pptx"));
             host.Click("PWIntegrationSwitch");
             Assert.Equal("Enable Integration", host.Get("PWIntegrationSwitch", "getLabel"));
             Assert.Contains("PW MS PPoint.16", File.ReadAllLines(Path.Combine(Store, ".dmsoff")));
@@ -324,7 +316,7 @@ namespace PWOfficeAddIn.Tests
             Click(host, "FileOpen", "Decks/q2.pptx");
             host.Click("FileClose");
             host.Click("FileClose");
-            WaitFor(host, () => !CheckedOut("Decks/q1.pptx") && !CheckedOut("Decks/q2.pptx"));
+            Until(host, () => !CheckedOut("Decks/q1.pptx") && !CheckedOut("Decks/q2.pptx"));
             Assert.False(CheckedOut("Decks/q1.pptx"));
             Assert.False(CheckedOut("Decks/q2.pptx"));
         }
@@ -343,7 +335,7 @@ namespace PWOfficeAddIn.Tests
             };
             host.Integrator.RequestOpen(PWIntegratorClass.IdOf("Decks/q1.pptx"), false);
             host.Integrator.RequestOpen(PWIntegratorClass.IdOf("Decks/q2.pptx"), false);
-            WaitFor(host, () => opened.Count == 3);
+            Until(host, () => opened.Count == 3);
             Assert.Equal(new[] { "q1.pptx", "q2.pptx", "q3.pptx" }, opened);
         }
 
@@ -354,7 +346,7 @@ namespace PWOfficeAddIn.Tests
             App(host).DisplayAlerts = (PowerPoint.PpAlertLevel)1;
             host.Integrator.RequestOpen(PWIntegratorClass.IdOf("Decks/q1.pptx"), false);
             File.Delete(WorkingCopy("Decks/q1.pptx"));
-            WaitFor(host, () => host.Messages.Any());
+            Until(host, () => host.Messages.Any());
             Assert.Contains("could not open", host.Messages.Single());
             Assert.Empty(host.Documents());
             Assert.Equal((PowerPoint.PpAlertLevel)1, App(host).DisplayAlerts);
@@ -369,14 +361,14 @@ namespace PWOfficeAddIn.Tests
             host.Click("FileNew");
             App(host).ActivePresentation.Final = true;
             Click(host, "FileSaveAs", "Decks/final.pptx");
-            WaitFor(host, () => host.Messages.Any());
+            Until(host, () => host.Messages.Any());
             Assert.Contains("could not be saved", host.Messages.Single());
             host.Pump(200); // the SaveAs thread turns the events back on
 
             Click(host, "FileOpen", "Decks/q1.pptx");
             Edit(host, " more");
             host.Click("FileSave");
-            WaitFor(host, () => Stored("Decks/q1.pptx") == "Slides more");
+            Until(host, () => Stored("Decks/q1.pptx") == "Slides more");
             Assert.Equal("Slides more", Stored("Decks/q1.pptx"));
         }
 
@@ -391,7 +383,7 @@ namespace PWOfficeAddIn.Tests
             Edit(host, " new");
             host.Replies.Enqueue(DialogResult.Yes);
             Click(host, "FileClose", "Decks/new.pptx");
-            WaitFor(host, () => !host.Documents().Any());
+            Until(host, () => !host.Documents().Any());
             Assert.Empty(host.Documents());
         }
 
@@ -406,7 +398,7 @@ namespace PWOfficeAddIn.Tests
                 var host = Load();
                 host.Click("FileNew");
                 Click(host, "FileSaveAs", "Decks/");
-                WaitFor(host, () => host.Documents().Any(d => d != "Presentation1"));
+                Until(host, () => host.Documents().Any(d => d != "Presentation1"));
                 Assert.Equal(new[] { WorkingCopy("Decks/Presentation1.ppt") }, host.Documents());
             }
             finally
@@ -421,19 +413,7 @@ namespace PWOfficeAddIn.Tests
         public void UnloadingStopsAtTheFirstReleaseUnderMono()
         {
             AddDocument("Decks/q1.pptx", "Slides");
-            var start = new ProcessStartInfo("mono", "Host.exe powerpoint answer:Decks/q1.pptx click:FileOpen")
-            {
-                WorkingDirectory = Path.GetDirectoryName(typeof(OfficeHost).Assembly.Location),
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-            };
-            start.EnvironmentVariables["DMS_STORE"] = Store;
-            using (var host = Process.Start(start))
-            {
-                string output = host.StandardOutput.ReadToEnd();
-                host.WaitForExit();
-                Assert.Contains("Unloading stopped: ArgumentException: Value must be a Com object.", output);
-            }
+            Assert.Contains("Unloading stopped: ArgumentException: Value must be a Com object.", RunHost("powerpoint answer:Decks/q1.pptx click:FileOpen"));
             Assert.True(CheckedOut("Decks/q1.pptx"));
         }
     }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
@@ -121,19 +120,13 @@ namespace PWOfficeAddIn.Tests
             Assert.Equal("Tasks", Stored("Plans/build.mpp"));
 
             // A new project goes to the DMS dialog when Office is told to skip its Save As place.
-            const string general = @"HKEY_CURRENT_USER\Software\Microsoft\Office\16.0\Common\General";
-            Registry.SetValue(general, "SkipOpenAndSaveAsPlace", 1);
-            try
+            WithoutBackstage(() =>
             {
                 m_host.Click("FileNew");
                 App.ActiveProject.Text = "New plan";
                 m_host.Integrator.Answers.Enqueue("Plans/");
                 Assert.Equal(true, m_host.Click("FileSave"));
-            }
-            finally
-            {
-                Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Office\16.0\Common\General", true).DeleteValue("SkipOpenAndSaveAsPlace");
-            }
+            });
             Assert.Equal(WorkingCopy("Plans/Project1.mpp"), App.ActiveProject.FullName);
             m_host.Pump(400);
             Assert.Equal("New plan", Stored("Plans/Project1.mpp"));
@@ -294,18 +287,7 @@ namespace PWOfficeAddIn.Tests
         public void UnloadingClosesTheDmsProjectsWithoutSavingAndStopsAtTheFirstRelease()
         {
             AddDocument("Plans/a.mpp", "Tasks");
-            var start = new ProcessStartInfo("mono", "\"" + typeof(OfficeHost).Assembly.Location + "\" project answer:Plans/a.mpp click:FileOpen edit:x")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true
-            };
-            start.EnvironmentVariables["DMS_STORE"] = Store;
-            string output;
-            using (Process host = Process.Start(start))
-            {
-                output = host.StandardOutput.ReadToEnd();
-                host.WaitForExit();
-            }
+            string output = RunHost("project answer:Plans/a.mpp click:FileOpen edit:x");
             Assert.Contains("Documents open in project: " + WorkingCopy("Plans/a.mpp"), output);
             Assert.Contains("Unloading stopped: ArgumentException: Value must be a Com object.", output);
             Assert.Equal("Tasks", File.ReadAllText(WorkingCopy("Plans/a.mpp")));

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -24,14 +23,6 @@ namespace PWOfficeAddIn.Tests
         }
 
         static Visio.Document Active(OfficeHost host) { return host.App<Visio.Application>().ActiveDocument; }
-
-        /// <summary>Lets the add-in's timer run until the condition holds (at most 5 s).</summary>
-        static bool Eventually(OfficeHost host, Func<bool> condition)
-        {
-            for (int i = 0; i < 100 && !condition(); ++i)
-                host.Pump(50);
-            return condition();
-        }
 
         [Fact]
         public void OpenFromTheRibbonChecksTheDrawingOutAndListsItAsRecent()
@@ -64,7 +55,7 @@ namespace PWOfficeAddIn.Tests
         {
             OfficeHost host = Open();
             host.Click("FileClose");
-            Assert.True(Eventually(host, () => !CheckedOut("Plans/site.vsdx")));
+            Assert.True(Until(host, () => !CheckedOut("Plans/site.vsdx")));
 
             host.Click("PWMRUdynMenu");
             host.Click("MRUItem_0");
@@ -72,7 +63,7 @@ namespace PWOfficeAddIn.Tests
             Assert.True(CheckedOut("Plans/site.vsdx"));
 
             host.Click("FileClose");
-            Assert.True(Eventually(host, () => !CheckedOut("Plans/site.vsdx")));
+            Assert.True(Until(host, () => !CheckedOut("Plans/site.vsdx")));
             Assert.Equal("site.vsdx", host.Get("itm_1", "getLabel"));
             host.Click("itm_1");
             Assert.Equal(WorkingCopy("Plans/site.vsdx"), Active(host).FullName);
@@ -84,7 +75,7 @@ namespace PWOfficeAddIn.Tests
             OfficeHost host = Open();
             Active(host).Text += " and more";
             Assert.False((bool)host.Click("FileSave"));
-            Assert.True(Eventually(host, () => Stored("Plans/site.vsdx") == "shapes and more"));
+            Assert.True(Until(host, () => Stored("Plans/site.vsdx") == "shapes and more"));
             Assert.True(CheckedOut("Plans/site.vsdx"));
         }
 
@@ -115,13 +106,13 @@ namespace PWOfficeAddIn.Tests
             Assert.Equal(WorkingCopy("Plans/parts.vssx"), Active(host).FullName);
             Assert.Equal("shapes+x", Stored("Plans/parts.vssx"));
             // The original is checked in unchanged and freed.
-            Assert.True(Eventually(host, () => !CheckedOut("Plans/site.vsdx")));
+            Assert.True(Until(host, () => !CheckedOut("Plans/site.vsdx")));
             Assert.Equal("shapes", Stored("Plans/site.vsdx"));
 
             host.Integrator.Answers.Enqueue("Plans/parts.png");
             host.Click("PWSaveAsDocument");
             Assert.Equal("Page-1 of parts.vssx: shapes+x", Stored("Plans/parts.png"));
-            Assert.True(Eventually(host, () => !CheckedOut("Plans/parts.png")));
+            Assert.True(Until(host, () => !CheckedOut("Plans/parts.png")));
             Assert.Equal(WorkingCopy("Plans/parts.vssx"), Active(host).FullName);
             Assert.True(CheckedOut("Plans/parts.vssx"));
         }
@@ -136,7 +127,7 @@ namespace PWOfficeAddIn.Tests
             host.Replies.Enqueue(DialogResult.Yes);
             Assert.False((bool)host.Click("FileClose"));
             Assert.Empty(host.Documents());
-            Assert.True(Eventually(host, () => !CheckedOut("Plans/site.vsdx")));
+            Assert.True(Until(host, () => !CheckedOut("Plans/site.vsdx")));
             Assert.Equal("shapes+1+2", Stored("Plans/site.vsdx"));
         }
 
@@ -190,7 +181,7 @@ namespace PWOfficeAddIn.Tests
             host.Click("InsertObjectFromPW");
             Assert.Equal("logostencil", Active(host).Text);
             // Visio opened the inserted drawing as a document; the add-in closes it.
-            Assert.True(Eventually(host, () => host.Documents().SequenceEqual(new[] { "Drawing1" })));
+            Assert.True(Until(host, () => host.Documents().SequenceEqual(new[] { "Drawing1" })));
             Assert.False(CheckedOut("Images/logo.png") || CheckedOut("Plans/parts.vssx"));
             Assert.Contains("PW MS Visio.16\tinsert\t" + WorkingCopy("Plans/parts.vssx"), Usage());
         }
@@ -245,19 +236,7 @@ namespace PWOfficeAddIn.Tests
             Directory.CreateDirectory(key);
             File.WriteAllText(Path.Combine(key, "values.xml"), "<values><value name=\"ProductReleaseIds\" type=\"string\">O365ProPlusRetail,VisioPro2019Retail</value>"
                 + "<value name=\"Platform\" type=\"string\">x64</value></values>");
-            var start = new ProcessStartInfo("mono", "Host.exe visio answer:Plans/site.vsdx click:FileOpen")
-            {
-                WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-            };
-            start.EnvironmentVariables["MONO_REGISTRY_PATH"] = registry;
-            using (Process host = Process.Start(start))
-            {
-                string output = host.StandardOutput.ReadToEnd();
-                host.WaitForExit();
-                Assert.Contains("Unloading stopped: ArgumentException", output);
-            }
+            Assert.Contains("Unloading stopped: ArgumentException", RunHost("visio answer:Plans/site.vsdx click:FileOpen", "MONO_REGISTRY_PATH=" + registry));
             Assert.Contains("PW MS Visio.16\tversion 2019 64-bit", Usage());
             Assert.True(CheckedOut("Plans/site.vsdx"));
         }

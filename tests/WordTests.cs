@@ -91,9 +91,7 @@ namespace PWOfficeAddIn.Tests
         [Fact]
         public void SaveOfANewDocumentGoesToTheDmsDialog()
         {
-            const string general = @"HKEY_CURRENT_USER\Software\Microsoft\Office\16.0\Common\General";
-            Registry.SetValue(general, "SkipOpenAndSaveAsPlace", 1);
-            try
+            WithoutBackstage(() =>
             {
                 var host = Load("word");
                 host.Click("FileNew");
@@ -104,11 +102,7 @@ namespace PWOfficeAddIn.Tests
 
                 Assert.Equal(WorkingCopy("Meetings/Document1.docx"), App(host).ActiveDocument.FullName);
                 Assert.True(Until(host, () => File.Exists(Path.Combine(Store, "Meetings/Document1.docx")) && Stored("Meetings/Document1.docx") == "Minutes"));
-            }
-            finally
-            {
-                Registry.SetValue(general, "SkipOpenAndSaveAsPlace", 0);
-            }
+            });
         }
 
         [Fact]
