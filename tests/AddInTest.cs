@@ -96,6 +96,14 @@ namespace PWOfficeAddIn.Tests
             }
         }
 
+        /// <summary>The value of a document's custom property, as the DMS keeps it.</summary>
+        protected static string Property(OfficeHost host, string relative, string name)
+        {
+            string value = name;
+            host.Integrator.GetDocumentInfo(PWIntegratorClass.IdOf(relative), OdmaDocumentInfoTypes.ODM_CUSTOM_PROPERTIES, ref value);
+            return value;
+        }
+
         protected string Stored(string relative) { return File.ReadAllText(Path.Combine(Store, relative)); }
         protected string WorkingCopy(string relative) { return Path.Combine(Store, ".work", relative); }
         protected bool CheckedOut(string relative) { return File.Exists(Path.Combine(Store, ".locks", relative)); }

@@ -193,8 +193,7 @@ namespace PWOfficeAddIn.Tests
             Assert.True((bool)host.Get("PWDocumentProperties", "getEnabled"));
             host.Integrator.Answers.Enqueue("Status=Final");
             host.Click("PWDocumentProperties");
-            string status = "Status";
-            host.Integrator.GetDocumentInfo(PWIntegratorClass.IdOf("Reports/q1.xlsx"), OdmaDocumentInfoTypes.ODM_CUSTOM_PROPERTIES, ref status);
+            string status = Property(host, "Reports/q1.xlsx", "Status");
             Assert.Equal("Final", status);
         }
 

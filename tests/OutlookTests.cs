@@ -127,8 +127,7 @@ namespace PWOfficeAddIn.Tests
             host.Compose("MailItem|Q1|See ");
             host.Integrator.Answers.Enqueue("Reports/q1.docx");
             host.Press("InsertPWMoniker");
-            string moniker = "ODM_PW_MONIKER";
-            host.Integrator.GetDocumentInfo(pwintegrator.Interop.PWIntegratorClass.IdOf("Reports/q1.docx"), pwintegrator.Interop.OdmaDocumentInfoTypes.ODM_CUSTOM_PROPERTIES, ref moniker);
+            string moniker = Property(host, "Reports/q1.docx", "ODM_PW_MONIKER");
             Assert.Equal("See " + moniker, Item(host).Body);
             Assert.Contains(Usage(), l => l.EndsWith("\tinsert URL"));
         }

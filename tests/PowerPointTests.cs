@@ -223,8 +223,7 @@ namespace PWOfficeAddIn.Tests
             Click(host, "FileOpen", "Decks/q1.pptx");
             Assert.Equal(true, host.Get("PWDocumentProperties", "getEnabled"));
             Click(host, "PWDocumentProperties", "STATUS=Draft");
-            string value = "STATUS";
-            host.Integrator.GetDocumentInfo(PWIntegratorClass.IdOf("Decks/q1.pptx"), OdmaDocumentInfoTypes.ODM_CUSTOM_PROPERTIES, ref value);
+            string value = Property(host, "Decks/q1.pptx", "STATUS");
             Assert.Equal("Draft", value);
         }
 

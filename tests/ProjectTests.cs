@@ -197,8 +197,7 @@ namespace PWOfficeAddIn.Tests
             Project pj = Open("Plans/a.mpp");
             m_host.Integrator.Answers.Enqueue("Phase=Design");
             m_host.Click("PWDocumentProperties");
-            string phase = "Phase";
-            m_host.Integrator.GetDocumentInfo(PWIntegratorClass.IdOf("Plans/a.mpp"), OdmaDocumentInfoTypes.ODM_CUSTOM_PROPERTIES, ref phase);
+            string phase = Property(m_host, "Plans/a.mpp", "Phase");
             Assert.Equal("Design", phase);
 
             m_host.Click("FileNew");

@@ -160,8 +160,7 @@ namespace PWOfficeAddIn.Tests
             Assert.True((bool)host.Get("PWDocumentProperties", "getEnabled"));
             host.Integrator.Answers.Enqueue("STATUS=Draft");
             host.Click("PWDocumentProperties");
-            string status = "STATUS";
-            host.Integrator.GetDocumentInfo(PWIntegratorClass.IdOf("Plans/site.vsdx"), OdmaDocumentInfoTypes.ODM_CUSTOM_PROPERTIES, ref status);
+            string status = Property(host, "Plans/site.vsdx", "STATUS");
             Assert.Equal("Draft", status);
         }
 

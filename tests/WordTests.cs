@@ -154,8 +154,7 @@ namespace PWOfficeAddIn.Tests
 
             host.Click("PWDocumentProperties");
 
-            string value = "Project";
-            host.Integrator.GetDocumentInfo(PWIntegratorClass.IdOf("Reports/q1.docx"), OdmaDocumentInfoTypes.ODM_CUSTOM_PROPERTIES, ref value);
+            string value = Property(host, "Reports/q1.docx", "Project");
             Assert.Equal("Alpha", value);
 
             string local = Path.Combine(Store, "local.docx");
