@@ -238,7 +238,8 @@ namespace pwintegrator.Interop
         }
 
         /// <summary>Makes a new, empty document checked out to this holder.</summary>
-        string Create(string relative)
+        /// <summary>It takes the info kept for the id it was made from, and is the last saved document.</summary>
+        string Create(string relative, string fromId)
         {
             if (File.Exists(StorePath(relative)))
                 throw Error("A document with this name exists: " + relative);
@@ -246,6 +247,9 @@ namespace pwintegrator.Interop
             File.WriteAllBytes(StorePath(relative), new byte[0]);
             Lock(relative);
             Directory.CreateDirectory(Path.GetDirectoryName(WorkPath(relative)));
+            if (fromId != null && m_info.TryGetValue(fromId, out var info))
+                m_info[IdOf(relative)] = new Dictionary<string, string>(info);
+            m_info[ID_PREFIX] = new Dictionary<string, string> { { "ODM_PW_LAST_SAVED_DOCID", IdOf(relative) } };
             return WorkPath(relative);
         }
 
@@ -375,11 +379,8 @@ namespace pwintegrator.Interop
                     throw Error("Cancelled", ODM_E_CANCEL);
                 relative = Normalize(answer.EndsWith("/") ? answer + name : answer);
             }
-            Create(relative);
-            string newId = IdOf(relative);
-            m_info[newId] = new Dictionary<string, string>(info);
-            m_info[ID_PREFIX] = new Dictionary<string, string> { { "ODM_PW_LAST_SAVED_DOCID", newId } };
-            return newId;
+            Create(relative, odmaId);
+            return IdOf(relative);
         }
 
         /// <summary>Custom properties are "KEY=VALUE"; the empty id sets the next dialog's options.</summary>
@@ -503,10 +504,7 @@ namespace pwintegrator.Interop
                 formatIndex = (uint)chosen;
             else
                 relative += extensions[formatIndex];
-            path = Create(relative);
-            if (incoming != null && m_info.TryGetValue(incoming, out var info))
-                m_info[IdOf(relative)] = new Dictionary<string, string>(info);
-            m_info[ID_PREFIX] = new Dictionary<string, string> { { "ODM_PW_LAST_SAVED_DOCID", IdOf(relative) } };
+            path = Create(relative, incoming);
             // Set last: like a COM call, a dialog that fails hands back no cancelDefault.
             cancelDefault = true;
         }
