@@ -153,10 +153,11 @@ namespace PWOfficeAddIn.Tests
             host.Click("FileNew");
             string tooLong = "Decks/" + new string('a', 240) + ".pptx";
             Click(host, "FileSaveAs", tooLong, "Decks/short.pptx");
-            Until(host, () => host.Documents().Contains(WorkingCopy("Decks/short.pptx")));
+            // Done when the save thread has put the presentation into the store.
+            Assert.True(Until(host, () => File.Exists(Path.Combine(Store, "Decks/short.pptx")) && Stored("Decks/short.pptx") != ""));
+            Assert.Contains(WorkingCopy("Decks/short.pptx"), host.Documents());
             Assert.Contains("too long", host.Messages.Single());
             Assert.False(File.Exists(Path.Combine(Store, tooLong)));
-            Assert.True(File.Exists(Path.Combine(Store, "Decks/short.pptx")));
         }
 
         [Fact]
@@ -397,7 +398,8 @@ namespace PWOfficeAddIn.Tests
                 var host = Load();
                 host.Click("FileNew");
                 Click(host, "FileSaveAs", "Decks/");
-                Until(host, () => host.Documents().Any(d => d != "Presentation1"));
+                // Done when the save thread has put the presentation into the store.
+                Assert.True(Until(host, () => File.Exists(Path.Combine(Store, "Decks/Presentation1.ppt")) && Stored("Decks/Presentation1.ppt") != ""));
                 Assert.Equal(new[] { WorkingCopy("Decks/Presentation1.ppt") }, host.Documents());
             }
             finally
