@@ -96,6 +96,26 @@ namespace PWOfficeAddIn.Tests
             }
         }
 
+        /// <summary>A fresh load with a stored document open (Ctrl+O opens it) and the text typed gets a shortcut. Under
+        /// Mono a keyboard hook handles only its first message: for the next one it releases the menu buttons it found,
+        /// which Mono refuses.</summary>
+        protected OfficeHost Shortcut(string application, string keys, string open, string typed = null, string dmsAnswer = null)
+        {
+            OfficeHost host = Load(application);
+            AddDocument(open, "Tasks");
+            host.Integrator.Answers.Enqueue(open);
+            if (keys != "Ctrl+O")
+                host.Click("FileOpen");
+            if (typed != null)
+                host.Edit(typed);
+            if (dmsAnswer != null)
+                host.Integrator.Answers.Enqueue(dmsAnswer);
+            host.Shortcut(keys);
+            host.Pump(400);
+            Assert.Throws<ArgumentException>(() => host.Shortcut(keys));
+            return host;
+        }
+
         /// <summary>The value of a document's custom property, as the DMS keeps it.</summary>
         protected static string Property(OfficeHost host, string relative, string name)
         {

@@ -167,6 +167,18 @@ namespace PWOfficeAddIn.Tests
         }
 
         [Fact]
+        public void ShortcutsRunTheCommandsThroughTheMenuButtons()
+        {
+            Assert.Equal(WorkingCopy("Costs/o.xlsx"), App(Shortcut("excel", "Ctrl+O", "Costs/o.xlsx")).ActiveWorkbook.FullName);
+            Shortcut("excel", "Ctrl+S", "Costs/rent.xlsx", " Gas 40");
+            Assert.Equal("Tasks Gas 40", Stored("Costs/rent.xlsx"));
+            Assert.Equal(WorkingCopy("Costs/a2.xlsx"), App(Shortcut("excel", "F12", "Costs/a.xlsx", null, "Costs/a2.xlsx")).ActiveWorkbook.FullName);
+            Assert.False(CheckedOut("Costs/a.xlsx"));
+            Assert.Equal(0, App(Shortcut("excel", "Ctrl+F4", "Costs/c.xlsx")).Workbooks.Count);
+            Assert.False(CheckedOut("Costs/c.xlsx"));
+        }
+
+        [Fact]
         public void CloseChecksTheWorkbookIn()
         {
             var host = Open("Reports/q1.xlsx");

@@ -247,38 +247,19 @@ namespace PWOfficeAddIn.Tests
             Assert.Equal(false, off.Get("PWIntegrationSwitch", "getEnabled"));
         }
 
-        /// <summary>A fresh load with a stored project open gets a shortcut. Under Mono a keyboard hook handles only its
-        /// first message: for the next one it releases the menu buttons it found, which Mono refuses.</summary>
-        Application Shortcut(string keys, string open, string dmsAnswer = null, string dialogAnswer = null)
-        {
-            OfficeHost host = Load("project");
-            AddDocument(open, "Tasks");
-            host.Integrator.Answers.Enqueue(open);
-            if (keys != "Ctrl+O")
-                host.Click("FileOpen");
-            if (dmsAnswer != null)
-                host.Integrator.Answers.Enqueue(dmsAnswer);
-            if (dialogAnswer != null)
-                host.DialogAnswer(dialogAnswer);
-            host.Shortcut(keys);
-            host.Pump(400);
-            Assert.Throws<ArgumentException>(() => host.Shortcut(keys));
-            return host.App<Application>();
-        }
-
         [Fact]
         public void ShortcutsRunTheCommandsThroughTheMenuButtons()
         {
-            Assert.Equal(WorkingCopy("Plans/o.mpp"), Shortcut("Ctrl+O", "Plans/o.mpp").ActiveProject.FullName);
+            Assert.Equal(WorkingCopy("Plans/o.mpp"), Shortcut("project", "Ctrl+O", "Plans/o.mpp").App<Application>().ActiveProject.FullName);
             Assert.True(CheckedOut("Plans/o.mpp"));
 
-            // Ctrl+S saves through the DMS Save As; F12 leaves the Save As to Project, which tells the DMS of the close.
-            Assert.Equal(WorkingCopy("Plans/s2.mpp"), Shortcut("Ctrl+S", "Plans/s.mpp", "Plans/s2.mpp").ActiveProject.FullName);
-            Assert.False(CheckedOut("Plans/s.mpp"));
-            Assert.Equal(Local("a.mpp"), Shortcut("F12", "Plans/a.mpp", null, Local("a.mpp")).ActiveProject.FullName);
+            // Ctrl+S and F12 do what the ribbon's Save and Save As do.
+            Shortcut("project", "Ctrl+S", "Plans/s.mpp", " more");
+            Assert.Equal("Tasks more", Stored("Plans/s.mpp"));
+            Assert.Equal(WorkingCopy("Plans/a2.mpp"), Shortcut("project", "F12", "Plans/a.mpp", null, "Plans/a2.mpp").App<Application>().ActiveProject.FullName);
             Assert.False(CheckedOut("Plans/a.mpp"));
 
-            Assert.Equal(0, Shortcut("Ctrl+F4", "Plans/c.mpp").Projects.Count);
+            Assert.Equal(0, Shortcut("project", "Ctrl+F4", "Plans/c.mpp").App<Application>().Projects.Count);
             Assert.False(CheckedOut("Plans/c.mpp"));
         }
 

@@ -118,6 +118,16 @@ namespace PWOfficeAddIn.Tests
         }
 
         [Fact]
+        public void ShortcutsRunTheCommandsThroughTheMenuButtons()
+        {
+            Assert.Equal(WorkingCopy("Plans/o.vsdx"), Active(Shortcut("visio", "Ctrl+O", "Plans/o.vsdx")).FullName);
+            Shortcut("visio", "Ctrl+S", "Plans/s.vsdx", " B");
+            Assert.Equal("Tasks B", Stored("Plans/s.vsdx"));
+            Assert.Equal(WorkingCopy("Plans/a2.vsdx"), Active(Shortcut("visio", "F12", "Plans/a.vsdx", " B", "Plans/a2.vsdx")).FullName);
+            Assert.Equal("Tasks B", Stored("Plans/a2.vsdx"));
+        }
+
+        [Fact]
         public void CloseAfterASaveChecksTheDrawingInAndFreesIt()
         {
             OfficeHost host = Open();

@@ -6,6 +6,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Windows.Forms;
 using System.Xml.Linq;
 using Extensibility;
@@ -160,6 +161,33 @@ namespace Host
         public void DialogAnswer(string path)
         {
             ((Queue<string>)Application.GetType().GetField("DialogAnswers").GetValue(Application)).Enqueue(path);
+        }
+
+        /// <summary>The user types text at the end of the active document (edit: text).</summary>
+        public void Edit(string typed)
+        {
+            object document = new[] { "ActiveDocument", "ActiveWorkbook", "ActivePresentation", "ActiveProject" }
+                .Select(name => Application.GetType().GetProperty(name)).First(p => p != null).GetValue(Application);
+            PropertyInfo text = document.GetType().GetProperty("Text");
+            text.SetValue(document, text.GetValue(document) + typed);
+        }
+
+        /// <summary>The user presses Ctrl+O, Ctrl+S, F12 or Ctrl+F4 (shortcut:F12) in an application whose processor has a keyboard hook. There is no keyboard here, so the message
+        /// the add-in's keyboard hook posts for the keys goes straight to the hook's window, as Windows would hand it on.</summary>
+        public void Shortcut(string keys)
+        {
+            uint message = 0x400 + 101 + (uint)Array.IndexOf(new[] { "Ctrl+O", "Ctrl+S", "F12", "Ctrl+F4" }, keys);
+            const BindingFlags hidden = BindingFlags.NonPublic | BindingFlags.Instance;
+            object processor = Connector.GetType().BaseType.GetField("m_eventProcessor", hidden).GetValue(Connector);
+            object hook = processor.GetType().GetField("m_keyboardHook", hidden).GetValue(processor);
+            try
+            {
+                hook.GetType().GetMethod("windowProc").Invoke(hook, new object[] { IntPtr.Zero, message, IntPtr.Zero, new IntPtr(1) });
+            }
+            catch (TargetInvocationException e)
+            {
+                ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+            }
         }
 
         /// <summary>Lets the add-in's timers and Office's queued work run.</summary>

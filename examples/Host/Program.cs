@@ -22,6 +22,7 @@ user's actions in order, prints where the documents are, and unloads the add-in.
   dde:<store path>    the DMS asks the add-in to open a document ('|ro' for read-only)
   command:<id>        the application's own command with this command bar id (3 Save, 748 Save As, 106 Close)
   edit:<text>         the user types text into the active document
+  shortcut:<keys>     the user presses Ctrl+O, Ctrl+S, F12 or Ctrl+F4 (the keys the add-in's keyboard hook takes)
   wait[:<ms>]         the host idles so that the add-in's timers run (default 1000 ms)
 The DMS store is the folder DMS_STORE (default: dms-store in the temp folder).";
 
@@ -110,10 +111,7 @@ The DMS store is the folder DMS_STORE (default: dms-store in the temp folder).";
                     host.RunCommand(int.Parse(argument));
                     break;
                 case "edit":
-                    object document = new[] { "ActiveDocument", "ActiveWorkbook", "ActivePresentation", "ActiveProject" }
-                        .Select(name => host.Application.GetType().GetProperty(name)).First(p => p != null).GetValue(host.Application);
-                    PropertyInfo text = document.GetType().GetProperty("Text");
-                    text.SetValue(document, text.GetValue(document) + argument);
+                    host.Edit(argument);
                     break;
                 case "wait":
                     host.Pump(argument == null ? 1000 : int.Parse(argument));

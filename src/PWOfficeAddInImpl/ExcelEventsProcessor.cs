@@ -149,8 +149,8 @@ namespace PWOfficeAddInImpl
 
                 m_keyboardHook = new OfficeKeyboardHook(GetAppCommandBar);
                 m_openDocumentHandler = new OfficeKeyboardHook.OfficeShortcutEventHandler(OnDocumentOpen);
-                m_saveDocumentHandler = new OfficeKeyboardHook.OfficeShortcutEventHandler(OnDocumentSave);
-                m_saveasDocumentHandler = new OfficeKeyboardHook.OfficeShortcutEventHandler(OnDocumentSaveAs);
+                m_saveDocumentHandler = new OfficeKeyboardHook.OfficeShortcutEventHandler(m_parent.OnAppSaveDoc);
+                m_saveasDocumentHandler = new OfficeKeyboardHook.OfficeShortcutEventHandler(m_parent.OnAppSaveAsDoc);
                 m_closeDocumentHandler = new OfficeKeyboardHook.OfficeShortcutEventHandler(OnDocumentClose);
 
                 m_workbookBeforeSaveEventHandler = new AppEvents_WorkbookBeforeSaveEventHandler(OnDocumentBeforeSave);

@@ -243,8 +243,8 @@ internal class MSProjectEventsProcessor : EventsProcessor
 			m_applicationBeforeCloseEventHandler = new _EProjectApp2_ApplicationBeforeCloseEventHandler(OnApplicationBeforeClose);
 
 			m_openDocumentHandler = new OfficeKeyboardHook.OfficeShortcutEventHandler(OnDocumentOpen);
-			m_saveDocumentHandler = new OfficeKeyboardHook.OfficeShortcutEventHandler(OnDocumentSave);
-			m_saveAsDocumentHandler = new OfficeKeyboardHook.OfficeShortcutEventHandler(OnDocumentSaveAs);
+			m_saveDocumentHandler = new OfficeKeyboardHook.OfficeShortcutEventHandler(m_parent.OnAppSaveDoc);
+			m_saveAsDocumentHandler = new OfficeKeyboardHook.OfficeShortcutEventHandler(m_parent.OnAppSaveAsDoc);
 			m_keyboardHook = new OfficeKeyboardHook(GetAppCommandBar);
 
 			EnableEvents(true);

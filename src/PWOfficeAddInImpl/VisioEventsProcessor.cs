@@ -213,8 +213,8 @@ namespace PWOfficeAddInImpl
                 m_documentBeforeSaveAsEventHandler = new EApplication_BeforeDocumentSaveAsEventHandler(OnDocumentBeforeSaveAs);
 
                 m_openDocumentHandler = new OfficeKeyboardHook.OfficeShortcutEventHandler(OnDocumentOpen);
-                m_saveDocumentHandler = new OfficeKeyboardHook.OfficeShortcutEventHandler(OnDocumentSave);
-                m_saveAsDocumentHandler = new OfficeKeyboardHook.OfficeShortcutEventHandler(OnDocumentSaveAs);
+                m_saveDocumentHandler = new OfficeKeyboardHook.OfficeShortcutEventHandler(m_parent.OnAppSaveDoc);
+                m_saveAsDocumentHandler = new OfficeKeyboardHook.OfficeShortcutEventHandler(m_parent.OnAppSaveAsDoc);
                 m_keyboardHook = new OfficeKeyboardHook(GetAppCommandBar);
             }
         }
