@@ -130,7 +130,16 @@ namespace PWOfficeAddIn.Tests
         [Fact]
         public void CloseAfterASaveChecksTheDrawingInAndFreesIt()
         {
+            // Answered No, the change is dropped and the drawing is checked in all the same.
             OfficeHost host = Open();
+            Active(host).Text += "+0";
+            host.Replies.Enqueue(DialogResult.No);
+            host.Click("FileClose");
+            Assert.True(Until(host, () => !CheckedOut("Plans/site.vsdx")));
+            Assert.Equal("shapes", Stored("Plans/site.vsdx"));
+
+            host.Integrator.Answers.Enqueue("Plans/site.vsdx");
+            host.Click("FileOpen");
             Active(host).Text += "+1";
             host.Click("FileSave");
             Active(host).Text += "+2";

@@ -190,18 +190,18 @@ namespace Microsoft.Office.Interop.Visio
             return 0;
         }
 
-        /// <summary>Raises BeforeDocumentClose; a changed drawing then asks whether to save it (Cancel, or a
-        /// save that did not happen, keeps it open); then removes the document and its windows.</summary>
+        /// <summary>A changed drawing first asks whether to save it (Cancel, or a save that did not happen, keeps it
+        /// open); then BeforeDocumentClose is raised and the document and its windows are removed.</summary>
         public void Close()
         {
             if (!IsOpen) return;
-            m_app.RaiseBeforeDocumentClose(this);
             if (!Saved)
             {
                 DialogResult answer = MessageBox.Show("Save changes to " + Name + " before closing?", m_app.Name, MessageBoxButtons.YesNoCancel, MessageBoxIcon.Warning);
                 if (answer == DialogResult.Yes) m_app.Save(this);
                 if (answer == DialogResult.Cancel || !Saved && answer == DialogResult.Yes) return;
             }
+            m_app.RaiseBeforeDocumentClose(this);
             IsOpen = false;
             m_app.Documents.List.Remove(this);
             m_app.RemoveWindows(this);
