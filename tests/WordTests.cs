@@ -119,6 +119,37 @@ namespace PWOfficeAddIn.Tests
             host.Click("FileSaveAs");
             Assert.Equal(local, App(host).ActiveDocument.FullName);
             Assert.Equal("Figures", File.ReadAllText(local));
+            Assert.True(Until(host, () => !CheckedOut("Reports/q1.docx")));
+        }
+
+        [Fact]
+        public void WordsOwnSaveAsOfADmsDocumentChecksTheOriginalIn()
+        {
+            AddDocument("Reports/q1.docx", "Figures");
+            var host = OpenFromDms("Reports/q1.docx");
+            string local = Path.Combine(Store, "local.docx");
+            host.DialogAnswer(local);
+
+            host.RunCommand(748);
+
+            Assert.Equal(local, App(host).ActiveDocument.FullName);
+            Assert.True(Until(host, () => !CheckedOut("Reports/q1.docx")));
+        }
+
+        [Fact]
+        public void ADmsSaveAsOntoAnExistingNameSaysItCouldNotBeSaved()
+        {
+            AddDocument("Reports/q1.docx", "Figures");
+            AddDocument("Reports/q2.docx", "Others");
+            var host = OpenFromDms("Reports/q1.docx");
+            host.Integrator.Answers.Enqueue("Reports/q2.docx");
+
+            host.Click("PWSaveAsDocument");
+
+            Assert.Contains(host.Messages, m => m.Contains("could not be saved"));
+            Assert.Equal(WorkingCopy("Reports/q1.docx"), App(host).ActiveDocument.FullName);
+            Assert.True(CheckedOut("Reports/q1.docx"));
+            Assert.Equal("Others", Stored("Reports/q2.docx"));
         }
 
         [Fact]

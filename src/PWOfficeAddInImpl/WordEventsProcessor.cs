@@ -485,7 +485,10 @@ namespace PWOfficeAddInImpl
 
                 // MS Word's own Save As, when the add-in's commands did not start it.
                 if (!CommandHandling_Enabled)
+                {
+                    CloseAfterSaveToFS(filePath, document.ActiveWindow.Caption);
                     return;
+                }
                 CommandHandling_SetDefault();
 
                 // The formats of MS Word's Save As dialog, without those PW does not take.
@@ -538,6 +541,8 @@ namespace PWOfficeAddInImpl
                 if (string.IsNullOrEmpty(newFilePath))
                 {
                     cancel = handled && !localDialogOnCancel;
+                    if (!cancel)
+                        CloseAfterSaveToFS(filePath, document.ActiveWindow.Caption);
                     return;
                 }
 
@@ -573,6 +578,17 @@ namespace PWOfficeAddInImpl
 
                 AddDocumentToPWMRU(newFilePath, document.Name, document.ReadOnly);
                 UpdateRibbonCtls();
+            }
+        }
+
+        // A PW document that MS Word saves to the file system on its own is reported closed once MS Word has let go
+        // of it; the close report loop gives the save one more pass before it drops the entry.
+        private void CloseAfterSaveToFS(string filePath, string windowTitle)
+        {
+            if (m_integrator.IsProjectWiseDocument(filePath))
+            {
+                m_documentsToReportClosed.Add(new FileInformation(filePath, windowTitle, true));
+                m_timer.Start();
             }
         }
 
@@ -1624,6 +1640,18 @@ namespace PWOfficeAddInImpl
             }
             
             return DocumentIsAlreadyOpen;
+        }
+
+        // The owner of the add-in's message boxes: the active document's window, or none when no document is open
+        // (Count is tested first because reading ActiveDocument with no document open raises a COM error).
+        protected override AppWindow ParentWindow
+        {
+            get
+            {
+                if (m_appDocuments.Count == 0 || m_application.ActiveDocument == null)
+                    return new AppWindow(0);
+                return new AppWindow(m_application.ActiveDocument.ActiveWindow.Hwnd);
+            }
         }
 
         // Returs an office major version from product signatures

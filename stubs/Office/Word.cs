@@ -344,6 +344,9 @@ namespace Microsoft.Office.Interop.Word
         public bool Visible { get; set; }
         public Document Document { get; internal set; }
         public string Caption { get { return Document.Name + " - Word"; } }
+        System.Windows.Forms.Form m_form;
+        /// <summary>The handle of a hidden form that stands for the window.</summary>
+        public int Hwnd { get { return (m_form ?? (m_form = new System.Windows.Forms.Form { ShowInTaskbar = false })).Handle.ToInt32(); } }
     }
 
     public class Range
