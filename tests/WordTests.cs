@@ -365,8 +365,9 @@ namespace PWOfficeAddIn.Tests
                 object missing = Type.Missing;
                 document.Close(ref missing, ref missing, ref missing);
             }
+            App(host).Quit();
 
-            // Under Mono the add-in's first release of a Word object ends the unload.
+            // Word is gone, so detaching from its events fails; under Mono the add-in's first release of a Word object ends the unload.
             Assert.Throws<ArgumentException>(() => host.Disconnect());
 
             Assert.False(CheckedOut("Reports/a.docx") || CheckedOut("Reports/b.docx") || CheckedOut("Reports/c.docx"));

@@ -218,6 +218,7 @@ namespace PWOfficeAddInImpl
                         m_keyboardHook.OpenShortcutDown -= m_openDocumentHandler;
                     }
                     catch (NullReferenceException) { }
+                    catch (COMException) { }
                 }
             }
         }

@@ -74,7 +74,12 @@ namespace Microsoft.Office.Interop.Word
         public event ApplicationEvents4_DocumentBeforeSaveEventHandler DocumentBeforeSave;
         public event ApplicationEvents4_DocumentBeforeCloseEventHandler DocumentBeforeClose;
         public event ApplicationEvents4_WindowActivateEventHandler WindowActivate;
-        event ApplicationEvents4_QuitEventHandler ApplicationEvents4_Event.Quit { add { QuitEvent += value; } remove { QuitEvent -= value; } }
+        /// <summary>A Word that has quit is gone: detaching from it fails as a call to a gone server does.</summary>
+        event ApplicationEvents4_QuitEventHandler ApplicationEvents4_Event.Quit
+        {
+            add { QuitEvent += value; }
+            remove { if (HasQuit) throw new COMException("The remote server machine does not exist or is not available.", unchecked((int)0x800706BA)); QuitEvent -= value; }
+        }
         event ApplicationEvents4_QuitEventHandler QuitEvent;
 
         public Document ActiveDocument
