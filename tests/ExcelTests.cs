@@ -33,6 +33,12 @@ namespace PWOfficeAddIn.Tests
         [Fact]
         public void OpenFromTheDmsOpensTheWorkingCopyAndListsItInTheRecentList()
         {
+            // Entries the list cannot read are skipped: a name without a number, and too few fields.
+            using (RegistryKey list = Registry.CurrentUser.CreateSubKey(PWOfficeAddInImpl.ProjectWiseMRUList.REG_NAME_ROOT + "Excel"))
+            {
+                list.SetValue("Item", @"C:.xlsx|a.xlsx|A");
+                list.SetValue("Item 2", @"C:.xlsx|b.xlsx");
+            }
             var host = Open("Reports/q1.xlsx");
             Assert.Equal(WorkingCopy("Reports/q1.xlsx"), App(host).ActiveWorkbook.FullName);
             Assert.True(CheckedOut("Reports/q1.xlsx"));

@@ -152,7 +152,8 @@ namespace PWOfficeAddInImpl
       /// <summary>
       /// Only values named "Item &lt;number&gt;" are read, and the number becomes the sort key. The
       /// data is path|name|description with an optional fourth read-only field. Entries with null
-      /// data, or a flag or number that does not parse, are skipped. Reading stops at
+      /// data, fewer than three fields, or a flag or number that is missing or does not parse, are
+      /// skipped. Reading stops at
       /// MAX_MRULIST_CNT entries.
       /// </summary>
       private void ReadMRUFromChache()
@@ -199,6 +200,10 @@ namespace PWOfficeAddInImpl
                catch (NullReferenceException)
                { /* the registry data is not in the required format*/ }
                catch (FormatException)
+               { /* the registry data is not in the required format*/ }
+               catch (IndexOutOfRangeException)
+               { /* the registry data is not in the required format*/ }
+               catch (OverflowException)
                { /* the registry data is not in the required format*/ }
             }
 
@@ -299,7 +304,7 @@ namespace PWOfficeAddInImpl
 
         public override int GetHashCode()
         {
-            return (this.m_path.GetHashCode());
+            return (this.m_path.ToLower().GetHashCode());
         }
 
         public override bool Equals(object obj)
