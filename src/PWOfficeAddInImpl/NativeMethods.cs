@@ -90,6 +90,9 @@ namespace PWOfficeAddInImpl
       [DllImport("kernel32.dll")]
       public static extern uint GetCurrentProcessId();
 
+      [DllImport("kernel32.dll")]
+      public static extern uint GetCurrentThreadId();
+
       [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
       public static extern IntPtr GetModuleHandle(string lpModuleName);
 

@@ -22,7 +22,9 @@ namespace PWOfficeAddInImpl
          m_hInstance = NativeMethods.GetModuleHandle(null);
 
          m_keyboardHookProc = new NativeMethods.HookProc(hookProc);
-         m_hHook = NativeMethods.SetWindowsHookEx(WH_KEYBOARD_LL, m_keyboardHookProc, m_hInstance, 0);
+         // hookProc reads a keyboard hook's message (virtual key in wParam, keystroke flags in lParam), so the hook
+         // is the application thread's WH_KEYBOARD, not the low-level one.
+         m_hHook = NativeMethods.SetWindowsHookEx(WH_KEYBOARD, m_keyboardHookProc, IntPtr.Zero, NativeMethods.GetCurrentThreadId());
 
          m_wndProc = new NativeMethods.WindowProc(windowProc);
          NativeMethods.WNDCLASSEX wndClass = new NativeMethods.WNDCLASSEX();

@@ -264,7 +264,7 @@ namespace PWOfficeAddInImpl
    }
 
    /// <summary>
-   /// Installs a low-level keyboard hook (WH_KEYBOARD_LL) and a callback window (via RegisterClassEx). The keyboard hook reposts any captured Office
+   /// Installs a keyboard hook on the application's thread (WH_KEYBOARD) and a callback window (via RegisterClassEx). The keyboard hook reposts any captured Office
    /// shortcut keystrokes (Control-O, Control-F12, Control-S, Shift-F12, F12, Control-F4) as window messages to the callback window.
    /// 
    /// If the Office application does not have an active MDI child window then 'PostMessage' returns false because 'GetForegroundWindow' is null and nothing
@@ -541,10 +541,12 @@ namespace PWOfficeAddInImpl
                postMessageType = USER_MSG_CLOSE;
 
             // Posting lets the hook return at once, and the command runs later in windowProc. The
-            // foreground window travels in lParam.
+            // foreground window travels in lParam. Only the first key-down posts: the key-up (bit 31)
+            // and the auto-repeats (bit 30) of the keystroke are consumed without a command.
             if (0 != postMessageType && IntPtr.Zero != hwndForeground)
             {
-               NativeMethods.PostMessage(m_hwndMessage, postMessageType, IntPtr.Zero, hwndForeground);
+               if (0 == (0xC0000000 & (long)lParam))
+                  NativeMethods.PostMessage(m_hwndMessage, postMessageType, IntPtr.Zero, hwndForeground);
 
                // MSDN: A nonzero return value indicates that the hook procedure consumed the corresponding message. A zero return value indicates that
                // the message was not consumed and should be passed to CallNextHookEx.

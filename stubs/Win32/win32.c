@@ -8,6 +8,7 @@
 #include <stdio.h>
 #include <stdlib.h>
 #include <unistd.h>
+#include <sys/syscall.h>
 
 typedef void *HANDLE;
 static intptr_t next_handle = 0x1000;
@@ -73,6 +74,7 @@ int DestroyWindow(HANDLE hwnd)
 int PostMessage(HANDLE hwnd, uint32_t msg, HANDLE wparam, HANDLE lparam) { return hwnd != 0; }
 HANDLE DefWindowProc(HANDLE hwnd, uint32_t msg, HANDLE wparam, HANDLE lparam) { return 0; }
 uint32_t GetCurrentProcessId(void) { return (uint32_t)getpid(); }
+uint32_t GetCurrentThreadId(void) { return (uint32_t)syscall(SYS_gettid); }
 HANDLE GetModuleHandle(const uint16_t *name) { return (HANDLE)0x400000; }
 
 /* The message arrives as UTF-16 and is written as UTF-8. */
