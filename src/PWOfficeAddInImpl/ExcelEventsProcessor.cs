@@ -2080,12 +2080,14 @@ namespace PWOfficeAddInImpl
             }
 
             // Row 1 of the attributes sheet is a header. Each later row holds a name in column A
-            // and a GUID in column B, and names are matched case-insensitively. A duplicate name
-            // makes Add throw.
+            // and a GUID in column B, and names are matched case-insensitively; a row with an empty
+            // cell is skipped. A duplicate name makes Add throw.
             for (row = 2; row <= attributesDictionary.UsedRange.Rows.Count; row++)
             {
                 Range attrNameCell = attributesDictionary.UsedRange.Cells[row, "A"] as Range;
                 Range attrGUIDCell = attributesDictionary.UsedRange.Cells[row, "B"] as Range;
+                if (null == attrNameCell.Value2 || null == attrGUIDCell.Value2)
+                    continue;
 
                 attributes.Add((attrNameCell.Value2).ToString(), (attrGUIDCell.Value2).ToString());
             }

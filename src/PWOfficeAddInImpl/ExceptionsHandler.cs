@@ -8,11 +8,13 @@ namespace PWOfficeAddInImpl
 
         /// <summary>
         /// Builds "Type.Method" from the throwing method, or only "Method" when it has no declaring
-        /// type.
+        /// type, or "" when the throwing method is unknown.
         /// </summary>
         static string GetMethodName(Exception ex)
         {
             string methodName = "";
+            if (null == ex.TargetSite)
+                return methodName;
             if (null != ex.TargetSite.DeclaringType)
                 methodName = ex.TargetSite.DeclaringType.Name + ".";
             methodName += ex.TargetSite.Name;
