@@ -961,6 +961,7 @@ namespace PWOfficeAddInImpl
                         p.StartInfo.FileName = filePath;
                         p.StartInfo.UseShellExecute = true;
                         p.Start();
+                        p.Dispose();
                         if (document != null)
                             Marshal.ReleaseComObject(document);
                         return;
@@ -1015,11 +1016,12 @@ namespace PWOfficeAddInImpl
                 // if open is not succeded user cancels the open operation.
                 // PW MoveOut shall be called when file is successfully opened.
                 string strTitle = "";
-                // Runs only after Word opened the file; if the integrator fails, the rest of this
-                // method is skipped.
+                // Runs only after Word opened the file; if the integrator fails, the document stays
+                // open, is released, and the rest of this method is skipped.
                 if (null != ExceptionsHandler.RunInTryCatch( () =>{ m_integrator.DocumentOpened(filePath, readOnly, out strTitle); }))
                 {
                     // Avoid opening in MS Word, when PW server doesn't support that.
+                    Marshal.ReleaseComObject(document);
                     return;
                 }
 
