@@ -1417,10 +1417,11 @@ namespace PWOfficeAddInImpl
                                 }
                                 catch (Exception)
                                 {
-                                    // Other failures, such as access denied, drop the entry
-                                    // without a close report; setting the flag keeps the code
-                                    // below from removing it a second time.
+                                    // Other failures, such as access denied on a read-only copy,
+                                    // say nothing of a holder: the close is reported now; setting
+                                    // the flag keeps the code below from removing it a second time.
                                     m_documentsToReportClosed.RemoveAt(i);
+                                    OnDocumentClosed(documentPath);
                                     bOpenedInMicrosoftOffice = true;
                                 }
                             }
