@@ -1190,7 +1190,10 @@ internal class MSProjectEventsProcessor : EventsProcessor
 							}
 							catch (Exception)
 							{
+								// Any other failure, such as access denied on a read-only copy, says
+								// nothing of a holder: the close is reported now.
 								m_documentsToReportClosed.RemoveAt(i);
+								OnDocumentClosed(closedPath);
 								bProjectExists = true;
 							}
 						}

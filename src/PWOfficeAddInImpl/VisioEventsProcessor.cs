@@ -1086,9 +1086,9 @@ namespace PWOfficeAddInImpl
                                 break;
                             }
                         }
-                        // The document has left Visio. It is reported closed only when the file
-                        // can be opened exclusively, or does not exist. IOException means another
-                        // process still holds it, so the entry is retried next tick.
+                        // The document has left Visio. It is reported closed unless opening the
+                        // file exclusively fails with IOException: then another process still
+                        // holds it, so the entry is retried next tick.
                         if (!bIsInDocList) //We could not find an active document
                         {
                             bool bIsFileLocked = false;
@@ -1109,7 +1109,9 @@ namespace PWOfficeAddInImpl
                                 }
                                 catch (Exception) //UnauthorizedAccessException, file exists but process has not access to it 
                                 {
+                                    // That says nothing of a holder (e.g. a read-only copy): the close is reported now.
                                     m_documentsToReportClosed.RemoveAt(i);
+                                    OnDocumentClosed(fileName);
                                     bIsFileLocked = true;
                                 }
                             }
