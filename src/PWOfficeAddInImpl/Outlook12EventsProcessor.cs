@@ -339,7 +339,8 @@ namespace PWOfficeAddInImpl
                 {
                     // in case target doesn't support the format selected 
                     outlookFormat = OlSaveAsType.olTXT;
-                    itemWrapper.SaveAs(filePath, outlookFormat);
+                    if (!itemWrapper.SaveAs(filePath, outlookFormat))
+                        return false;
                 }
 
                 if (null != ExceptionsHandler.RunInTryCatch(() => { m_integrator.SaveDocument(filePath); }))
