@@ -952,7 +952,7 @@ namespace PWOfficeAddInImpl
                             if (null != ExceptionsHandler.RunInTryCatch(() => { newOdmaId = m_integrator.NewDocument(ODM_SILENT, "", selectedAttachment.Attachment.FileName); }))
                             {
                                 if (null != ExceptionsHandler.RunInTryCatch(() => { newOdmaId = m_integrator.NewDocument(0, "", selectedAttachment.Attachment.FileName); }))
-                                    return;
+                                    break;
                             }
 
                             m_integrator.SetDocumentInfo(newOdmaId, OdmaDocumentInfoTypes.ODM_FILENAME, selectedAttachment.Attachment.DisplayName);
@@ -1120,6 +1120,7 @@ namespace PWOfficeAddInImpl
                 // ended early through break.
                 foreach (AttachmentItem attItem in dialog.lbxAttachments.Items)
                     attItem.Dispose();
+                dialog.Dispose();
 
             }
         }
