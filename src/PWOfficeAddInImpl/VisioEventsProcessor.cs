@@ -1010,8 +1010,15 @@ namespace PWOfficeAddInImpl
                                     //Check, if the document closing occurs in property window
                                     if (NativeMethods.IsWindowEnabled(m_documentsToReportSavedAs[i].hWnd)) //and not in the property window
                                     {
-                                        //Original file verification is made for multi-device locking check
-                                        var fStream = File.Open(origFilePath, FileMode.Open, FileAccess.ReadWrite, FileShare.Read);
+                                        //Original file verification is made for multi-device locking check; while the original is held, try again on the next tick
+                                        FileStream fStream = null;
+                                        try
+                                        {
+                                            fStream = File.Open(origFilePath, FileMode.Open, FileAccess.ReadWrite, FileShare.Read);
+                                        }
+                                        catch (IOException)
+                                        {
+                                        }
                                         if (fStream != null)
                                         {
                                             fStream.Close();
