@@ -342,16 +342,22 @@ internal class MSProjectEventsProcessor : EventsProcessor
 		{
 			foreach (Microsoft.Office.Interop.MSProject.Project pj in m_application.Projects)
 			{
+				bool activated = false;
 				try
 				{
 					//Set doc to active and get parent
 					pj.Activate();
+					activated = true;
+				}
+				catch (Exception e)
+				{
+					ScopesLogger.WriteWarnException(e, "Exception on project.Activate");
 				}
 				finally
 				{
-					// Because this runs in finally, it runs even when Activate throws. It then
-					// checks whatever project is active.
-					if (IsProjectWiseDocument())
+					// A project that could not be activated is skipped, so that no other project
+					// is closed in its place and the remaining ones are still closed.
+					if (activated && IsProjectWiseDocument())
 					{
 						//close doc
 						m_application.FileCloseEx(PjSaveType.pjDoNotSave);
