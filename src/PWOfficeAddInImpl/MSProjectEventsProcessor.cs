@@ -1216,7 +1216,7 @@ internal class MSProjectEventsProcessor : EventsProcessor
 
 				}
 				// The timer stops once all queues are empty or shutdown has begun. Any exception
-				// leaves restartTimer true, so the timer keeps retrying.
+				// leaves restartTimer true, so the timer keeps retrying until shutdown.
 				if (m_isAppShuttingDown ||
 					(m_documentsToReportClosed.Count == 0 && m_documentsToReportSaved.Count == 0 && m_documentsToReportSavedAs.Count == 0))
 				{
@@ -1231,7 +1231,7 @@ internal class MSProjectEventsProcessor : EventsProcessor
 			}
 			finally
 			{
-				if (restartTimer)
+				if (restartTimer && !m_isAppShuttingDown)
 					m_timer.Start();
 				m_bInTimerCallback = false;
 			}

@@ -1139,7 +1139,7 @@ namespace PWOfficeAddInImpl
                     }
                 }
                 catch (Exception) { } //Catch need for COM error at time of multiple document closing
-                finally { if (restartTimer) m_timer.Start(); }
+                finally { if (restartTimer && !m_isAppShuttingDown) m_timer.Start(); }
                 m_bInTimerCallback = false;
             }
         }
