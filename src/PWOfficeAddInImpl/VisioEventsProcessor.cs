@@ -387,9 +387,9 @@ namespace PWOfficeAddInImpl
         {
             using (new ScopesLogger())
             {
-                // Plain save goes through Visio's save-as command. m_bSaveAsCmd=false makes
-                // OnDocumentBeforeSave treat it as a save. m_bReenter is reset so that the
-                // read-only question is asked once for this command.
+                // Reached only for a drawing that cannot be saved in place (never saved, or
+                // read-only; see UseIntegratedSaveAsInsteadSave). ExecuteSaveAs sets m_bSaveAsCmd
+                // back to true, so the integrated save-as runs. m_bReenter is reset for this command.
                 m_bSaveAsCmd = false;
                 m_bReenter = false;
                 ExecuteSaveAs();
