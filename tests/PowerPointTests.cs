@@ -372,6 +372,36 @@ namespace PWOfficeAddIn.Tests
             Assert.Equal("Slides more", Stored("Decks/q1.pptx"));
         }
 
+        /// <summary>An error the save thread leaves unhandled ends its process, so the case runs in a test run of its own.</summary>
+        [Fact]
+        public void AStoreUpdateFailingOnTheSaveThreadIsToldAndPowerPointGoesOn()
+        {
+            if (Environment.GetEnvironmentVariable("SAVE_THREAD_CASE") == null)
+            {
+                string tests = new Uri(GetType().Assembly.CodeBase).LocalPath;
+                var start = new System.Diagnostics.ProcessStartInfo("mono", "\"" + Path.Combine(Path.GetDirectoryName(tests), "runner", "xunit.console.exe")
+                    + "\" \"" + tests + "\" -noshadow -method \"*." + nameof(AStoreUpdateFailingOnTheSaveThreadIsToldAndPowerPointGoesOn) + "\"")
+                    { UseShellExecute = false, RedirectStandardOutput = true };
+                start.EnvironmentVariables["SAVE_THREAD_CASE"] = "1";
+                using (var run = System.Diagnostics.Process.Start(start))
+                {
+                    string output = run.StandardOutput.ReadToEnd();
+                    run.WaitForExit();
+                    Assert.True(run.ExitCode == 0, output);
+                }
+                return;
+            }
+            var host = Load();
+            host.Click("FileNew");
+            // Another program reads the new store document while the save writes its server copy.
+            FileStream reader = null;
+            App(host).PresentationSave += p => reader = File.OpenRead(Path.Combine(Store, "Decks/new.pptx"));
+            Click(host, "FileSaveAs", "Decks/new.pptx");
+            Until(host, () => host.Messages.Any());
+            reader.Dispose();
+            Assert.Contains("could not be saved", host.Messages.Single());
+        }
+
         [Fact]
         public void AReadOnlyPresentationClosedUnchangedDoesNotKeepTheNextOneOpen()
         {

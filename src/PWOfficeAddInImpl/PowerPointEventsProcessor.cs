@@ -1707,9 +1707,14 @@ namespace PWOfficeAddInImpl
                         ExceptionsHandler.RunInTryCatch(() => { m_parent.m_integrator.DeleteDocument(m_fileName); });
                         return;
                     }
-                    catch (Exception)
+                    catch (Exception e)
                     {
-                        throw;
+                        // Any other error, such as a failed server update, is told here: rethrown on
+                        // this thread it would end PowerPoint.
+                        ScopesLogger.WriteErrorException(e, "Exception");
+                        m_RestorFinalState = false;
+
+                        MessageBox.Show(res.LocalizedStrings.Could_not_save_messagebox_text, res.LocalizedStrings.PW_MessageBox_Title, MessageBoxButtons.OK, MessageBoxIcon.Error);
                     }
                     finally
                     {
