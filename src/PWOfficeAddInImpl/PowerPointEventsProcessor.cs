@@ -1116,13 +1116,17 @@ namespace PWOfficeAddInImpl
                                         if (fileStream != null)
                                         {
                                             fileStream.Close();
-                                            m_documentsToReportClosed.RemoveAt(i);
+                                            m_documentsToReportClosed.RemoveAt(i--);
                                             OnDocumentClosed(strDocPath);
                                         }
                                     }
                                     else
-                                        m_documentsToReportClosed.RemoveAt(i);
+                                        m_documentsToReportClosed.RemoveAt(i--);
                                 }
+
+                                // The document is found, so no later presentation's read failure is
+                                // taken for its close. A removed entry's place goes to the next one.
+                                break;
                             }
                         }
                         // A path no longer open in PowerPoint is closed in the store, and any
