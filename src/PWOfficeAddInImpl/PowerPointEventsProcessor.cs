@@ -1078,7 +1078,10 @@ namespace PWOfficeAddInImpl
                                 // failure only consumes that marker, and the close waits for a
                                 // later pass.
                                 if (m_documentsToReportSavedToFS.Remove(m_documentsToReportClosed[i])) //issue found only for previous SaveAs
+                                {
+                                    bFound = true;
                                     break;
+                                }
 
                                 
                                 // Without the SavedToFS marker, an unreadable presentation is
