@@ -1239,6 +1239,10 @@ namespace PWOfficeAddInImpl
                         {
                             ScopesLogger.WriteWarnException(e, "Exception on regkey.GetValue");
                         }
+                        finally
+                        {
+                            key.Close();
+                        }
                     }
                 }
                 else
