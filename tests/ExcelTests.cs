@@ -36,8 +36,8 @@ namespace PWOfficeAddIn.Tests
             // Entries the list cannot read are skipped: a name without a number, and too few fields.
             using (RegistryKey list = Registry.CurrentUser.CreateSubKey(PWOfficeAddInImpl.ProjectWiseMRUList.REG_NAME_ROOT + "Excel"))
             {
-                list.SetValue("Item", @"C:.xlsx|a.xlsx|A");
-                list.SetValue("Item 2", @"C:.xlsx|b.xlsx");
+                list.SetValue("Item", @"C:\a.xlsx|a.xlsx|A");
+                list.SetValue("Item 2", @"C:\b.xlsx|b.xlsx");
             }
             var host = Open("Reports/q1.xlsx");
             Assert.Equal(WorkingCopy("Reports/q1.xlsx"), App(host).ActiveWorkbook.FullName);
