@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Host;
 using Microsoft.Office.Core;
@@ -31,6 +32,13 @@ namespace PWOfficeAddIn.Tests
         }
 
         static void Edit(OfficeHost host, string text) { App(host).ActivePresentation.Text += text; }
+
+        /// <summary>Whether the add-in's handlers are on. The Save As thread turns them off for the save and back on
+        /// as its last step, after the store update, so the store is read only once they are on again.</summary>
+        static bool EventsOn(OfficeHost host)
+        {
+            return typeof(PowerPoint.Application).GetField("PresentationSave", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(App(host)) != null;
+        }
 
         // Job 1: open from the DMS.
 
@@ -136,9 +144,8 @@ namespace PWOfficeAddIn.Tests
             host.Click("FileNew");
             Edit(host, " new");
             Click(host, "FileSaveAs", "Decks/new.pptx");
-            Until(host, () => Stored("Decks/new.pptx") != "");
+            Until(host, () => host.Documents().Contains(WorkingCopy("Decks/new.pptx")) && EventsOn(host));
             Assert.Equal("Presentation1\n new", Stored("Decks/new.pptx"));
-            host.Pump(200); // the SaveAs thread turns the events back on
 
             Click(host, "FileSaveAs", "Decks/new.pdf");
             Until(host, () => !CheckedOut("Decks/new.pdf"));
@@ -153,8 +160,8 @@ namespace PWOfficeAddIn.Tests
             host.Click("FileNew");
             string tooLong = "Decks/" + new string('a', 240) + ".pptx";
             Click(host, "FileSaveAs", tooLong, "Decks/short.pptx");
-            // Done when the save thread has put the presentation into the store.
-            Assert.True(Until(host, () => File.Exists(Path.Combine(Store, "Decks/short.pptx")) && Stored("Decks/short.pptx") != ""));
+            Until(host, () => host.Documents().Contains(WorkingCopy("Decks/short.pptx")) && EventsOn(host));
+            Assert.NotEqual("", Stored("Decks/short.pptx"));
             Assert.Contains(WorkingCopy("Decks/short.pptx"), host.Documents());
             Assert.Contains("too long", host.Messages.Single());
             Assert.False(File.Exists(Path.Combine(Store, tooLong)));
@@ -363,7 +370,7 @@ namespace PWOfficeAddIn.Tests
             Click(host, "FileSaveAs", "Decks/final.pptx");
             Until(host, () => host.Messages.Any());
             Assert.Contains("could not be saved", host.Messages.Single());
-            host.Pump(200); // the SaveAs thread turns the events back on
+            Until(host, () => EventsOn(host));
 
             Click(host, "FileOpen", "Decks/q1.pptx");
             Edit(host, " more");
@@ -428,8 +435,8 @@ namespace PWOfficeAddIn.Tests
                 var host = Load();
                 host.Click("FileNew");
                 Click(host, "FileSaveAs", "Decks/");
-                // Done when the save thread has put the presentation into the store.
-                Assert.True(Until(host, () => File.Exists(Path.Combine(Store, "Decks/Presentation1.ppt")) && Stored("Decks/Presentation1.ppt") != ""));
+                Until(host, () => host.Documents().Contains(WorkingCopy("Decks/Presentation1.ppt")) && EventsOn(host));
+                Assert.NotEqual("", Stored("Decks/Presentation1.ppt"));
                 Assert.Equal(new[] { WorkingCopy("Decks/Presentation1.ppt") }, host.Documents());
             }
             finally
