@@ -40,7 +40,7 @@ namespace PWOfficeAddIn.Tests
             return typeof(PowerPoint.Application).GetField("PresentationSave", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(App(host)) != null;
         }
 
-        // Job 1: open from the DMS.
+        // Open from the DMS.
 
         [Fact]
         public void RibbonOpenChecksTheDocumentOutAndOpensItsWorkingCopy()
@@ -123,7 +123,7 @@ namespace PWOfficeAddIn.Tests
             Assert.Equal(2, host.Documents().Count());
         }
 
-        // Job 2: save, and the before-save engine.
+        // Save, and the before-save engine.
 
         [Fact]
         public void SavingADmsPresentationUpdatesTheStore()
@@ -208,7 +208,7 @@ namespace PWOfficeAddIn.Tests
             Assert.Equal(new[] { "Decks" }, Directory.GetFileSystemEntries(Store).Select(Path.GetFileName).Where(f => !f.StartsWith(".")));
         }
 
-        // Job 3: close.
+        // Close.
 
         [Fact]
         public void ClosingADmsPresentationChecksItIn()
@@ -221,7 +221,7 @@ namespace PWOfficeAddIn.Tests
             Assert.False(CheckedOut("Decks/q1.pptx"));
         }
 
-        // Job 4: properties, insert.
+        // Properties, insert.
 
         [Fact]
         public void PropertiesAreSetOnTheActiveDmsPresentation()
@@ -251,7 +251,7 @@ namespace PWOfficeAddIn.Tests
             Assert.Contains(Usage(), l => l.Contains("\tinsert\t" + WorkingCopy("Decks/logo.png")));
         }
 
-        // Job 5: switches, New, Upgrade.
+        // Switches, New, Upgrade.
 
         [Fact]
         public void SwitchingTheIntegrationOffLeavesOpenToPowerPoint()
@@ -445,7 +445,7 @@ namespace PWOfficeAddIn.Tests
             }
         }
 
-        // Job 6: unload, in a process of its own (an unload here would break later loads).
+        // Unload, in a process of its own (an unload here would break later loads).
 
         [Fact]
         public void UnloadingStopsAtTheFirstReleaseUnderMono()
