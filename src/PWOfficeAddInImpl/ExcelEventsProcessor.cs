@@ -830,7 +830,7 @@ namespace PWOfficeAddInImpl
 
 		private void OnDocumentSaved(string documentPath)
 		{
-			using (ScopesLogger scopesContent = new ScopesLogger().ParamTrace("documentPath", documentPath))
+			using (ScopesLogger scopesLogger = new ScopesLogger().ParamTrace("documentPath", documentPath))
 			{
 				if (null != ExceptionsHandler.RunInTryCatch(delegate
 				{
@@ -841,13 +841,13 @@ namespace PWOfficeAddInImpl
 				}
 
 				UpdateRibbonCtls();
-				scopesContent.ContextInfo("Document saved: " + documentPath);
+				scopesLogger.ContextInfo("Document saved: " + documentPath);
 			}
 		}
 
 		private void OnDocumentSavedAs(string documentPath, string origDocumentPath)
 		{
-			using (ScopesLogger scopesContent = new ScopesLogger().ParamTrace("documentPath", documentPath))
+			using (ScopesLogger scopesLogger = new ScopesLogger().ParamTrace("documentPath", documentPath))
 			{
 				if (null != ExceptionsHandler.RunInTryCatch(delegate
 				{
@@ -869,13 +869,13 @@ namespace PWOfficeAddInImpl
 				}
 
 				UpdateRibbonCtls();
-				scopesContent.ContextInfo("Document saved as: " + documentPath);
+				scopesLogger.ContextInfo("Document saved as: " + documentPath);
 			}
 		}
 
 		private void OnDocumentClosed(string documentPath)
 		{
-			using (ScopesLogger scopesContent = new ScopesLogger().ParamTrace("documentPath", documentPath))
+			using (ScopesLogger scopesLogger = new ScopesLogger().ParamTrace("documentPath", documentPath))
 			{
 				if (null != ExceptionsHandler.RunInTryCatch(delegate
 				{
@@ -887,13 +887,13 @@ namespace PWOfficeAddInImpl
 
 				UpdateRibbonCtls();
 				CommandHandling_SetDefault();
-				scopesContent.ContextInfo("Document closed: " + documentPath);
+				scopesLogger.ContextInfo("Document closed: " + documentPath);
 			}
 		}
 
 		public override void Open(string documentName, bool readOnly, bool byDDE = false)
         {
-			using (ScopesLogger scopesStandard = new ScopesLogger().ParamTrace("documentName", documentName))
+			using (ScopesLogger scopesLogger = new ScopesLogger().ParamTrace("documentName", documentName))
 			{
                 string filePath = "";
 				if (null != ExceptionsHandler.RunInTryCatch(delegate
@@ -957,7 +957,7 @@ namespace PWOfficeAddInImpl
 
 		protected override void OpenMRUItem(string odmaId, string filePath, bool readOnly)
 		{
-			using (ScopesLogger scopesStandard = new ScopesLogger().ParamTrace("odmaId", odmaId).ParamTrace("filePath", filePath))
+			using (ScopesLogger scopesLogger = new ScopesLogger().ParamTrace("odmaId", odmaId).ParamTrace("filePath", filePath))
 			{
 				if (null != filePath && 0 < filePath.Length)
 				{
@@ -985,7 +985,7 @@ namespace PWOfficeAddInImpl
 						}
 					}
 				}
-				scopesStandard.ContextInfo("Document opening: " + odmaId);
+				scopesLogger.ContextInfo("Document opening: " + odmaId);
 				Open(odmaId, readOnly);
 			}
 		}
@@ -1002,7 +1002,7 @@ namespace PWOfficeAddInImpl
 
 		private void OpenExcelDocument(string filePath, bool readOnly, bool skipBkStageClose = false)
 		{
-			using (ScopesLogger scopesContent = new ScopesLogger().ParamTrace("filePath", filePath))
+			using (ScopesLogger scopesLogger = new ScopesLogger().ParamTrace("filePath", filePath))
 			{
 				object objReadOnly          = readOnly;
 				object objMissing           = Missing.Value;
@@ -1099,7 +1099,7 @@ namespace PWOfficeAddInImpl
 
 				this.RecordFeature("open", filePath);
 
-				scopesContent.ContextInfo("Document opened: " + filePath);
+				scopesLogger.ContextInfo("Document opened: " + filePath);
                 this.AddDocumentToPWMRU(filePath, wb.Name, this.WorkbookIsReadOnly(wb));
 
 				UpdateRibbonCtls();
