@@ -1856,7 +1856,7 @@ namespace PWOfficeAddInImpl
 					string curDocName = m_application.Workbooks[i].Name.ToLower();
 
 					string path       = this.WorkbookPath(m_application.Workbooks[i]);
-					bool bUntitled    = "" != path;
+					bool bHasPath     = "" != path;
 					bool bUnsaved     = !this.IsWorkbookSaved(m_application.Workbooks[i]);
 					bool bBoundToVBA  = "" != m_application.Workbooks[i].CodeName;
 					bool bVisible     = (m_application.Workbooks[i].Windows.Count > 0) && (m_application.Workbooks[i].Windows[1].Visible);
@@ -1865,7 +1865,7 @@ namespace PWOfficeAddInImpl
 					// first pass its name is only remembered, and it is closed on the next tick
 					// about OLE_TMPDOC_COLLECTOR_PERIOD later if it still qualifies.
 					if (m_insertedDocuments.Contains(curDocName) ||
-						!(bVisible || bBoundToVBA || bUnsaved || bUntitled))
+						!(bVisible || bBoundToVBA || bUnsaved || bHasPath))
 					{
 						if (previousPassDocuments.Contains(curDocName))
 						{
