@@ -1686,8 +1686,8 @@ namespace PWOfficeAddInImpl
 
 						for (int i = 0; i < m_documentsToReportSaved.Count; i++)
 						{
-							string closedDocName = m_documentsToReportSaved[i];
-							if (closedDocName.ToLower() == this.WorkbookFullName(document).ToLower())
+							string savedDocName = m_documentsToReportSaved[i];
+							if (savedDocName.ToLower() == this.WorkbookFullName(document).ToLower())
 							{
 								// A plain save is reported only once Excel marks the workbook
 								// Saved. Until then the entry stays queued and is checked again on
@@ -1695,7 +1695,7 @@ namespace PWOfficeAddInImpl
 								if (this.IsWorkbookSaved(document))
 								{
 									m_documentsToReportSaved.RemoveAt(i);
-									this.OnDocumentSaved(closedDocName);
+									this.OnDocumentSaved(savedDocName);
 									break;
 								}
 							}
