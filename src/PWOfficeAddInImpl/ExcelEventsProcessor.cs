@@ -1340,10 +1340,10 @@ namespace PWOfficeAddInImpl
                                     // to the sheet origin (0, 0).
                                     try
 								    {
-									    object val = this.m_application.ActiveCell.Top;
-									    object val2 = this.m_application.ActiveCell.Left;
-									    top = Convert.ToSingle(val);
-									    left = Convert.ToSingle(val2);
+									    object cellTop = this.m_application.ActiveCell.Top;
+									    object cellLeft = this.m_application.ActiveCell.Left;
+									    top = Convert.ToSingle(cellTop);
+									    left = Convert.ToSingle(cellLeft);
 								    }
 								    catch (Exception)
 								    {
