@@ -1353,7 +1353,7 @@ namespace PWOfficeAddInImpl
 									// relative to its original size, so it appears at its native
 									// dimensions at the active cell.
 									Microsoft.Office.Interop.Excel.Shape pic = currentSheet.Shapes.AddPicture(path, Microsoft.Office.Core.MsoTriState.msoFalse, Microsoft.Office.Core.MsoTriState.msoTrue, left, top, 0.0f, 0.0f);
-                                    object scaleFrom = 0;
+                                    object scaleFrom = Microsoft.Office.Core.MsoScaleFrom.msoScaleFromTopLeft;
 									pic.ScaleHeight(1.0f, Microsoft.Office.Core.MsoTriState.msoTrue, scaleFrom);
 									pic.ScaleWidth (1.0f, Microsoft.Office.Core.MsoTriState.msoTrue, scaleFrom);
                                     System.Runtime.InteropServices.Marshal.ReleaseComObject(pic);
