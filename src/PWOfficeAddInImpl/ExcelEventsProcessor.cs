@@ -1629,12 +1629,12 @@ namespace PWOfficeAddInImpl
 					if (null != m_application)
 					{
 						// Disconnect: PW Addin
-						object vAddedID = m_parent.GetAddinProgId();
-						Office.COMAddIns comAdds = m_application.COMAddIns;
-						Office.COMAddIn addedAddIn = comAdds.Item(ref vAddedID);
-						Marshal.ReleaseComObject(addedAddIn.Object);
-						Marshal.ReleaseComObject(addedAddIn);
-						Marshal.ReleaseComObject(comAdds);
+						object vAddInProgId = m_parent.GetAddinProgId();
+						Office.COMAddIns comAddIns = m_application.COMAddIns;
+						Office.COMAddIn pwAddIn = comAddIns.Item(ref vAddInProgId);
+						Marshal.ReleaseComObject(pwAddIn.Object);
+						Marshal.ReleaseComObject(pwAddIn);
+						Marshal.ReleaseComObject(comAddIns);
 
 						// The application reference is released and set to null last. Earlier
 						// steps in Dispose still need it, and the auto-close tick checks for null.
