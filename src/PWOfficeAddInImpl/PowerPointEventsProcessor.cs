@@ -43,7 +43,7 @@ namespace PWOfficeAddInImpl
                     {
                         // The add-in's own COM objects are released before the application object
                         // so PowerPoint can exit without lingering references.
-                        Object strProgId = (Object)m_parent.GetAddinProgId();
+                        Object strProgId = m_parent.GetAddinProgId();
 
                         Microsoft.Office.Core.COMAddIns comAddIns = m_application.COMAddIns;
                         Microsoft.Office.Core.COMAddIn comAddin = comAddIns.Item(ref strProgId);
