@@ -1270,7 +1270,7 @@ namespace PWOfficeAddInImpl
                 m_saveAsUI = true; // this method is invoked from save commands. Set this flag to neglect useless dlg opening
 
                 CommandHandling_Enabled = true;
-                Microsoft.Office.Core.CommandBar menuBar = (Office.CommandBar)m_application.CommandBars["Menu Bar"];
+                Microsoft.Office.Core.CommandBar menuBar = m_application.CommandBars["Menu Bar"];
                 Office.CommandBarButton saveAsButton = (Office.CommandBarButton)menuBar.FindControl(Office.MsoControlType.msoControlButton, SAVEAS_ID, System.Type.Missing, System.Type.Missing, true);
 
                 saveAsButton.Execute();
@@ -1315,7 +1315,7 @@ namespace PWOfficeAddInImpl
             if (m_application != null)
             {
                 if (m_application.CommandBars != null)
-                    return (Office.CommandBar)m_application.CommandBars["Menu Bar"];
+                    return m_application.CommandBars["Menu Bar"];
             }
             return null;
         }
