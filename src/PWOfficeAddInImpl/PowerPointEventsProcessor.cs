@@ -990,17 +990,17 @@ namespace PWOfficeAddInImpl
                         // Reading FullName throws COMException for a presentation that is not
                         // ready, for example one still closing. Such items are skipped this tick
                         // and retried on the next one.
-                        bool bCoordinatesReliable = true;
+                        bool bItemReadable = true;
                         try
                         {
                             string f = item.FullName;
                         }
                         catch (COMException)
                         {
-                            bCoordinatesReliable = false;
+                            bItemReadable = false;
                         }
                             
-                        if(false == bCoordinatesReliable)
+                        if(false == bItemReadable)
                         {
                             continue;
                         }
@@ -1053,7 +1053,7 @@ namespace PWOfficeAddInImpl
                         bool bFound = false;
                         foreach (Presentation item in m_application.Presentations)
                         {
-                            bool bCoordinatesReliable = true;
+                            bool bItemReadable = true;
                             bool bHasParent = false;
                             bool bFinal = true;
                             string sCurDoc = "";
@@ -1069,7 +1069,7 @@ namespace PWOfficeAddInImpl
                             }
                             catch (Exception)
                             {
-                                bCoordinatesReliable = false;
+                                bItemReadable = false;
                                 // A failure on another presentation is not this document's close.
                                 if (sItemFN != "" && sItemFN != strDocPath)
                                     continue;
@@ -1093,7 +1093,7 @@ namespace PWOfficeAddInImpl
                                 break;
                             }
 
-                            if(!bCoordinatesReliable)
+                            if(!bItemReadable)
                             {
                                 continue;
                             }
