@@ -1054,7 +1054,7 @@ namespace PWOfficeAddInImpl
                         foreach (Presentation item in m_application.Presentations)
                         {
                             bool bItemReadable = true;
-                            bool bHasParent = false;
+                            bool bWindowEnabled = false;
                             bool bFinal = true;
                             string sCurDoc = "";
                             string sItemFN = "";
@@ -1062,7 +1062,7 @@ namespace PWOfficeAddInImpl
                             try
                             {
                                 sItemFN = item.FullName;
-                                bHasParent = NativeMethods.IsWindowEnabled(NativeMethods.GetParent(
+                                bWindowEnabled = NativeMethods.IsWindowEnabled(NativeMethods.GetParent(
                                                             NativeMethods.GetParent((IntPtr)item.Windows[1].HWND)));
                                 sCurDoc = m_application.ActivePresentation.FullName;
                                 bFinal = m_application.ActivePresentation.Final;
@@ -1104,7 +1104,7 @@ namespace PWOfficeAddInImpl
 
                                 // The non-short-circuit & evaluates both sides. Both values are
                                 // already plain locals, so the result equals &&.
-                                if (sCurDoc == strDocPath & bHasParent)
+                                if (sCurDoc == strDocPath & bWindowEnabled)
                                 {
                                     if (m_documentsToReportSavedToFS.Remove(m_documentsToReportClosed[i])) //issue found only for previous SaveAs
                                         break;
