@@ -773,7 +773,7 @@ namespace PWOfficeAddInImpl
         {
             using (var l = new ScopesLogger())
             {
-                var presOrigin = (Slide)m_application.ActiveWindow.View.Slide;
+                var currentSlide = (Slide)m_application.ActiveWindow.View.Slide;
 
                 string path = "";
                 bool dlgCancelDefault = false;
@@ -800,7 +800,7 @@ namespace PWOfficeAddInImpl
                     switch (control.Id)
                     {
                         case "InsertPictureFromPW":
-                            shape = presOrigin.Shapes.AddPicture(path, Office.MsoTriState.msoFalse, Office.MsoTriState.msoTrue, 0, 0, 0, 0);
+                            shape = currentSlide.Shapes.AddPicture(path, Office.MsoTriState.msoFalse, Office.MsoTriState.msoTrue, 0, 0, 0, 0);
 
                             shape.ScaleHeight(1, Office.MsoTriState.msoTrue, 
                                 Office.MsoScaleFrom.msoScaleFromMiddle);
@@ -809,7 +809,7 @@ namespace PWOfficeAddInImpl
 
                             break;
                         default:
-                            shape = presOrigin.Shapes.AddOLEObject(0, 0, 0, 0, null, path, Office.MsoTriState.msoFalse, null, 0, null, Office.MsoTriState.msoFalse);
+                            shape = currentSlide.Shapes.AddOLEObject(0, 0, 0, 0, null, path, Office.MsoTriState.msoFalse, null, 0, null, Office.MsoTriState.msoFalse);
 
                             break;
                     }
@@ -829,8 +829,8 @@ namespace PWOfficeAddInImpl
                         Marshal.ReleaseComObject(pageSetup);
                 }
 
-                if (presOrigin != null)
-                    Marshal.ReleaseComObject(presOrigin);
+                if (currentSlide != null)
+                    Marshal.ReleaseComObject(currentSlide);
             }
         }
 
