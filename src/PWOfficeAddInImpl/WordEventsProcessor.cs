@@ -899,7 +899,7 @@ namespace PWOfficeAddInImpl
                 object fileToOpen = filePath; // File path should be specified 
                 // Passed as the ReadOnly argument of Open, so it carries the requested read-only
                 // state.
-                object objVisible = readOnly;
+                object objReadOnly = readOnly;
 
                 object Missing = Type.Missing;
                 object objFalse = false;
@@ -919,7 +919,7 @@ namespace PWOfficeAddInImpl
                     m_application.DisplayAlerts = Microsoft.Office.Interop.Word.WdAlertLevel.wdAlertsAll;
                     document = m_application.Documents.Open(ref fileToOpen,
                                                 ConfirmConversions: ref Missing,
-                                                ReadOnly: ref objVisible,
+                                                ReadOnly: ref objReadOnly,
                                                 AddToRecentFiles: ref objFalse,
                                                 PasswordDocument: ref Missing,
                                                 PasswordTemplate: ref Missing,
