@@ -933,12 +933,12 @@ namespace PWOfficeAddInImpl
                                                 DocumentDirection: ref Missing,
                                                 NoEncodingDialog: ref Missing,
                                                 XMLTransform: ref Missing);
-                    bool readOnlyRequested = IsDocumentFinal(document);
+                    bool markedFinal = IsDocumentFinal(document);
                     // Warns only when editing was asked for but Word opened the file read-only
                     // because of mark-as-final or read-only recommended, and only for the
                     // wdFormatDocument and wdFormatTemplate save formats. The document stays open
                     // read-only.
-                    if (!readOnly && document.ReadOnly && (readOnlyRequested || document.ReadOnlyRecommended) && 
+                    if (!readOnly && document.ReadOnly && (markedFinal || document.ReadOnlyRecommended) && 
                         (document.SaveFormat == (int)Microsoft.Office.Interop.Word.WdSaveFormat.wdFormatDocument ||
                         document.SaveFormat == (int)Microsoft.Office.Interop.Word.WdSaveFormat.wdFormatTemplate))
                     {
