@@ -1485,11 +1485,11 @@ namespace PWOfficeAddInImpl
 
                 // FindControl searches Menu Bar recursively for a button with Id SAVEAS_ID. It
                 // returns null when none is found, and Execute would then throw.
-                Microsoft.Office.Core.CommandBarButton m_menuItem = (Microsoft.Office.Core.CommandBarButton)
+                Microsoft.Office.Core.CommandBarButton saveAsButton = (Microsoft.Office.Core.CommandBarButton)
                     menuBar.FindControl(Microsoft.Office.Core.MsoControlType.msoControlButton,
                                     SAVEAS_ID, Type.Missing, Type.Missing, true);
 
-                m_menuItem.Execute();
+                saveAsButton.Execute();
                 // Close the window if it has opened
                 CloseBackstage();
             }
