@@ -1049,7 +1049,7 @@ namespace PWOfficeAddInImpl
 
                 // The insertion point is taken before the dialog, so the file lands where the
                 // selection was when the command started.
-                Object msAppFile = m_application.Selection.Range;
+                Object insertionRange = m_application.Selection.Range;
                 string path = "";
                 bool dlgCancelDefault = false;
 
@@ -1108,14 +1108,14 @@ namespace PWOfficeAddInImpl
                             case "InsertPictureFromPW":
                                 // LinkToFile false and SaveWithDocument true embed the picture, so
                                 // the document no longer depends on the path the file came from.
-                                m_application.ActiveDocument.InlineShapes.AddPicture(path, DontLink, valtrue, msAppFile);
+                                m_application.ActiveDocument.InlineShapes.AddPicture(path, DontLink, valtrue, insertionRange);
                                 break;
                             default:
                                 object Class = Missing;
                                 // Embedded rather than linked, and shown as content rather than as
                                 // an icon.
                                 m_application.ActiveDocument.InlineShapes.AddOLEObject(ref Class, ref objDocPath,
-                                                                                        ref DontLink, ref DisplayAsIcon, ref Missing, ref Missing, ref Missing, ref msAppFile);
+                                                                                        ref DontLink, ref DisplayAsIcon, ref Missing, ref Missing, ref Missing, ref insertionRange);
                                 // Stored lower-case because TimerCallback lower-cases FullName
                                 // before the lookup; a Word document opened for this file is
                                 // closed there.
