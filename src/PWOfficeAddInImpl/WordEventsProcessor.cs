@@ -1094,8 +1094,7 @@ namespace PWOfficeAddInImpl
 
                     // Prepares parameters for file insertion
 
-                    bool MOST_RECENT_VERSION = true;
-                    object valtrue = MOST_RECENT_VERSION;
+                    object valtrue = true;
                     object DontLink = false;
                     object DisplayAsIcon = false;
                     Object Missing = System.Reflection.Missing.Value;
