@@ -312,9 +312,9 @@ namespace PWOfficeAddInImpl
                         // the collection, then the application. m_application is nulled so
                         // GetAppCommandBar and DocumentsAutoCloseTimer_Tick treat Word as
                         // released.
-                        object v = m_parent.GetAddinProgId();
+                        object progId = m_parent.GetAddinProgId();
                         Microsoft.Office.Core.COMAddIns comAddIns = m_application.COMAddIns;
-                        Microsoft.Office.Core.COMAddIn pwAddIn = comAddIns.Item(ref v);
+                        Microsoft.Office.Core.COMAddIn pwAddIn = comAddIns.Item(ref progId);
                         Marshal.ReleaseComObject(pwAddIn.Object);
                         Marshal.ReleaseComObject(pwAddIn);
                         Marshal.ReleaseComObject(comAddIns);
