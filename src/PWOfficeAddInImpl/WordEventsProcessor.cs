@@ -1252,11 +1252,11 @@ namespace PWOfficeAddInImpl
                         try
                         {
                             object objFalse = false;
-                            object classtype = System.Reflection.Missing.Value;
+                            object originalFormat = System.Reflection.Missing.Value;
                             object Missing = System.Reflection.Missing.Value;
                             // Closed without saving. If Close throws, the path stays listed and is
                             // retried on the next tick.
-                            foundDocument.Close(ref objFalse, ref classtype, ref Missing);
+                            foundDocument.Close(ref objFalse, ref originalFormat, ref Missing);
                             m_insertedDocuments.Remove(strFoundDocumentName);
                         }
                         catch { }
