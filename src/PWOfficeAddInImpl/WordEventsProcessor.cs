@@ -1465,7 +1465,6 @@ namespace PWOfficeAddInImpl
                 {
                     // Give MS Office a chance to show a save document window and close it
                     AddPWPlaceholderDoc();
-                    object Missing = 1;                                      
                     // Move the document out
                     m_documentsToReportClosed.Add(new FileInformation(filepath, windowtitle, false));
                     // TimerCallback does the polling and reports the close once Word no longer has
