@@ -25,9 +25,9 @@ namespace PWOfficeAddInImpl
             using (new ScopesLogger())
             {
                 // Initialization fails outright rather than continuing with a null application.
-                if (!(officeApplication is Outlook.Application mApplication))
+                if (!(officeApplication is Outlook.Application outlookApplication))
                     throw new EventsProcessorInitializationException("Could not cast officeApplication to Outlook.Application");
-                this.m_application = mApplication;
+                this.m_application = outlookApplication;
             }
         }
 
@@ -51,9 +51,9 @@ namespace PWOfficeAddInImpl
             {
                 // The direct cast throws for an explorer that is not an ExplorerClass, so the null
                 // check only catches a null argument.
-                ExplorerClass mExplorer = (ExplorerClass)explorer;
-                if (mExplorer != null)
-                    new OutlookExplorerWrapper(mExplorer, this.m_parent);
+                ExplorerClass explorerClass = (ExplorerClass)explorer;
+                if (explorerClass != null)
+                    new OutlookExplorerWrapper(explorerClass, this.m_parent);
             }
         }
 
@@ -91,8 +91,8 @@ namespace PWOfficeAddInImpl
                 // implementation.
                 if (!(control.Context is Outlook.Explorer))
                     return base.PWButtonEnabled(control);
-                ExplorerClass mExplorer = (ExplorerClass)control.Context;
-                if (mExplorer == null)
+                ExplorerClass explorer = (ExplorerClass)control.Context;
+                if (explorer == null)
                     return false;
 
                 // When GeneralDMSOFF is set, both explorer buttons stay disabled regardless of the
@@ -106,7 +106,7 @@ namespace PWOfficeAddInImpl
                         {
                             // A fresh wrapper is built on every callback so the state reflects the
                             // current selection.
-                            OutlookItemWrapper item = new OutlookItemWrapper(mExplorer);
+                            OutlookItemWrapper item = new OutlookItemWrapper(explorer);
                             Outlook.Attachments attachments = item.GetAttachments();
                             // Null attachments fall through to the final return, so the button is
                             // disabled; an empty collection also disables it.
@@ -116,7 +116,7 @@ namespace PWOfficeAddInImpl
                         break;
                     case "MailItemSaveToPW":
                         {
-                            OutlookItemWrapper item = new OutlookItemWrapper(mExplorer);
+                            OutlookItemWrapper item = new OutlookItemWrapper(explorer);
                             return item.canSaveItem;
                         }
                 }
