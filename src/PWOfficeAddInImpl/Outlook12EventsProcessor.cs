@@ -40,14 +40,14 @@ namespace PWOfficeAddInImpl
         {
             using (new ScopesLogger())
             {
-                Microsoft.Office.Interop.Outlook.Application test = officeApplication as Microsoft.Office.Interop.Outlook.Application;
-                if (test == null)
+                Microsoft.Office.Interop.Outlook.Application outlookApplication = officeApplication as Microsoft.Office.Interop.Outlook.Application;
+                if (outlookApplication == null)
                     throw new EventsProcessorInitializationException("Could not cast officeApplication to Outlook.Application");
 
-                if (!test.Version.StartsWith("12.0") )
-                    throw new EventsProcessorInitializationException("Outlook.Application version " + test.Version + " is not supported by this processor");
+                if (!outlookApplication.Version.StartsWith("12.0") )
+                    throw new EventsProcessorInitializationException("Outlook.Application version " + outlookApplication.Version + " is not supported by this processor");
 
-                m_application = test;
+                m_application = outlookApplication;
 
             }
         }
