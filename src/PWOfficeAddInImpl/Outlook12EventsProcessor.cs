@@ -367,10 +367,8 @@ namespace PWOfficeAddInImpl
         {
             using (new ScopesLogger())
             {
-                string str = subject.Replace('\\', '_').Replace('/', '_').Replace(':', '_').Replace('*', '_').Replace('?', '_').Replace(
+                return subject.Replace('\\', '_').Replace('/', '_').Replace(':', '_').Replace('*', '_').Replace('?', '_').Replace(
                     '<', '_').Replace('>', '_').Replace('|', '_').Replace('"', '_');
-
-                return  str;
             }
         }
 
