@@ -267,7 +267,7 @@ namespace PWOfficeAddInImpl
 
         private bool DoSaveItem(OutlookItemWrapper itemWrapper)
         {
-            using (ScopesLogger Ln = new ScopesLogger())
+            using (ScopesLogger logger = new ScopesLogger())
             {
                 if (itemWrapper == null)
                     return false;
@@ -353,7 +353,7 @@ namespace PWOfficeAddInImpl
 
                 RecordFeature("export", filePath);
 
-                Ln.ContextInfo("Document saved: " + filePath);
+                logger.ContextInfo("Document saved: " + filePath);
 
                 return true;
             }
@@ -906,7 +906,7 @@ namespace PWOfficeAddInImpl
 
         void DoSaveAttachments(Microsoft.Office.Interop.Outlook.Attachments attachments)
         {
-            using (ScopesLogger Ln = new ScopesLogger())
+            using (ScopesLogger logger = new ScopesLogger())
             {
                 if (attachments == null)
                     return;
@@ -1092,7 +1092,7 @@ namespace PWOfficeAddInImpl
                             if (null != ExceptionsHandler.RunInTryCatch(() => { m_integrator.SaveDocument(attachmentPath); }))
                                 continue;
 
-                            Ln.ContextInfo("Attachment document saved: " + attachmentPath);
+                            logger.ContextInfo("Attachment document saved: " + attachmentPath);
 
                             // Implement last-saved folder feature on saving attachments
                             if (null != ExceptionsHandler.RunInTryCatch(() => { m_integrator.GetDocumentInfo(documentOdmaId, OdmaDocumentInfoTypes.ODM_PATH, ref targetLocation); }))
@@ -1125,7 +1125,7 @@ namespace PWOfficeAddInImpl
 
         void DoInsertAttachment(Microsoft.Office.Interop.Outlook.Attachments attachments)
         {
-            using (ScopesLogger Ln = new ScopesLogger())
+            using (ScopesLogger logger = new ScopesLogger())
             {
                 if (attachments == null)
                     return;
@@ -1144,7 +1144,7 @@ namespace PWOfficeAddInImpl
                 {
                     RecordFeature("insert", path);
                     attachments.Add(path, vtMissing, vtMissing, vtMissing);
-                    Ln.ContextInfo("Document inserted: " + path);
+                    logger.ContextInfo("Document inserted: " + path);
                 }
             }
         }
