@@ -1017,12 +1017,12 @@ internal class MSProjectEventsProcessor : EventsProcessor
 	{
 		using (ScopesLogger logger = new ScopesLogger())
 		{
-			IRibbonUI m_ribbonUI = m_parent.GetRibbonUI();
-			if (m_ribbonUI == null)
+			IRibbonUI ribbonUI = m_parent.GetRibbonUI();
+			if (ribbonUI == null)
 				return;
 
-			m_ribbonUI.InvalidateControl("PWIntegrationSwitch");
-			m_ribbonUI.InvalidateControl("PWDocumentProperties");
+			ribbonUI.InvalidateControl("PWIntegrationSwitch");
+			ribbonUI.InvalidateControl("PWDocumentProperties");
 			m_parent.UpdateTitleblockRibbon();
 		}
 	}
