@@ -1342,7 +1342,7 @@ internal class MSProjectEventsProcessor : EventsProcessor
 			CommandHandling_Enabled = true;
 
 			// Find the "Save As" (id=748) button
-			CommandBar bar = (CommandBar)m_application.CommandBars["Menu Bar"];
+			CommandBar bar = m_application.CommandBars["Menu Bar"];
 			// The built-in Save As command is found on "Menu Bar" by SAVEAS_ID and run, which
 			// makes Project raise BeforeSave with the Save As UI.
 			CommandBarButton srchCtl  = (CommandBarButton)bar.FindControl(
