@@ -1146,17 +1146,17 @@ internal class MSProjectEventsProcessor : EventsProcessor
 									{
 										// There's been a case reported that document is still open with document actually closed.
 										// So asking the documents internal save state as well
-										bool documentClosed = false;
+										bool saveStillQueued = false;
 										// While a save of the same path is still queued the close
 										// is held back, because the document may still be open.
 										foreach (FileInformation fi in m_documentsToReportSaved)
 											if (fi.fileName == closedPath)
 											{
-												documentClosed = true;
+												saveStillQueued = true;
 												break;
 											}
 
-										if (documentClosed)
+										if (saveStillQueued)
 										{
 											// This continue moves to the next project in the inner
 											// foreach, not to the next closed item.
