@@ -550,12 +550,11 @@ namespace PWOfficeAddInImpl
                 var listExtensions = new List<string>(0);
                 var listDescriptions = new List<string>(0);
                 Int32 iArray = 0;
-                var strings = SAVE_FORMAT_STRINGS_2013;
                 // Builds the extension list from the display names. For example, "Visio Drawing
                 // (*.vsdx)" gives "*.vsdx)", then "*.vsdx", then ".vsdx". A string such as
                 // "(*.jpg;*.jpeg)" keeps only ".jpg". If a string has no "(", IndexOf returns -1
                 // and the whole text is used.
-                foreach (var str in strings)
+                foreach (var str in SAVE_FORMAT_STRINGS_2013)
                 {
                     Int32 iSubStr = str.IndexOf("(");
                     String sExtension = str.Substring(iSubStr + 1);
@@ -638,13 +637,12 @@ namespace PWOfficeAddInImpl
                 if (File.Exists(filePath))
                     File.Delete(filePath);
 
-                var formatTypes = SAVE_FORMAT_TYPES_2013;
                 try
                 {
                     // Export writes only one page: the active page, or else page 1, since Visio
                     // page collections start at 1. With no page, nothing is written and nothing is
                     // reported.
-                    if (FormatType.Export == formatTypes[nFormatIndex])
+                    if (FormatType.Export == SAVE_FORMAT_TYPES_2013[nFormatIndex])
                     {
                         if (m_application.ActivePage != null) m_application.ActivePage.Export(filePath);
                         else if (m_application.ActiveDocument != null && m_application.ActiveDocument.Pages.Count > 0) m_application.ActiveDocument.Pages[1].Export(filePath);
