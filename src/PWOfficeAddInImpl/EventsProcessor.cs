@@ -701,7 +701,7 @@ namespace PWOfficeAddInImpl
         string temp = string.Empty;
         try
         {
-          temp = (string) officeApplication.GetType().InvokeMember("Name",
+          temp = officeApplication.GetType().InvokeMember("Name",
             BindingFlags.GetProperty,
             null, officeApplication, null).ToString();
           ScopesLogger.WriteWarning("Application info - Name: " + temp);
@@ -710,16 +710,16 @@ namespace PWOfficeAddInImpl
           // Build is read only when Version has fewer than three dot-separated parts.
           if (version.Split(new char[] { '.' }).Length < 3)
           {
-            temp = (string) officeApplication.GetType().InvokeMember("Build",
+            temp = officeApplication.GetType().InvokeMember("Build",
               BindingFlags.GetProperty,
               null, officeApplication, null).ToString();
             ScopesLogger.WriteWarning("Application info - Build: " + temp);
           }
-          temp = (string) officeApplication.GetType().InvokeMember("Path",
+          temp = officeApplication.GetType().InvokeMember("Path",
             BindingFlags.GetProperty,
             null, officeApplication, null).ToString();
           ScopesLogger.WriteWarning("Application info - Path: " + temp);
-          temp = (string) officeApplication.GetType().InvokeMember("OperatingSystem",
+          temp = officeApplication.GetType().InvokeMember("OperatingSystem",
             BindingFlags.GetProperty,
             null, officeApplication, null).ToString();
 
@@ -793,7 +793,7 @@ namespace PWOfficeAddInImpl
         // set up pointer in the AddInObject if it's suppoeted
         COMAddIn comAddIn = addInObject as COMAddIn;
         if (comAddIn != null)
-          comAddIn.Object = (object)m_integrator;
+          comAddIn.Object = m_integrator;
 
         CommandHandling_SetDefault();
       }
