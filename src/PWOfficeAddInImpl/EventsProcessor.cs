@@ -1311,8 +1311,7 @@ namespace PWOfficeAddInImpl
 
           if (!string.IsNullOrEmpty(signatureString))
           {
-            string[] temp = signatureString.Split(',');
-            string[] productSignatures = temp.Select(sign => sign.Trim()).ToArray();
+            string[] productSignatures = signatureString.Split(',').Select(sign => sign.Trim()).ToArray();
             m_RealOfficeVersion = GetOfficeVersion(productSignatures);
           }
         }
