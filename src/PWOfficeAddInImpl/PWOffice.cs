@@ -507,12 +507,12 @@ namespace PWOfficeAddInImpl
          {
             IntPtr hwndForeground   = NativeMethods.GetForegroundWindow();
             uint postMessageType    = 0;
-            bool cancelDefault      = false;
+            bool fControlKeyDown    = false;
 
-            // Despite its name, this only records that Ctrl is held; it is not passed to any
+            // This only records that Ctrl is held; it is not passed to any
             // handler.
             if (0 != NativeMethods.GetAsyncKeyState(Keys.ControlKey))
-               cancelDefault = true;
+               fControlKeyDown = true;
 
             bool fShiftKeyDown = false;
             if (0 != NativeMethods.GetAsyncKeyState(Keys.ShiftKey))
@@ -525,19 +525,19 @@ namespace PWOfficeAddInImpl
             // is Open, and Shift+F12 is Save. Shift+F12 falls through to Save As only when
             // SaveShortcutDown has no subscriber. Ctrl combined with the context flag (bit 29,
             // 0x20000000) is not treated as Open or Save.
-            if (null != OpenShortcutDown && cancelDefault && !fContextSensitiveKey &&
+            if (null != OpenShortcutDown && fControlKeyDown && !fContextSensitiveKey &&
                 ('O' == wParam.ToInt64() || (long)Keys.F12 == wParam.ToInt64()))
                postMessageType = USER_MSG_OPEN;
 
             else if (null != SaveShortcutDown &&
-                     ((cancelDefault && !fContextSensitiveKey && 'S' == wParam.ToInt64()) ||
+                     ((fControlKeyDown && !fContextSensitiveKey && 'S' == wParam.ToInt64()) ||
                       (fShiftKeyDown && (long)Keys.F12 == wParam.ToInt64())))
                postMessageType = USER_MSG_SAVE;
 
-            else if (null != SaveAsShortcutDown && !cancelDefault && (long)Keys.F12 == wParam.ToInt64())
+            else if (null != SaveAsShortcutDown && !fControlKeyDown && (long)Keys.F12 == wParam.ToInt64())
                postMessageType = USER_MSG_SAVE_AS;
 
-            else if (null != CloseShortcutDown && cancelDefault && (long)Keys.F4 == wParam.ToInt64())
+            else if (null != CloseShortcutDown && fControlKeyDown && (long)Keys.F4 == wParam.ToInt64())
                postMessageType = USER_MSG_CLOSE;
 
             // Posting lets the hook return at once, and the command runs later in windowProc. The
