@@ -67,7 +67,7 @@ namespace PWOfficeAddInImpl
                     // Office writes its version as "16.0" or similar, so for processor version 16
                     // this reads the 16.0 key. A missing value falls back to 0, which counts as
                     // showing the backstage.
-                    Object oRegValObj = Microsoft.Win32.Registry.GetValue($@"HKEY_CURRENT_USER\Software\Microsoft\Office\{m_eventProcessor.Version}.0\Common\General", "SkipOpenAndSaveAsPlace", (object)0);
+                    Object oRegValObj = Microsoft.Win32.Registry.GetValue($@"HKEY_CURRENT_USER\Software\Microsoft\Office\{m_eventProcessor.Version}.0\Common\General", "SkipOpenAndSaveAsPlace", 0);
                     // A value that isn't a DWORD, such as a string, leaves the check false, and
                     // the backstage is treated as skipped.
                     if (oRegValObj is int)
