@@ -195,7 +195,7 @@ namespace PWOfficeAddInImpl
 					Marshal.ReleaseComObject(m_fileOpenMnuBtn);
 
 				Microsoft.Office.Core.CommandBar cmdBarWorkbook = 
-					(Microsoft.Office.Core.CommandBar)m_application.CommandBars["Worksheet Menu Bar"];
+					m_application.CommandBars["Worksheet Menu Bar"];
 				if (null == cmdBarWorkbook)
 				{
 					ScopesLogger.WriteError("Could not get command bar WorksheetMenuBar");
@@ -1975,7 +1975,7 @@ namespace PWOfficeAddInImpl
 			{
 				CommandHandling_Enabled = true;
 				Microsoft.Office.Core.CommandBar cmdBarWorkbook =
-					(Microsoft.Office.Core.CommandBar)m_application.CommandBars["Worksheet Menu Bar"];
+					m_application.CommandBars["Worksheet Menu Bar"];
 				Microsoft.Office.Core.CommandBarButton cmdBtnSaveAsWorkbook =
 					(Microsoft.Office.Core.CommandBarButton)cmdBarWorkbook.FindControl(
 							/*Type*/ Microsoft.Office.Core.MsoControlType.msoControlButton,
@@ -2048,7 +2048,7 @@ namespace PWOfficeAddInImpl
 			{
 				if (null != m_application &&
 					null != m_application.CommandBars)
-					return (Microsoft.Office.Core.CommandBar)m_application.CommandBars
+					return m_application.CommandBars
 						["Worksheet Menu Bar"];
                 return null;
             }
