@@ -40,6 +40,13 @@ namespace PWOfficeAddIn.Tests
             return typeof(PowerPoint.Application).GetField("PresentationSave", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(App(host)) != null;
         }
 
+        /// <summary>Whether the Save As thread is done with the presentation it saved as this store document: the
+        /// presentation carries the working copy's path (the handlers are off from then on) and the handlers are on again.</summary>
+        bool SavedAs(OfficeHost host, string relative)
+        {
+            return host.Documents().Contains(WorkingCopy(relative)) && EventsOn(host);
+        }
+
         // Open from the DMS.
 
         [Fact]
@@ -144,7 +151,7 @@ namespace PWOfficeAddIn.Tests
             host.Click("FileNew");
             Edit(host, " new");
             Click(host, "FileSaveAs", "Decks/new.pptx");
-            Until(host, () => host.Documents().Contains(WorkingCopy("Decks/new.pptx")) && EventsOn(host));
+            Until(host, () => SavedAs(host, "Decks/new.pptx"));
             Assert.Equal("Presentation1\n new", Stored("Decks/new.pptx"));
 
             Click(host, "FileSaveAs", "Decks/new.pdf");
@@ -160,7 +167,7 @@ namespace PWOfficeAddIn.Tests
             host.Click("FileNew");
             string tooLong = "Decks/" + new string('a', 240) + ".pptx";
             Click(host, "FileSaveAs", tooLong, "Decks/short.pptx");
-            Until(host, () => host.Documents().Contains(WorkingCopy("Decks/short.pptx")) && EventsOn(host));
+            Until(host, () => SavedAs(host, "Decks/short.pptx"));
             Assert.NotEqual("", Stored("Decks/short.pptx"));
             Assert.Contains(WorkingCopy("Decks/short.pptx"), host.Documents());
             Assert.Contains("too long", host.Messages.Single());
@@ -435,7 +442,7 @@ namespace PWOfficeAddIn.Tests
                 var host = Load();
                 host.Click("FileNew");
                 Click(host, "FileSaveAs", "Decks/");
-                Until(host, () => host.Documents().Contains(WorkingCopy("Decks/Presentation1.ppt")) && EventsOn(host));
+                Until(host, () => SavedAs(host, "Decks/Presentation1.ppt"));
                 Assert.NotEqual("", Stored("Decks/Presentation1.ppt"));
                 Assert.Equal(new[] { WorkingCopy("Decks/Presentation1.ppt") }, host.Documents());
             }
